@@ -1,0 +1,8 @@
+using System.Text.Json;
+
+namespace TaltaTra.Branding
+{
+    internal sealed partial class ComponentDownloadWindow
+    {
+    }
+}

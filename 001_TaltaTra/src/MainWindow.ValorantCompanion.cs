@@ -1,0 +1,6 @@
+namespace TaltaTra
+{
+    public partial class MainWindow
+    {
+    }
+}

@@ -1,0 +1,15 @@
+/*
+ * Possible outcomes of an attempt to restore a stored account session.
+ */
+using TaltaTra.Services.Authentication;
+
+namespace TaltaTra.Services;
+
+internal enum ShellAccountRestoreOutcome
+{
+    NotAttempted,
+    Restored,
+    NoStoredSession,
+    CredentialsRejected,
+    TemporarilyUnavailable
+}
