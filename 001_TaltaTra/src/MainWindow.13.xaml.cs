@@ -34,12 +34,6 @@ using code = System.CodeDom;
 using Microsoft.Win32;
 using TaltaTra.Services;
 using TaltaTra.Services.ComponentDownloads;
-using TaltaTra.Services.GameCompanion;
-using TaltaTra.Services.GameCompanion.Launch;
-using TaltaTra.Services.DesktopBeauty.DesktopComposition;
-using TaltaTra.Services.RecordingCompositionRenderer;
-using TaltaTra.Services.RecordingCompositionRenderer.Filtering.EqFootstep;
-using TaltaTra.Services.RecordingCompositionRenderer.Filtering.GameStretch;
 using Forms = System.Windows.Forms;
 
 namespace TaltaTra

@@ -47,17 +47,9 @@ using UniformGrid = System.Windows.Controls.Primitives.UniformGrid;
 using WebView2 = Microsoft.Web.WebView2.Wpf.WebView2;
 using static System.Windows.Application;
 using TaltaTra.Branding;
-using TaltaTra.Components.Plugin;
 using TaltaTra.Icons;
 using TaltaTra.Properties;
-using TaltaTra.Components.GameMode;
-using TaltaTra.Components.AutoBeauty;
-using TaltaTra.Components.AutoEq;
 using TaltaTra.Components.AimTrainer;
-using TaltaTra.Components.SpatialAudio;
-using TaltaTra.Components.WhiteNoise;
-using Component = TaltaTra.Components.Component;
-using ComponentSupportType = TaltaTra.Components.ComponentSupportType;
 
 namespace TaltaTra
 {

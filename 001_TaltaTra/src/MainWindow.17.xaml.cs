@@ -16,7 +16,6 @@ using MediaImaging = System.Windows.Media.Imaging;
 using Threading = System.Threading;
 using Shapes = System.Windows.Shapes;
 using System.Text.Json;
-using TaltaTra.Diagnostics;
 using TaltaTra.Services;
 using Microsoft.Web.WebView2.Core;
 using WpfControls = System.Windows.Controls;

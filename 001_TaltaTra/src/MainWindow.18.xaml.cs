@@ -22,7 +22,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Threading.Channels;
 using TaltaTra.Services;
-using TaltaTra.Models;
 using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.IO.Compression;

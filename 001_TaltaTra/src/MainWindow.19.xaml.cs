@@ -568,5 +568,5 @@ public partial class MainWindow
     /// An immutable result of cleanup at startup. The deleted and failed counts are separate, so
     /// partial success can be reported alongside Message.
     /// </summary>
-    private sealed record RecordingStartupCleanupSummary(bool Success, long DeletedCount, long FailedCount, string Message);
+    private sealed partial record RecordingStartupCleanupSummary(bool Success, long DeletedCount, long FailedCount, string Message);
 }

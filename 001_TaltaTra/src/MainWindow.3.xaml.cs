@@ -387,15 +387,6 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>
-    /// Carries the taskbar generation still awaiting confirmation, so TryGetTaskbarPending can
-    /// recover it from a thrown error chain and observation can resume.
-    /// </summary>
-    private sealed class DesktopTaskbarPendingException(string message, string generation) : InvalidOperationException(message)
-    {
-        public string Generation { get; } = generation;
-    }
-
     private void CancelTaskbarObservation()
     {
         // Bumping the revision retires any running observer even before it sees cancellation,

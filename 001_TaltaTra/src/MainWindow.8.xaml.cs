@@ -8,7 +8,6 @@
  * ExecuteTrayQuickActionAsync, which checks access, marks the entry Checking, dispatches to a
  * per-feature setter and re-reads all states afterwards.
  */
-using TaltaTra.Modules;
 using TaltaTra.Services;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;

@@ -39,8 +39,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using QRCoder;
 using TaltaTra.Services.ComponentDownloads;
-using TaltaTra.Services.DesktopBeauty;
-using TaltaTra.Services.GameFilter;
 using MessageBox = System.Windows.MessageBox;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;

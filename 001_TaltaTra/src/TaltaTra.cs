@@ -69,7 +69,6 @@ using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Orientation = System.Windows.Controls.Orientation;
 using Path = System.IO.Path;
 using CancellationTokenSource = System.Threading.CancellationTokenSource;
-using ClickMode = System.Windows.Controls.Primitives.ClickMode;
 using IDataObject = System.Windows.IDataObject;
 using Keyboard = System.Windows.Input.Keyboard;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;

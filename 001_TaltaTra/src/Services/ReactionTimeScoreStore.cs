@@ -6,7 +6,6 @@
  */
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using TaltaTra.Core;
 
 namespace TaltaTra.Services;
 
