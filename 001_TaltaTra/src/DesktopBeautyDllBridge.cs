@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             await executionGate.WaitAsync();
             try
             {
-                return await RunOnStaThreadAsync(PrepareStartupWallpaperCore, "ZenbeRexDesktopBeauty-pre-ui-wallpaper");
+                return await RunOnStaThreadAsync(TryPrepareStartupWallpaper, "ZenbeRexDesktopBeauty-pre-ui-wallpaper");
             }
             finally { executionGate.Release(); }
         }

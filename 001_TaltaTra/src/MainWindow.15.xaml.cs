@@ -1243,4 +1243,95 @@ public partial class MainWindow : Window
         return "桌面美化";
 
     }
+
+    /// <summary>
+    /// Sends the automatic game-mode monitor its whole state as one configure-auto-game-monitor
+    /// command, one synchronisation at a time. The monitor runs only while its check box is on and
+    /// full shell feature access is held, as auto-game-optimization requires. With no bridge loaded
+    /// an off monitor needs nothing and counts as synchronised; an on monitor loads the bridge
+    /// first and fails when the component is missing.
+    /// </summary>
+    private async Task<bool> SynchronizeDesktopBeautyAutoGameMonitorAsync()
+    {
+        await desktopAutoGameMonitorSyncGate.WaitAsync();
+        try
+        {
+            var enabled = AutoGameModeCheckBox.IsChecked == true && HasShellFeatureAccess();
+            if (desktopBeautyBridge is null)
+            {
+                if (!enabled)
+                {
+                    return true;
+                }
+
+                if (!desktopComponentManager.ComponentFilesExist)
+                {
+                    return false;
+                }
+
+                desktopBeautyBridge = DesktopBeautyDllBridge.TryLoad(new WindowInteropHelper(this).Handle, shellAccountSession);
+                if (desktopBeautyBridge is null)
+                {
+                    return false;
+                }
+            }
+
+            var command = string.Join("|",
+                "configure-auto-game-monitor",
+                enabled,
+                AutoPauseFullscreenCheckBox.IsChecked.GetValueOrDefault(),
+                AutoPauseHighMemoryCheckBox.IsChecked.GetValueOrDefault(),
+                NormalizeHighMemoryThreshold());
+            await desktopBeautyBridge.ExecuteAsync(command, true);
+            return true;
+        }
+        catch (Exception exception)
+        {
+            WriteDesktopBeautyStartupTrace("auto-game-monitor sync failed error=\"" + exception.Message.Replace("\r", " ").Replace("\n", " ") + "\"");
+            return false;
+        }
+        finally
+        {
+            desktopAutoGameMonitorSyncGate.Release();
+        }
+    }
+
+    private void ToggleGameSettings_Click(object sender, RoutedEventArgs e)
+    {
+        GameSettingsPanel.Visibility = GameSettingsPanel.Visibility == Visibility.Visible
+            ? Visibility.Collapsed
+            : Visibility.Visible;
+    }
+
+    /// <summary>
+    /// An auto-pause change is saved and then handed to the monitor, which takes the pause
+    /// settings with every configuration.
+    /// </summary>
+    private async void GameSettings_Changed(object sender, RoutedEventArgs e)
+    {
+        if (resettingExpiredPaidSelections)
+        {
+            return;
+        }
+
+        SaveFeatureSelection();
+        await SynchronizeDesktopBeautyAutoGameMonitorAsync();
+    }
+
+    private void HighMemoryThresholdTextBox_LostFocus(object sender, RoutedEventArgs e)
+    {
+        HighMemoryThresholdTextBox.Text = NormalizeHighMemoryThreshold().ToString();
+        GameSettings_Changed(sender, e);
+    }
+
+    /// <summary>
+    /// Reads the threshold box with the same 512 to 65536 MB clamp and 1000 MB fallback that the
+    /// saved selection gets in GetIntFromJson.
+    /// </summary>
+    private int NormalizeHighMemoryThreshold()
+    {
+        return int.TryParse(HighMemoryThresholdTextBox.Text.Trim(), out var megabytes)
+            ? Math.Clamp(megabytes, 512, 65536)
+            : 1000;
+    }
 }

@@ -764,10 +764,10 @@ public partial class MainWindow : Window
         WriteDesktopBeautyStartupTrace("begin source=" + source);
         var success = await ExecuteDesktopBeautyFeatureAsync(
             "auto-beauty",
-            startup: true,
-            pendingSelections: null,
-            includeHostCleanup: false,
-            allowBackgroundTaskbar: true);
+            enabled: true,
+            resetSender: null,
+            showAccessWindow: false,
+            automaticStartup: true);
         stopwatch.Stop();
         WriteDesktopBeautyStartupTrace($"end source={source} success={success} elapsedMs={stopwatch.ElapsedMilliseconds}");
         if (source == "early-loaded" && !IsShellStartupWorkStopped())

@@ -295,7 +295,6 @@ public partial class MainWindow : WpfWindow
     private bool gameFilterWorkspaceExpanded;
     private int gameFilterWorkspaceTransitionVersion;
     private int gameFilterLayoutRefreshVersion;
-    private TaltaTra.Services.GameFilterFullscreenWindowController? gameFilterFullscreenWindowController;
     private FrameworkElement? gameFilterPreview;
     private bool gameFilterAccessGateAttached;
     private bool gameFilterPreviewDragging;
