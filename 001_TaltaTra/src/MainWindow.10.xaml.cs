@@ -337,7 +337,7 @@ public partial class MainWindow
 
             // With files present, repair runs against the app's base directory.
             SystemCompanionBrokerProvisionResult result =
-                await SystemCompanionBrokerProvisioner.RepairInstallationAsync(AppContext.BaseDirectory);
+                await SystemCompanionBrokerProvisioner.RepairInstallationAsync(AppContext.BaseDirectory, CancellationToken.None);
             // The else branch also runs when repair succeeded but configuration failed, so the
             // panel then shows the repair result's message.
             if (result.Success
