@@ -1039,7 +1039,7 @@ namespace TaltaTra
         {
             // Same handling as the apply hotkey box, except that the key is recorded for the
             // restore action.
-            UpdateSecondaryResolutionHotkeyFromInput(e, restoreMode: true);
+            UpdateSecondaryResolutionHotkeyFromInput(e, isRestore: true);
         }
     }
 

@@ -27,7 +27,7 @@ public partial class MainWindow : Window
     /// or a repairable failure open the repair overlay; otherwise only the unavailable panel text
     /// changes.
     /// </summary>
-    private async Task EnsureGameFilterModuleAsync(bool allowRepairDownload)
+    private async Task EnsureGameFilterLoadedAsync(bool allowRepairDownload)
     {
         await WaitForFilterDisplayTransitionAsync();
         // This is checked after the await because closing can begin while the display transition

@@ -129,6 +129,58 @@ public partial class MainWindow : Window
         PageSubtitleText.Text = $"{(isRestore ? "恢复分辨率" : "二次改分辨率")}热键已保存：{hotkey}";
     }
 
+    private void RegisterSecondaryResolutionHotkey(bool showFailure)
+    {
+        // The apply twin of RegisterSecondaryResolutionRestoreHotkey below, with its own id, flag,
+        // text box and messages.
+        UnregisterSecondaryResolutionHotkey();
+
+        var hotkey = gameResolutionSettings.SecondaryHotkey;
+        if (IsSecondaryResolutionHotkeyInUse(hotkey, isRestore: false)
+            || !TryParseRecordingHotkey(hotkey, out var modifiers, out var key))
+        {
+            ((FrameworkElement)SecondaryResolutionHotkeyTextBox).ToolTip = "二次改分辨率热键与其他功能冲突或无效，请重新设置。";
+            if (showFailure)
+            {
+                ShowDispatchFailurePopup("热键设置失败", "二次改分辨率热键与其他功能冲突或无效，请重新设置。");
+            }
+            return;
+        }
+
+        var windowHandle = new WindowInteropHelper(this).Handle;
+        if (windowHandle == IntPtr.Zero)
+        {
+            return;
+        }
+
+        secondaryResolutionHotkeyRegistered = RegisterHotKey(
+            windowHandle,
+            SecondaryResolutionHotkeyId,
+            modifiers | ModNoRepeat,
+            (uint)KeyInterop.VirtualKeyFromKey(key));
+        ((FrameworkElement)SecondaryResolutionHotkeyTextBox).ToolTip = secondaryResolutionHotkeyRegistered ? "切换到二次分辨率。" : "二次改分辨率热键已被其他程序占用，未启用。请重新设置。";
+        if (!secondaryResolutionHotkeyRegistered && showFailure)
+        {
+            ShowDispatchFailurePopup("热键设置失败", "二次改分辨率热键已被其他程序占用，请重新设置。");
+        }
+    }
+
+    private void UnregisterSecondaryResolutionHotkey()
+    {
+        if (!secondaryResolutionHotkeyRegistered)
+        {
+            return;
+        }
+
+        var windowHandle = new WindowInteropHelper(this).Handle;
+        if (windowHandle != IntPtr.Zero)
+        {
+            UnregisterHotKey(windowHandle, SecondaryResolutionHotkeyId);
+        }
+
+        secondaryResolutionHotkeyRegistered = false;
+    }
+
     private void RegisterSecondaryResolutionRestoreHotkey(bool showFailure)
     {
         // Always releases any earlier registration first; after this the flag is false until

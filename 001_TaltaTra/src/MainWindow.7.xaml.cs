@@ -796,6 +796,7 @@ public partial class MainWindow
         base.OnSourceInitialized(e);
         recordingHotkeySource = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
         recordingHotkeySource?.AddHook(RecordingHotkeyWndProc);
+        recordingHotkeySource?.AddHook(GameDisplayWndProc);
         RegisterHotKey(new WindowInteropHelper(this).Handle, GameFilterEmergencyHotkeyId, 0x4006u, VkF12);
         RegisterRecordingHotkeys(false);
         RegisterSecondaryResolutionHotkey(false);

@@ -98,6 +98,7 @@ public partial class MainWindow
         UnregisterHotKey(new WindowInteropHelper(this).Handle, GameFilterEmergencyHotkeyId);
         UnregisterSecondaryResolutionRestoreHotkey();
         recordingHotkeySource?.RemoveHook(RecordingHotkeyWndProc);
+        recordingHotkeySource?.RemoveHook(GameDisplayWndProc);
         recordingHotkeySource = null;
         // The download is cancelled before its token source is disposed.
         recordingComponentDownloadCts?.Cancel();
@@ -979,7 +980,7 @@ public partial class MainWindow
         }
         if (enabled)
         {
-            await EnsureGameFilterLoadedAsync(startIfAutoEnabled: true);
+            await EnsureGameFilterLoadedAsync(allowRepairDownload: false);
             return gameFilterModule is not null && await TryApplyGameFilterSafelyAsync();
         }
         return await RestoreGameFilterSafelyAsync();
@@ -1007,9 +1008,10 @@ public partial class MainWindow
             await RestoreGameResolutionAsync("已恢复原始显示设置");
             return !await ReadGameFourByThreeRuntimeStateAsync();
         }
-        // Enabling neither replaces an existing resolution chain nor forces it to be reinserted.
+        // The window may be hidden in the tray, so the stretch is kept without the confirm
+        // countdown and a failure is left to the tray result instead of a popup.
         return await ApplyGameResolutionAsync(
-            replaceExistingChain: false,
-            forceReinsert: false);
+            showConfirmation: false,
+            showFailurePopup: false);
     }
 }

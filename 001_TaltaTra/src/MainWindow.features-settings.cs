@@ -626,4 +626,14 @@ public partial class MainWindow
                 : Visibility.Collapsed;
         }
     }
+
+    private void UpdateSecondaryResolutionCustomInputVisibility()
+    {
+        if (SecondaryResolutionCustomPanel is not null)
+        {
+            SecondaryResolutionCustomPanel.Visibility = gameResolutionSettings.SecondaryUseCustomResolution
+                ? Visibility.Visible
+                : Visibility.Collapsed;
+        }
+    }
 }
