@@ -18,6 +18,7 @@ public enum TrayQuickActionRuntimeStatus
 {
     Checking,
     Enabled,
+    PartiallyEnabled,
     Disabled,
     Unavailable
 }
