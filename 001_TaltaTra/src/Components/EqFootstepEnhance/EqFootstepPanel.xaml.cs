@@ -19,5 +19,8 @@ namespace TaltaTra.Components.EqFootstepEnhance
 {
     public sealed partial class EqFootstepPanel : System.Windows.Controls.UserControl, IReleasableComponent
     {
+        public void Release()
+        {
+        }
     }
 }
