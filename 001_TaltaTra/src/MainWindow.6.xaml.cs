@@ -589,6 +589,69 @@ namespace TaltaTra
         }
 
         /// <summary>
+        /// Shows the selected preset's curve without the engine: the saved parameters when they
+        /// belong to that preset, otherwise the effects and bands read from its .fac file. Main
+        /// values are stored 0–100 and shown 0–10; each band may move 30% either side of its
+        /// frequency, as for saved parameters. An unreadable preset leaves the controls as they were.
+        /// </summary>
+        private void ApplySelectedEqFootstepPresetPreviewToUi()
+        {
+            var preset = ResolveEqFootstepPreset();
+            if (ApplyPersistedEqFootstepLastParametersToUi(preset))
+            {
+                return;
+            }
+
+            var path = FindEqFootstepPreset(GetEqFootstepComponentDirectory(), preset);
+            var preview = path == null ? null : ReadEqFootstepPresetPreview(path);
+            if (preview == null)
+            {
+                return;
+            }
+
+            var previous = suppressEqFootstepUiEvents;
+            suppressEqFootstepUiEvents = true;
+            try
+            {
+                var effectSliders = new[]
+                {
+                    EqEffectFidelitySlider,
+                    EqEffectAmbienceSlider,
+                    EqEffectSurroundSlider,
+                    EqEffectDynamicBoostSlider,
+                    EqEffectBassSlider
+                };
+                for (var i = 0; i < effectSliders.Length && i < EqEffectMainIndices.Length; i++)
+                {
+                    var mainIndex = EqEffectMainIndices[i];
+                    if (mainIndex >= 0 && mainIndex < preview.MainValues.Length && preview.HasMainValue[mainIndex])
+                    {
+                        effectSliders[i].Value = Math.Round(Math.Clamp(preview.MainValues[mainIndex] / 10, 0, 10));
+                    }
+                }
+                UpdateEqEffectValueLabels();
+
+                var sliders = GetEqBandSliders();
+                var labels = GetEqBandLabels();
+                for (var i = 0; i < sliders.Length && i < preview.Bands.Count; i++)
+                {
+                    var band = preview.Bands[i];
+                    sliders[i].Value = Math.Max(sliders[i].Minimum, Math.Min(sliders[i].Maximum, band.Boost));
+                    eqBandFrequencies[i] = band.Frequency;
+                    eqBandMinFrequencies[i] = band.Frequency * .7;
+                    eqBandMaxFrequencies[i] = band.Frequency * 1.3;
+                    EnsureEqBandUiFrequencyRange(i, band.Frequency, eqBandMinFrequencies[i], eqBandMaxFrequencies[i], true);
+                    labels[i].Text = FormatEqFrequency(band.Frequency);
+                }
+                UpdateEqFootstepCurveFromSliders();
+            }
+            finally
+            {
+                suppressEqFootstepUiEvents = previous;
+            }
+        }
+
+        /// <summary>
         /// Caches the result and derives the power state from it; Enable and Restore are always set
         /// opposite to each other.
         /// </summary>
@@ -784,6 +847,143 @@ namespace TaltaTra
                 EqBand0Slider, EqBand1Slider, EqBand2Slider, EqBand3Slider, EqBand4Slider,
                 EqBand5Slider, EqBand6Slider, EqBand7Slider, EqBand8Slider, EqBand9Slider
             };
+        }
+
+        private TextBlock[] GetEqBandLabels()
+        {
+            return new[]
+            {
+                EqBand0Label, EqBand1Label, EqBand2Label, EqBand3Label, EqBand4Label,
+                EqBand5Label, EqBand6Label, EqBand7Label, EqBand8Label, EqBand9Label
+            };
+        }
+
+        private Ellipse[] GetEqBandPointControls()
+        {
+            return new[]
+            {
+                EqFootstepCurvePoint0, EqFootstepCurvePoint1, EqFootstepCurvePoint2, EqFootstepCurvePoint3, EqFootstepCurvePoint4,
+                EqFootstepCurvePoint5, EqFootstepCurvePoint6, EqFootstepCurvePoint7, EqFootstepCurvePoint8, EqFootstepCurvePoint9
+            };
+        }
+
+        private double GetEqBandFrequency(int index)
+        {
+            return eqBandFrequencies[index];
+        }
+
+        /// <summary>
+        /// The range the engine or the saved state gave the band; before either, the knob range the
+        /// band was seeded with.
+        /// </summary>
+        private double GetEqBandMinFrequency(int index)
+        {
+            return eqBandMaxFrequencies[index] > eqBandMinFrequencies[index] && eqBandMinFrequencies[index] > 0
+                ? eqBandMinFrequencies[index]
+                : eqBandUiMinFrequencies[index];
+        }
+
+        private double GetEqBandMaxFrequency(int index)
+        {
+            return eqBandMaxFrequencies[index] > eqBandMinFrequencies[index] && eqBandMinFrequencies[index] > 0
+                ? eqBandMaxFrequencies[index]
+                : eqBandUiMaxFrequencies[index];
+        }
+
+        /// <summary>
+        /// Sets the range the knob spans. With force it is replaced; otherwise it only widens. A
+        /// missing or empty range falls back to 70%–130% of the frequency, and the range always
+        /// takes in the frequency itself.
+        /// </summary>
+        private void EnsureEqBandUiFrequencyRange(int index, double frequency, double min, double max, bool force = false)
+        {
+            if (min <= 0 || max <= min)
+            {
+                min = frequency * 0.7;
+                max = frequency * 1.3;
+            }
+
+            if (!force && eqBandUiMinFrequencies[index] > 0 && eqBandUiMaxFrequencies[index] > eqBandUiMinFrequencies[index])
+            {
+                min = Math.Min(min, eqBandUiMinFrequencies[index]);
+                max = Math.Max(max, eqBandUiMaxFrequencies[index]);
+            }
+
+            eqBandUiMinFrequencies[index] = Math.Min(min, frequency);
+            eqBandUiMaxFrequencies[index] = Math.Max(max, frequency);
+        }
+
+        /// <summary>
+        /// Where the band's frequency sits in its knob range, 0 to 1; an empty range gives 0.5.
+        /// </summary>
+        private double GetEqBandFrequencyNormalized(int index)
+        {
+            var min = eqBandUiMinFrequencies[index];
+            var max = eqBandUiMaxFrequencies[index];
+            return max > min ? Math.Clamp((eqBandFrequencies[index] - min) / (max - min), 0, 1) : 0.5;
+        }
+
+        /// <summary>
+        /// Draws the knob as NormalizeEqKnobPointer reads it: around (17,17), 0 at 120° and 1 at
+        /// 60°, running 300° clockwise. The arc covers the part up to the value and the dot marks it.
+        /// </summary>
+        private static void UpdateEqFrequencyKnob(System.Windows.Shapes.Path arc, Ellipse dot, double normalized)
+        {
+            const double center = 17;
+            const double radius = 14;
+            var sweep = 300.0 * Math.Clamp(double.IsFinite(normalized) ? normalized : 0, 0, 1);
+            var start = 120.0 * Math.PI / 180.0;
+            var end = (120.0 + sweep) * Math.PI / 180.0;
+            var figure = new PathFigure { StartPoint = new System.Windows.Point(center + radius * Math.Cos(start), center + radius * Math.Sin(start)) };
+            figure.Segments.Add(new ArcSegment(
+                new System.Windows.Point(center + radius * Math.Cos(end), center + radius * Math.Sin(end)),
+                new System.Windows.Size(radius, radius),
+                0,
+                sweep > 180,
+                SweepDirection.Clockwise,
+                true));
+            arc.Data = new PathGeometry(new[] { figure });
+            dot.Width = 6;
+            dot.Height = 6;
+            dot.HorizontalAlignment = HorizontalAlignment.Left;
+            dot.VerticalAlignment = VerticalAlignment.Top;
+            dot.Margin = new Thickness(center + (radius - 5) * Math.Cos(end) - 3, center + (radius - 5) * Math.Sin(end) - 3, 0, 0);
+        }
+
+        /// <summary>
+        /// Whole decibels with a sign, so 3 shows "+3", -4.6 shows "-5" and 0 shows "0".
+        /// </summary>
+        private static string FormatEqBoost(double db)
+        {
+            var rounded = Math.Round(db);
+            return rounded > 0
+                ? "+" + rounded.ToString("0", CultureInfo.InvariantCulture)
+                : rounded < 0 ? rounded.ToString("0", CultureInfo.InvariantCulture) : "0";
+        }
+
+        /// <summary>
+        /// Draws the spectrum as a 40-pixel-high line across the curve's width. Levels are scaled
+        /// against the loudest bin, or against 1 when every bin is at most 1.
+        /// </summary>
+        private void UpdateEqFootstepSpectrum(double[] spectrum)
+        {
+            const double height = 40;
+            var width = EqFootstepCurveCanvas.ActualWidth;
+            if (double.IsNaN(width) || width < 180)
+            {
+                width = 540;
+            }
+
+            var peak = Math.Max(1.0, spectrum.Where(double.IsFinite).DefaultIfEmpty(0).Max());
+            var step = spectrum.Length > 1 ? width / (spectrum.Length - 1) : 0;
+            var points = new PointCollection(spectrum.Length);
+            for (var i = 0; i < spectrum.Length; i++)
+            {
+                var level = double.IsFinite(spectrum[i]) ? Math.Clamp(spectrum[i] / peak, 0, 1) : 0;
+                points.Add(new System.Windows.Point(step * i, height - level * height));
+            }
+
+            EqFootstepSpectrumLine.Points = points;
         }
     }
 }

@@ -224,6 +224,23 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// Awaitable form of RunEqFootstepBridge: calls run one at a time through
+    /// eqFootstepOperationGate, on a pool thread so the native call does not block the UI.
+    /// </summary>
+    private async Task<EqFootstepShellResult> RunEqFootstepBridgeAsync(params string[] args)
+    {
+        await eqFootstepOperationGate.WaitAsync();
+        try
+        {
+            return await Task.Run(() => RunEqFootstepBridge(args));
+        }
+        finally
+        {
+            eqFootstepOperationGate.Release();
+        }
+    }
+
+    /// <summary>
     /// Runs an EQ command in-process against the native bridge. The first argument picks the
     /// command and defaults to status; --preset defaults to 1; --index, --enabled and --value read
     /// as 0 when absent or unparsable. Commands that change effects, bands, the device or timer
@@ -335,6 +352,107 @@ public partial class MainWindow
     };
 
     /// <summary>
+    /// Enabling first passes the game component's version check, which offers the download when
+    /// the component is missing or outdated. A component that passes but lacks the EQ bridge is
+    /// offered for repair, and the enable stops there.
+    /// </summary>
+    private async Task<bool> EnsureEqFootstepComponentCurrentForEnableAsync()
+    {
+        if (!await EnsureComponentAvailableForActionAsync(gameComponentManager))
+        {
+            return false;
+        }
+
+        if (File.Exists(Path.Combine(GetEqFootstepComponentDirectory(), "ZenberexEqCoreBridge.dll")))
+        {
+            return true;
+        }
+
+        await ShowComponentRepairOverlayAsync(gameComponentManager);
+        return false;
+    }
+
+    /// <summary>
+    /// Status without loading the native bridge: the EQ is off, and the component counts as ready
+    /// when the bridge file is present.
+    /// </summary>
+    private EqFootstepShellResult CreateColdEqFootstepStatus()
+    {
+        var componentReady = File.Exists(Path.Combine(GetEqFootstepComponentDirectory(), "ZenberexEqCoreBridge.dll"));
+        return new EqFootstepShellResult
+        {
+            Success = componentReady,
+            Ready = false,
+            ComponentReady = componentReady,
+            Preset = ResolveEqFootstepPreset(),
+            Backend = "FxSoundCoreEmbedded",
+            Enabled = false,
+            Error = componentReady ? null : "EMBEDDED_CORE_BRIDGE_MISSING",
+        };
+    }
+
+    /// <summary>
+    /// Applies the resolved preset through the bridge. When the engine reports a bundled driver
+    /// that is not installed, the helper installs it (elevated unless the shell already runs as
+    /// administrator) and the apply is retried while the device comes up. Once the chain runs, the
+    /// saved parameters of the same preset are sent on top of it.
+    /// </summary>
+    private async Task<EqFootstepShellResult> ApplyEqFootstepWithDriverAsync()
+    {
+        var preset = ResolveEqFootstepPreset();
+        var result = await RunEqFootstepBridgeAsync("apply", "--preset", preset);
+        if (!IsEqFootstepRunning(result) && result.DriverPackageReady && !result.DriverInstalled)
+        {
+            var install = result.Admin
+                ? await RunEqFootstepHelperProcessAsync(TimeSpan.FromMinutes(2), "install-driver")
+                : await RunEqFootstepHelperElevatedAsync(TimeSpan.FromMinutes(2), "install-driver");
+            if (!install.Success)
+            {
+                return install;
+            }
+
+            for (var attempt = 0; attempt < 10; attempt++)
+            {
+                await Task.Delay(1000);
+                result = await RunEqFootstepBridgeAsync("apply", "--preset", preset);
+                if (IsEqFootstepRunning(result) || result.DriverInstalled)
+                {
+                    break;
+                }
+            }
+        }
+
+        // The set-* commands are refused while eqFootstepCoreEnabled is false, so the running
+        // state is taken over before the saved parameters are sent.
+        lastEqFootstepState = result;
+        eqFootstepCoreEnabled = IsEqFootstepRunning(result);
+        var saved = eqFootstepLastParameters;
+        if (saved != null && string.Equals(saved.Preset, preset, StringComparison.OrdinalIgnoreCase))
+        {
+            result = await ApplyEqFootstepLastParametersToBridgeAsync(result, saved);
+        }
+
+        return result;
+    }
+
+    /// <summary>
+    /// Stops pending control updates and sends restore, which closes the chain and puts the
+    /// default output back. The core counts as off only when the shutdown is confirmed.
+    /// </summary>
+    private async Task<EqFootstepShellResult> CloseEqFootstepCoreAsync()
+    {
+        StopEqFootstepControlUpdates();
+        var result = await RunEqFootstepBridgeAsync("restore", "--preset", ResolveEqFootstepPreset());
+        lastEqFootstepState = result;
+        if (IsEqFootstepShutdownComplete(result))
+        {
+            eqFootstepCoreEnabled = false;
+        }
+
+        return result;
+    }
+
+    /// <summary>
     /// Component files sit in a fixed pair of subfolders under the application base directory, so
     /// the path follows the install location.
     /// </summary>
@@ -393,6 +511,45 @@ public partial class MainWindow
             }
         }
         return null;
+    }
+
+    /// <summary>
+    /// Refills the preset list from the component folder. The first fill selects the preferred
+    /// preset (the saved one, else "1"), shows its curve and takes it as the current preset; later
+    /// fills keep the preset in use. With no match the first entry is selected. No selection event
+    /// runs.
+    /// </summary>
+    private void PopulateEqFootstepPresetComboBox()
+    {
+        var preset = eqFootstepPresetCatalogPopulated ? ResolveEqFootstepPreset() : GetPreferredEqFootstepPreset();
+        var previous = suppressEqFootstepUiEvents;
+        suppressEqFootstepUiEvents = true;
+        try
+        {
+            EqFootstepPresetComboBox.Items.Clear();
+            foreach (var (value, label) in EnumerateEqFootstepPresetItems(GetEqFootstepComponentDirectory()))
+            {
+                EqFootstepPresetComboBox.Items.Add(new ComboBoxItem { Content = label, Tag = value });
+            }
+
+            ApplyComboBoxItemStyle(EqFootstepPresetComboBox);
+            SelectEqFootstepPreset(preset);
+            if (EqFootstepPresetComboBox.SelectedIndex < 0 && EqFootstepPresetComboBox.Items.Count > 0)
+            {
+                EqFootstepPresetComboBox.SelectedIndex = 0;
+            }
+        }
+        finally
+        {
+            suppressEqFootstepUiEvents = previous;
+        }
+
+        if (!eqFootstepPresetCatalogPopulated && EqFootstepPresetComboBox.Items.Count > 0)
+        {
+            eqFootstepPresetCatalogPopulated = true;
+            ApplySelectedEqFootstepPresetPreviewToUi();
+            SetEqFootstepPresetClean(ResolveEqFootstepPreset());
+        }
     }
 
     /// <summary>
@@ -665,6 +822,80 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// Keeps only the latest value per command and band, so a drag sends one update per band per
+    /// timer tick instead of one per mouse move.
+    /// </summary>
+    private void QueueEqFootstepControlUpdate(string command, int index, double value)
+    {
+        eqFootstepPendingControlUpdates[command + ":" + index.ToString(System.Globalization.CultureInfo.InvariantCulture)] = (command, index, value);
+        if (!eqFootstepControlUpdateTimer.IsEnabled)
+        {
+            eqFootstepControlUpdateTimer.Start();
+        }
+    }
+
+    /// <summary>
+    /// Drops queued updates and bumps the generation, so a send already in flight discards what
+    /// it gets back.
+    /// </summary>
+    private void StopEqFootstepControlUpdates()
+    {
+        eqFootstepControlUpdateTimer.Stop();
+        eqFootstepPendingControlUpdates.Clear();
+        eqFootstepControlUpdateGeneration++;
+    }
+
+    /// <summary>
+    /// Sends the queued updates in one batch. A tick that fires while a batch is still being sent
+    /// leaves the queue for the next tick; the timer stops once the queue is empty. The first
+    /// failed command ends the batch and shows its status.
+    /// </summary>
+    private async void EqFootstepControlUpdateTimer_Tick(object? sender, EventArgs e)
+    {
+        if (eqFootstepControlUpdateRunning)
+        {
+            return;
+        }
+
+        if (eqFootstepPendingControlUpdates.Count == 0 || !eqFootstepCoreEnabled || !HasShellFreeFeatureAccess())
+        {
+            StopEqFootstepControlUpdates();
+            return;
+        }
+
+        var updates = eqFootstepPendingControlUpdates.Values.ToArray();
+        eqFootstepPendingControlUpdates.Clear();
+        var generation = eqFootstepControlUpdateGeneration;
+        eqFootstepControlUpdateRunning = true;
+        try
+        {
+            foreach (var (command, index, value) in updates)
+            {
+                var result = await RunEqFootstepBridgeAsync(
+                    command,
+                    "--index", index.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    "--value", value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                if (generation != eqFootstepControlUpdateGeneration)
+                {
+                    return;
+                }
+
+                if (!result.Success)
+                {
+                    EqFootstepStatusText.Text = BuildEqFootstepStatusMessage(result);
+                    return;
+                }
+
+                lastEqFootstepState = result;
+            }
+        }
+        finally
+        {
+            eqFootstepControlUpdateRunning = false;
+        }
+    }
+
+    /// <summary>
     /// Start and Stop are guarded by IsEnabled, so repeated calls with the same flag leave the
     /// timer as it is.
     /// </summary>
@@ -757,6 +988,45 @@ public partial class MainWindow
             // leave every later tick skipped.
             eqFootstepProcessTickRunning = false;
         }
+    }
+
+    /// <summary>
+    /// Status line for a bridge or helper result: the running state with its output device, or
+    /// the reason the EQ is not running, picked from the error code.
+    /// </summary>
+    private static string BuildEqFootstepStatusMessage(EqFootstepShellResult result)
+    {
+        if (IsEqFootstepRunning(result))
+        {
+            return string.IsNullOrWhiteSpace(result.DefaultPlaybackDevice)
+                ? "EQ 脚步增强运行中"
+                : "EQ 脚步增强运行中：" + result.DefaultPlaybackDevice;
+        }
+
+        var detail = !string.IsNullOrWhiteSpace(result.Message)
+            ? result.Message
+            : result.Error + (result.ExitCode is { } code ? " (" + code + ")" : string.Empty);
+        return result.Error switch
+        {
+            null or "" when result.Success && result.Enabled => "EQ 已加载，等待音频设备就绪",
+            null or "" when result.Success => result.ComponentReady ? "EQ 脚步增强未开启" : "EQ 脚步增强组件未安装",
+            null or "" => "EQ 脚步增强状态未知",
+            "EQ_HELPER_NOT_FOUND" or "EMBEDDED_CORE_BRIDGE_MISSING" => "EQ 脚步增强组件未安装或不完整，请下载组件",
+            "EMBEDDED_CORE_BRIDGE_LOAD_FAILED" or "EMBEDDED_CORE_BRIDGE_ENTRY_MISSING" => "EQ 核心加载失败，请修复组件：" + detail,
+            "EQ_NOT_ENABLED" => "请先点击一键启用",
+            "FXSOUND_PRESET_NOT_BUNDLED" => "未找到 EQ 预设：" + result.Preset,
+            "ADMIN_CANCELLED" => "已取消管理员授权，EQ 音频驱动未安装",
+            "FXSOUND_DRIVER_INSTALL_FAILED" or "EQ_DRIVER_INSTALL_TIMEOUT" or "EQ_DRIVER_INSTALL_ELEVATION_FAILED" => "EQ 音频驱动安装失败：" + detail,
+            _ => "EQ 脚步增强异常：" + detail,
+        };
+    }
+
+    /// <summary>
+    /// After an apply: a short confirmation when the chain runs, otherwise the status reason.
+    /// </summary>
+    private static string BuildEqFootstepApplyMessage(EqFootstepShellResult result)
+    {
+        return IsEqFootstepRunning(result) ? "EQ 脚步增强已启用" : BuildEqFootstepStatusMessage(result);
     }
 
     /// <summary>
@@ -910,6 +1180,23 @@ public partial class MainWindow
         catch
         {
         }
+    }
+
+    /// <summary>
+    /// Exit step for EQ: control updates and the process timer stop first. A bridge that was never
+    /// loaded in this run has routed no audio, so null is returned and the exit goes on; otherwise
+    /// the core is closed and its result decides whether the exit may continue.
+    /// </summary>
+    private async Task<EqFootstepShellResult?> ShutdownEqFootstepForExitAsync()
+    {
+        StopEqFootstepControlUpdates();
+        UpdateEqFootstepProcessTimer(false);
+        if (eqFootstepBridge == null)
+        {
+            return null;
+        }
+
+        return await CloseEqFootstepCoreAsync();
     }
 
     /// <summary>

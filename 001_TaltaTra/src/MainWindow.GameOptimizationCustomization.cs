@@ -1,7 +1,8 @@
 /*
  * Fills the custom recording combo boxes with fixed choice lists and applies the shared item style
  * to them and to the game resolution combos. It also wires the EQ band sliders and curve points to
- * shared drag handlers, using each control's Tag to identify its band.
+ * shared drag handlers, using each control's Tag to identify its band, tags the effect sliders and
+ * wires the EQ power and favourite glyphs.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -78,5 +79,16 @@ public partial class MainWindow
                 knobHost.MouseLeftButtonUp += EqBandDrag_MouseLeftButtonUp;
             }
         }
+
+        // An effect slider's Tag is its position, the effect index the engine takes back.
+        var effectSliders = new[] { EqEffectFidelitySlider, EqEffectAmbienceSlider, EqEffectSurroundSlider, EqEffectDynamicBoostSlider, EqEffectBassSlider };
+        for (var index = 0; index < effectSliders.Length; index++)
+        {
+            effectSliders[index].Tag = index;
+        }
+
+        // The power and favourite glyphs are TextBlocks, so they act on mouse up.
+        EqFootstepPowerButton.MouseLeftButtonUp += EqFootstepPowerButton_MouseLeftButtonUp;
+        EqFootstepFavoriteButton.MouseLeftButtonUp += EqFootstepFavoriteButton_MouseLeftButtonUp;
     }
 }

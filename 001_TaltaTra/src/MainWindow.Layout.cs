@@ -844,7 +844,11 @@ namespace TaltaTra
             Grid knob = AddTo(band, new Grid());
             knobArc = AddTo(knob, new ShapePath());
             knobDot = AddTo(knob, new Ellipse());
-            return AddSlider(band, EqBandSlider_ValueChanged);
+            // Band gains run from -12 to +12 dB, the range every EQ path clamps to.
+            Slider slider = AddSlider(band, EqBandSlider_ValueChanged);
+            slider.Minimum = -12;
+            slider.Maximum = 12;
+            return slider;
         }
 
         /// <summary>

@@ -624,15 +624,16 @@ public partial class MainWindow : Window
         var persisted=eqFootstepLastParameters?.Preset;
         if(!string.IsNullOrWhiteSpace(persisted))
             return persisted;
-        return ResolveSelectedEqFootstepPreset()??"1";
+        return ResolveEqFootstepPreset()??"1";
     }
 
-    private string ResolveSelectedEqFootstepPreset()
+    private string ResolveEqFootstepPreset()
     {
-        // Only a non-blank string tag counts as a selection.
+        // Only a non-blank string tag counts as a selection. Before the list is filled (automatic
+        // start, saving on exit) the saved preset, else the current one, stands in.
         return EqFootstepPresetComboBox.SelectedItem is ComboBoxItem item
             &&item.Tag is string tag&&!string.IsNullOrWhiteSpace(tag)
-            ?tag:null;
+            ?tag:eqFootstepLastParameters?.Preset??eqFootstepCurrentPreset;
     }
 
     private bool ApplyPersistedEqFootstepLastParametersToUi(
