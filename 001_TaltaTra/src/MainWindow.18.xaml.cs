@@ -661,25 +661,9 @@ public partial class MainWindow : Window
                     return;
                 }
 
-                // The handler runs only after default probing fails. It tries Name.dll in each
-                // probe directory, in the set's unspecified order, and loads the first file found
-                // into the default context; returning null lets the load fail normally.
-                System.Runtime.Loader.AssemblyLoadContext.Default.Resolving += (_, assemblyName) =>
-                {
-                    lock (probeDirectories)
-                    {
-                        foreach (string directory in probeDirectories)
-                        {
-                            string candidate = Path.Combine(directory, assemblyName.Name + ".dll");
-                            if (File.Exists(candidate))
-                            {
-                                return System.Runtime.Loader.AssemblyLoadContext.Default.LoadFromAssemblyPath(candidate);
-                            }
-                        }
-                    }
-
-                    return null;
-                };
+                // The handler runs only after default probing fails; ResolveFromProbeDirectories
+                // loads the first Name.dll found in this bridge's probe directories.
+                System.Runtime.Loader.AssemblyLoadContext.Default.Resolving += (_, assemblyName) => ResolveFromProbeDirectories(probeDirectories, assemblyName);
 
                 resolverRegistered = true;
             }

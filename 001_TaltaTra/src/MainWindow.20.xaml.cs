@@ -194,7 +194,7 @@ namespace TaltaTra
                 RecordingModeShellSettings settings,
                 ComponentCapabilityAuthority capabilityAuthority,
                 Func<bool> featureAccessEvaluator,
-                DeviceLicenseSessionContext? deviceLicense)
+                DeviceLicenseSessionContext? deviceLicense = null)
             {
                 EnsureRecordingRuntimeEnvironment();
                 // All component folders sit under this root in the app base directory; the core
@@ -530,9 +530,9 @@ namespace TaltaTra
                 {
                     throw new InvalidOperationException("录像库组件缺少 RecordingLibraryAddRequest。");
                 }
-                var isHighlight = ReadBooleanMember(output, "IsHighlight", false);
+                var isHighlight = ReadBooleanProperty(output, "IsHighlight", false);
                 var methodName = isHighlight ? "AddHighlightRecordingAsync" : "AddFinishedRecordingAsync";
-                var videoPath = ReadStringMember(output, "VideoPath") ?? string.Empty;
+                var videoPath = ReadObjectStringMember(output, "VideoPath") ?? string.Empty;
                 LogWritten?.Invoke(this, $"调用录像库：{methodName} {videoPath}");
                 var added = await TryInvokeLibraryAsync(methodName, request);
                 LogWritten?.Invoke(this, $"录像库调用完成：{methodName}");
@@ -646,9 +646,9 @@ namespace TaltaTra
                 };
                 // Any of three markers counts as a highlight here: the IsHighlight flag, the
                 // highlight mode name, or an OutputType equal to highlight ignoring case.
-                var isHighlight = ReadBooleanMember(output, "IsHighlight", false)
-                    || string.Equals(ReadStringMember(output, "RecordingModeName"), "高光片段", StringComparison.Ordinal)
-                    || string.Equals(ReadStringMember(output, "OutputType"), "highlight", StringComparison.OrdinalIgnoreCase);
+                var isHighlight = ReadBooleanProperty(output, "IsHighlight", false)
+                    || string.Equals(ReadObjectStringMember(output, "RecordingModeName"), "高光片段", StringComparison.Ordinal)
+                    || string.Equals(ReadObjectStringMember(output, "OutputType"), "highlight", StringComparison.OrdinalIgnoreCase);
 
                 SetWritableMember(request, "VideoPath", ReadMember(output, "VideoPath") ?? string.Empty);
                 SetWritableMember(request, "GameTag", ReadMember(output, "GameTag") ?? string.Empty);
