@@ -53,7 +53,7 @@ public partial class MainWindow
             return true;
         }
 
-        await EnsureRecordingBridgeAsync(includeCameraStream: false, waitForLoad: true);
+        await EnsureRecordingBridgeAsync();
         if (recordingBridge is null)
         {
             return false;
@@ -106,7 +106,7 @@ public partial class MainWindow
     /// </summary>
     private async System.Threading.Tasks.Task<bool> EnsureRecordingSettingBridgeAsync()
     {
-        await EnsureRecordingBridgeAsync(includeCameraStream: false, waitForLoad: true);
+        await EnsureRecordingBridgeAsync();
         return recordingBridge is not null;
     }
     /// <summary>
@@ -187,7 +187,7 @@ public partial class MainWindow
 
         try
         {
-            await EnsureRecordingBridgeAsync(includeCameraStream: false, waitForLoad: true);
+            await EnsureRecordingBridgeAsync();
             if (recordingBridge is null)
             {
                 return;

@@ -461,7 +461,11 @@ public partial class MainWindow
         return ContainsChinese(message) ? message : string.Empty;
     }
 
-    private async Task EnsureRecordingBridgeAsync(bool requireDeviceLicense = false, bool allowDownload = true)
+    private async Task EnsureRecordingBridgeAsync(
+        bool requireDeviceLicense = false,
+        bool allowDownload = true,
+        bool showFailureMessage = true,
+        bool throwOnFailure = false)
     {
         // A missing component stops the timer first. Only when downloading is allowed and the
         // component becomes available does creation go on.
@@ -527,9 +531,18 @@ public partial class MainWindow
                     }
                     bridge.Dispose();
                 }
-                ShowDispatchFailurePopup("录制伴侣加载失败", ex.Message);
+                // A caller that asks for the failure to be thrown reports it itself, so the popup
+                // is shown only when the failure ends here and the caller wants messages.
+                if (showFailureMessage && !throwOnFailure)
+                {
+                    ShowDispatchFailurePopup("录制伴侣加载失败", ex.Message);
+                }
                 // Clearing the field lets the next call try to create the bridge again.
                 recordingBridge = null;
+                if (throwOnFailure)
+                {
+                    throw;
+                }
             }
         }
         finally

@@ -135,7 +135,7 @@ public partial class MainWindow
         {
             // Assets are prepared only for a start, and throwOnFailure sends a bridge failure to
             // the catch block below.
-            await EnsureRecordingBridgeAsync(ensureAssetsReady: !wasActive, throwOnFailure: true);
+            await EnsureRecordingBridgeAsync(allowDownload: !wasActive, throwOnFailure: true);
             AppendRecordingDiagnostic("EnsureRecordingBridgeAsync completed; bridge=" + (recordingBridge is not null));
             if (recordingBridge is not null)
             {
@@ -282,11 +282,11 @@ public partial class MainWindow
             // and the auto-record setting whether release is allowed. A null bridge returns at
             // once, and the outer finally still releases the gate.
             if (bridge is null || !RecordingBridgeIdleReleasePolicy.ShouldRelease(
-                    hasBridge: true,
+                    bridgeAvailable: true,
                     recordingStartPending,
                     recordingNormalRecordingRunning,
                     recordingHighlightBufferRunning,
-                    recordingAutoRecordEnabled: recordingSettings.AutoRecordEnabled))
+                    autoRecordEnabled: recordingSettings.AutoRecordEnabled))
             {
                 return;
             }
@@ -396,7 +396,7 @@ public partial class MainWindow
         {
             // A stop-only request skips asset preparation. A null bridge returns through the
             // finally without invoking anything.
-            await EnsureRecordingBridgeAsync(ensureAssetsReady: !isStopOnly, throwOnFailure: true);
+            await EnsureRecordingBridgeAsync(allowDownload: !isStopOnly, throwOnFailure: true);
             if (recordingBridge is null)
             {
                 return;
