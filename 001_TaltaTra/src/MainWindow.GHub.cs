@@ -9,4 +9,12 @@ namespace TaltaTra;
 
 public partial class MainWindow
 {
+    /// <summary>
+    /// Shows an automation caller's instruction as the recording page status before the start
+    /// click it precedes; it runs on the dispatcher like that click.
+    /// </summary>
+    private void GHubAutomationSetRecordingStatus(string text)
+    {
+        PageSubtitleText.Text = text;
+    }
 }
