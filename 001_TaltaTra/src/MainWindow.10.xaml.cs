@@ -977,4 +977,78 @@ public partial class MainWindow
             UpdateSecondaryResolutionActionAvailability();
         }
     }
+
+    private void HomeButton_Click(object sender, RoutedEventArgs e)
+    {
+        ShowClassicHomeContent();
+    }
+
+    /// <summary>
+    /// Shows the home page the same way the other page handlers show theirs, then redraws its
+    /// status rows without waiting for them.
+    /// </summary>
+    private void ShowClassicHomeContent()
+    {
+        HidePlayerServicePage();
+        StopRecordingPageBackgroundWork();
+        ReleaseRecordingBridgeIfIdleAsync("leave-recording-page");
+        desktopBeautyPageLoadCts?.Cancel();
+        wallpaperPreviewRefreshCts?.Cancel();
+        PlayerEsportsContent.Visibility = Visibility.Collapsed;
+        SystemCompanionPendingContent.Visibility = Visibility.Collapsed;
+        RecordingCompanionContent.Visibility = Visibility.Collapsed;
+        GameCompanionContent.Visibility = Visibility.Collapsed;
+        EmbeddedModuleFrame.Visibility = Visibility.Collapsed;
+        HomeContent.Visibility = Visibility.Visible;
+        PageTitleText.Text = "首页";
+        PageSubtitleText.Text = string.Empty;
+        SetActiveNav(HomeNavButton);
+        _ = RefreshHomeStatusAsync();
+    }
+
+    /// <summary>
+    /// Redraws the nine home rows. A switch row reads 已启用 with its button disabled once its
+    /// feature is on, and 未启用 with the button available otherwise; the two optimisation rows
+    /// are one-shot actions, available while their component is installed. The FREE and VIP gates
+    /// stay in the rows' click handlers.
+    /// </summary>
+    private async Task RefreshHomeStatusAsync()
+    {
+        bool automaticCleanupEnabled = false;
+        try
+        {
+            automaticCleanupEnabled = systemComponentManager.ComponentFilesExist
+                && await GetSystemAutomaticCleanupEnabledAsync();
+        }
+        catch (Exception)
+        {
+            // An unreadable companion state shows the row as not enabled; the row's own action
+            // reports the real failure when it is clicked.
+        }
+
+        SetHomeFeatureStatus(HomeAutoGameModeEnableButton, HomeAutoGameModeStatusText, AutoGameModeCheckBox.IsChecked == true);
+        SetHomeFeatureStatus(HomeAutoBeautyEnableButton, HomeAutoBeautyStatusText, AutoBeautyCheckBox.IsChecked == true);
+        SetHomeFeatureStatus(HomeAutomaticCleanupEnableButton, HomeAutomaticCleanupStatusText, automaticCleanupEnabled);
+        SetHomeFeatureStatus(HomeAutoRecordEnableButton, HomeAutoRecordStatusText, RecordingAutoRecordToggle.IsChecked == true);
+        SetHomeFeatureStatus(HomeRecordingCleanupEnableButton, HomeRecordingCleanupStatusText, RecordingCleanupToggle.IsChecked == true);
+        SetHomeFeatureStatus(HomeAutoEqEnableButton, HomeAutoEqStatusText, AutoEqFootstepCheckBox.IsChecked == true);
+        SetHomeFeatureStatus(HomeAutoFilterEnableButton, HomeAutoFilterStatusText, gameFilterAutoStartEnabled);
+        SetHomeActionStatus(HomeGameOptimizationEnableButton, HomeGameOptimizationStatusText, gameComponentManager.ComponentFilesExist);
+        SetHomeActionStatus(HomeSystemLoadOptimizationEnableButton, HomeSystemLoadOptimizationStatusText, systemComponentManager.ComponentFilesExist);
+    }
+
+    private static void SetHomeFeatureStatus(Button button, TextBlock statusText, bool enabled)
+    {
+        statusText.Text = enabled ? "已启用" : "未启用";
+        button.Content = enabled ? "已启用" : "一键启用";
+        button.IsEnabled = !enabled;
+    }
+
+    private static void SetHomeActionStatus(Button button, TextBlock statusText, bool installed)
+    {
+        statusText.Text = installed ? "可一键优化" : "组件未安装";
+        button.Content = "一键优化";
+        button.IsEnabled = true;
+    }
 }
+

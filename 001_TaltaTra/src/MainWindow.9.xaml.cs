@@ -196,4 +196,43 @@ public partial class MainWindow
         startupStatusNotificationWindow = null;
 
     }
+
+    private void MinimizeButton_Click(object sender, RoutedEventArgs e)
+    {
+        WindowState = WindowState.Minimized;
+    }
+
+    /// <summary>
+    /// Goes through OnClosing, so without an explicit exit the window only hides to the tray.
+    /// </summary>
+    private void CloseButton_Click(object sender, RoutedEventArgs e)
+    {
+        Close();
+    }
+
+    /// <summary>
+    /// The window has no system frame, so a left press on any part that does not take the click
+    /// itself drags the window.
+    /// </summary>
+    private void Window_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        if (e.ButtonState == System.Windows.Input.MouseButtonState.Pressed)
+        {
+            DragMove();
+        }
+    }
+
+    /// <summary>
+    /// Escape leaves the expanded game filter workspace, the one view that covers the whole
+    /// window.
+    /// </summary>
+    private void MainWindow_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    {
+        if (e.Key == System.Windows.Input.Key.Escape && gameFilterWorkspaceExpanded)
+        {
+            SetGameFilterWorkspaceExpanded(false);
+            e.Handled = true;
+        }
+    }
 }
+
