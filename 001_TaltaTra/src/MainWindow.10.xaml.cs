@@ -47,8 +47,8 @@ public partial class MainWindow
     private async Task RunHomeEnableActionAsync(Button source, Func<Task> action, bool requiresMembership = true)
     {
         if (!(requiresMembership
-            ? await EnsureShellFeatureAccessAsync(allowPopup: true)
-            : await EnsureShellFreeFeatureAccessAsync(allowPopup: true)))
+            ? await EnsureShellFeatureAccessAsync(showAccessWindow: true)
+            : await EnsureShellFreeFeatureAccessAsync(showAccessWindow: true)))
         {
             return;
         }
@@ -215,7 +215,7 @@ public partial class MainWindow
     /// </summary>
     private async Task RunHomeGameOptimizationAsync(Button source)
     {
-        if (!await EnsureShellFreeFeatureAccessAsync(allowPopup: true))
+        if (!await EnsureShellFreeFeatureAccessAsync(showAccessWindow: true))
         {
             return;
         }
@@ -247,7 +247,7 @@ public partial class MainWindow
     /// </summary>
     private async void HomeSystemLoadOptimizationEnableButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!await EnsureShellFreeFeatureAccessAsync(allowPopup: true))
+        if (!await EnsureShellFreeFeatureAccessAsync(showAccessWindow: true))
         {
             return;
         }
@@ -400,10 +400,10 @@ public partial class MainWindow
         systemCompanionRuntime = runtime;
         runtime.SetFeatureAccessCallbacks(
             HasShellFeatureAccess,
-            () => EnsureShellFeatureAccessAsync(allowPopup: true));
+            () => EnsureShellFeatureAccessAsync(showAccessWindow: true));
         runtime.SetFreeFeatureAccessCallbacks(
             HasShellFreeFeatureAccess,
-            () => EnsureShellFreeFeatureAccessAsync(allowPopup: true));
+            () => EnsureShellFreeFeatureAccessAsync(showAccessWindow: true));
         // Clearing before adding keeps exactly one runtime view in the host container.
         SystemCompanionHostContainer.Children.Clear();
         SystemCompanionHostContainer.Children.Add(runtime.View);
@@ -454,7 +454,7 @@ public partial class MainWindow
     /// </summary>
     private async Task<bool> EnsureBundledSystemCompanionReadyForActionAsync()
     {
-        if (!await EnsureShellFreeFeatureAccessAsync(allowPopup: true))
+        if (!await EnsureShellFreeFeatureAccessAsync(showAccessWindow: true))
         {
             return false;
         }
@@ -630,8 +630,8 @@ public partial class MainWindow
         // Clears the landing navigation revision before the page is shown and opened.
         esportsLandingNavigationRevision = null;
         ShowPlayerEsportsContent();
-        // Opens the esports panel without forcing a new login.
-        await PlayerEsportsPanel.OpenAsync(forceLogin: false);
+        // Opens the esports panel in the foreground, so its artwork is redrawn at once.
+        await PlayerEsportsPanel.OpenAsync();
     }
 
     private void ShowPlayerEsportsContent()
@@ -895,7 +895,7 @@ public partial class MainWindow
         SecondaryResolutionApplyButton.Content = "启用中...";
         try
         {
-            if (!await EnsureShellFeatureAccessAsync(allowPopup: true))
+            if (!await EnsureShellFeatureAccessAsync(showAccessWindow: true))
             {
                 return false;
             }

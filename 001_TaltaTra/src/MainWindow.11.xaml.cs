@@ -170,7 +170,7 @@ public partial class MainWindow
             return false;
         }
 
-        if (!await EnsureShellFeatureAccessAsync(showUnavailableMessage: true))
+        if (!await EnsureShellFeatureAccessAsync(showAccessWindow: true))
         {
             return false;
         }

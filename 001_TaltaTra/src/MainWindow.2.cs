@@ -310,7 +310,7 @@ public partial class MainWindow
     {
         // The conditions are checked again because state may have changed between the request and
         // this run. The first three also stop the timer, since they make further ticks pointless.
-        if (!await EnsureShellFeatureAccessAsync(showNotice: false))
+        if (!await EnsureShellFeatureAccessAsync(showAccessWindow: false))
         {
             recordingAutoScanTimer.Stop();
             return false;

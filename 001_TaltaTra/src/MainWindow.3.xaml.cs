@@ -262,10 +262,10 @@ public partial class MainWindow : Window
         // The flow receives four callbacks: a re-check of whether re-login is still needed,
         // closing account windows, a modal notice, and reopening login.
         sessionReplacedReloginFlow.Run(
-            stillPending: () => shellAccountSession.RequiresReauthentication
+            stillReplaced: () => shellAccountSession.RequiresReauthentication
                 && !shellAccountSession.Current.IsAuthenticated
                 && !shellShutdownRequested,
-            closeAuthenticatedSurfaces: () =>
+            prepare: () =>
             {
                 // ToArray takes a snapshot first, because closing an owned window removes it from
                 // OwnedWindows while the loop runs.
@@ -280,7 +280,7 @@ public partial class MainWindow : Window
                 activeWechatLoginWindow = null;
                 RestoreFromTray();
             },
-            showNotice: () =>
+            acknowledge: () =>
             {
                 var notice = new SessionReauthenticationWindow(shellAccountSession.ReauthenticationMessage)
                 {
@@ -288,7 +288,7 @@ public partial class MainWindow : Window
                 };
                 notice.ShowDialog();
             },
-            reopenLogin: () => ShowWechatLoginDialog(skipReplacementNotice: true));
+            login: () => ShowWechatLoginDialog(skipReplacementNotice: true));
         }
         catch (Exception exception)
         {

@@ -595,7 +595,7 @@ public partial class MainWindow : WpfWindow
                 return;
             }
 
-            await RunStartupAutomationNotificationsAsync(revealUiWhenNeeded: false);
+            await RunStartupAutomationNotificationsAsync();
         }
         catch (OperationCanceledException) when (IsShellStartupWorkStopped())
         {

@@ -230,7 +230,7 @@ public partial class MainWindow
         TaltaTra.Services.GameFilterShellCustomization.Attach(
             gameFilterWorkspace,
             Resources,
-            () => EnsureShellFeatureAccessAsync(showUnauthorized: true),
+            () => EnsureShellFeatureAccessAsync(showAccessWindow: true),
             () => !IsShellStartupWorkStopped() && HasShellFeatureAccess(),
             exception => AppendGameFilterDiagnostic(
                 "Custom filter access failed: " + exception.GetType().Name));
@@ -248,7 +248,7 @@ public partial class MainWindow
     /// </summary>
     private async Task<bool> StartGameFilterAutomaticallyAsync()
     {
-        if (!await EnsureShellFeatureAccessAsync(showUnauthorized: false))
+        if (!await EnsureShellFeatureAccessAsync(showAccessWindow: false))
         {
             return false;
         }
@@ -307,7 +307,7 @@ public partial class MainWindow
         }
         try
         {
-            if (!await EnsureShellFeatureAccessAsync(showUnauthorized: true))
+            if (!await EnsureShellFeatureAccessAsync(showAccessWindow: true))
             {
                 gameFilterAutoStartEnabled = false;
                 // The module is checked again because it may have changed during the await.

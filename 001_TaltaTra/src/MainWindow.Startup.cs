@@ -376,7 +376,7 @@ public partial class MainWindow : Window
             return false;
         }
 
-        ShowWechatLoginDialog(followLoginStartupSelection: false);
+        ShowWechatLoginDialog();
         return shellAccountSession.Current.IsAuthenticated;
     }
 

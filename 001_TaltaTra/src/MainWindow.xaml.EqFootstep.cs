@@ -216,7 +216,7 @@ public partial class MainWindow : Window
     private async Task<bool> StartEqFootstepAutomaticallyOnceAsync(
         bool forceRerun = false)
     {
-        if (!await EnsureShellFeatureAccessAsync(showUnauthorized: false))
+        if (!await EnsureShellFeatureAccessAsync(showAccessWindow: false))
         {
             return false;
         }
