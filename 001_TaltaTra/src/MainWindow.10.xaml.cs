@@ -47,8 +47,8 @@ public partial class MainWindow
     private async Task RunHomeEnableActionAsync(Button source, Func<Task> action, bool requiresMembership = true)
     {
         if (!(requiresMembership
-            ? await EnsureShellFeatureAccessAsync(allowPopup: true)
-            : await EnsureShellFreeFeatureAccessAsync(allowPopup: true)))
+            ? await EnsureShellFeatureAccessAsync(showAccessWindow: true)
+            : await EnsureShellFreeFeatureAccessAsync(showAccessWindow: true)))
         {
             return;
         }
@@ -215,7 +215,7 @@ public partial class MainWindow
     /// </summary>
     private async Task RunHomeGameOptimizationAsync(Button source)
     {
-        if (!await EnsureShellFreeFeatureAccessAsync(allowPopup: true))
+        if (!await EnsureShellFreeFeatureAccessAsync(showAccessWindow: true))
         {
             return;
         }
@@ -247,7 +247,7 @@ public partial class MainWindow
     /// </summary>
     private async void HomeSystemLoadOptimizationEnableButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!await EnsureShellFreeFeatureAccessAsync(allowPopup: true))
+        if (!await EnsureShellFreeFeatureAccessAsync(showAccessWindow: true))
         {
             return;
         }
@@ -400,10 +400,10 @@ public partial class MainWindow
         systemCompanionRuntime = runtime;
         runtime.SetFeatureAccessCallbacks(
             HasShellFeatureAccess,
-            () => EnsureShellFeatureAccessAsync(allowPopup: true));
+            () => EnsureShellFeatureAccessAsync(showAccessWindow: true));
         runtime.SetFreeFeatureAccessCallbacks(
             HasShellFreeFeatureAccess,
-            () => EnsureShellFreeFeatureAccessAsync(allowPopup: true));
+            () => EnsureShellFreeFeatureAccessAsync(showAccessWindow: true));
         // Clearing before adding keeps exactly one runtime view in the host container.
         SystemCompanionHostContainer.Children.Clear();
         SystemCompanionHostContainer.Children.Add(runtime.View);
@@ -454,7 +454,7 @@ public partial class MainWindow
     /// </summary>
     private async Task<bool> EnsureBundledSystemCompanionReadyForActionAsync()
     {
-        if (!await EnsureShellFreeFeatureAccessAsync(allowPopup: true))
+        if (!await EnsureShellFreeFeatureAccessAsync(showAccessWindow: true))
         {
             return false;
         }
@@ -630,8 +630,8 @@ public partial class MainWindow
         // Clears the landing navigation revision before the page is shown and opened.
         esportsLandingNavigationRevision = null;
         ShowPlayerEsportsContent();
-        // Opens the esports panel without forcing a new login.
-        await PlayerEsportsPanel.OpenAsync(forceLogin: false);
+        // Opens the esports panel in the foreground, so its artwork is redrawn at once.
+        await PlayerEsportsPanel.OpenAsync();
     }
 
     private void ShowPlayerEsportsContent()
@@ -895,7 +895,7 @@ public partial class MainWindow
         SecondaryResolutionApplyButton.Content = "启用中...";
         try
         {
-            if (!await EnsureShellFeatureAccessAsync(allowPopup: true))
+            if (!await EnsureShellFeatureAccessAsync(showAccessWindow: true))
             {
                 return false;
             }
@@ -977,4 +977,78 @@ public partial class MainWindow
             UpdateSecondaryResolutionActionAvailability();
         }
     }
+
+    private void HomeButton_Click(object sender, RoutedEventArgs e)
+    {
+        ShowClassicHomeContent();
+    }
+
+    /// <summary>
+    /// Shows the home page the same way the other page handlers show theirs, then redraws its
+    /// status rows without waiting for them.
+    /// </summary>
+    private void ShowClassicHomeContent()
+    {
+        HidePlayerServicePage();
+        StopRecordingPageBackgroundWork();
+        ReleaseRecordingBridgeIfIdleAsync("leave-recording-page");
+        desktopBeautyPageLoadCts?.Cancel();
+        wallpaperPreviewRefreshCts?.Cancel();
+        PlayerEsportsContent.Visibility = Visibility.Collapsed;
+        SystemCompanionPendingContent.Visibility = Visibility.Collapsed;
+        RecordingCompanionContent.Visibility = Visibility.Collapsed;
+        GameCompanionContent.Visibility = Visibility.Collapsed;
+        EmbeddedModuleFrame.Visibility = Visibility.Collapsed;
+        HomeContent.Visibility = Visibility.Visible;
+        PageTitleText.Text = "首页";
+        PageSubtitleText.Text = string.Empty;
+        SetActiveNav(HomeNavButton);
+        _ = RefreshHomeStatusAsync();
+    }
+
+    /// <summary>
+    /// Redraws the nine home rows. A switch row reads 已启用 with its button disabled once its
+    /// feature is on, and 未启用 with the button available otherwise; the two optimisation rows
+    /// are one-shot actions, available while their component is installed. The FREE and VIP gates
+    /// stay in the rows' click handlers.
+    /// </summary>
+    private async Task RefreshHomeStatusAsync()
+    {
+        bool automaticCleanupEnabled = false;
+        try
+        {
+            automaticCleanupEnabled = systemComponentManager.ComponentFilesExist
+                && await GetSystemAutomaticCleanupEnabledAsync();
+        }
+        catch (Exception)
+        {
+            // An unreadable companion state shows the row as not enabled; the row's own action
+            // reports the real failure when it is clicked.
+        }
+
+        SetHomeFeatureStatus(HomeAutoGameModeEnableButton, HomeAutoGameModeStatusText, AutoGameModeCheckBox.IsChecked == true);
+        SetHomeFeatureStatus(HomeAutoBeautyEnableButton, HomeAutoBeautyStatusText, AutoBeautyCheckBox.IsChecked == true);
+        SetHomeFeatureStatus(HomeAutomaticCleanupEnableButton, HomeAutomaticCleanupStatusText, automaticCleanupEnabled);
+        SetHomeFeatureStatus(HomeAutoRecordEnableButton, HomeAutoRecordStatusText, RecordingAutoRecordToggle.IsChecked == true);
+        SetHomeFeatureStatus(HomeRecordingCleanupEnableButton, HomeRecordingCleanupStatusText, RecordingCleanupToggle.IsChecked == true);
+        SetHomeFeatureStatus(HomeAutoEqEnableButton, HomeAutoEqStatusText, AutoEqFootstepCheckBox.IsChecked == true);
+        SetHomeFeatureStatus(HomeAutoFilterEnableButton, HomeAutoFilterStatusText, gameFilterAutoStartEnabled);
+        SetHomeActionStatus(HomeGameOptimizationEnableButton, HomeGameOptimizationStatusText, gameComponentManager.ComponentFilesExist);
+        SetHomeActionStatus(HomeSystemLoadOptimizationEnableButton, HomeSystemLoadOptimizationStatusText, systemComponentManager.ComponentFilesExist);
+    }
+
+    private static void SetHomeFeatureStatus(Button button, TextBlock statusText, bool enabled)
+    {
+        statusText.Text = enabled ? "已启用" : "未启用";
+        button.Content = enabled ? "已启用" : "一键启用";
+        button.IsEnabled = !enabled;
+    }
+
+    private static void SetHomeActionStatus(Button button, TextBlock statusText, bool installed)
+    {
+        statusText.Text = installed ? "可一键优化" : "组件未安装";
+        button.Content = "一键优化";
+        button.IsEnabled = true;
+    }
 }
+

@@ -314,10 +314,10 @@ public partial class MainWindow : Window
         // The flow receives four callbacks: a re-check of whether re-login is still needed,
         // closing account windows, a modal notice, and reopening login.
         sessionReplacedReloginFlow.Run(
-            stillPending: () => shellAccountSession.RequiresReauthentication
+            stillReplaced: () => shellAccountSession.RequiresReauthentication
                 && !shellAccountSession.Current.IsAuthenticated
                 && !shellShutdownRequested,
-            closeAuthenticatedSurfaces: () =>
+            prepare: () =>
             {
                 // ToArray takes a snapshot first, because closing an owned window removes it from
                 // OwnedWindows while the loop runs.
@@ -332,7 +332,7 @@ public partial class MainWindow : Window
                 activeWechatLoginWindow = null;
                 RestoreFromTray();
             },
-            showNotice: () =>
+            acknowledge: () =>
             {
                 var notice = new SessionReauthenticationWindow(shellAccountSession.ReauthenticationMessage)
                 {
@@ -340,7 +340,7 @@ public partial class MainWindow : Window
                 };
                 notice.ShowDialog();
             },
-            reopenLogin: () => ShowWechatLoginDialog(skipReplacementNotice: true));
+            login: () => ShowWechatLoginDialog(skipReplacementNotice: true));
         }
         catch (Exception exception)
         {
