@@ -310,7 +310,7 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
-    private async void RecordingSwitchSettingsToggle_Click(object sender, RoutedEventArgs e)
+    private async void RecordingSwitchSettingsAction_Click(object sender, RoutedEventArgs e)
     {
         if (string.IsNullOrWhiteSpace(recordingSwitchSettingsId))
         {
@@ -334,5 +334,14 @@ public partial class MainWindow : Window
         // current state.
         RefreshRecordingSwitchSettingsDialog();
         RefreshRecordingCompanionPreview();
+    }
+
+    /// <summary>
+    /// The unavailable card's download button loads the filter with the repair download allowed,
+    /// so a missing or broken component opens the repair overlay.
+    /// </summary>
+    private async void GameFilterDownloadButton_Click(object sender, RoutedEventArgs e)
+    {
+        await EnsureGameFilterLoadedAsync(allowRepairDownload: true);
     }
 }

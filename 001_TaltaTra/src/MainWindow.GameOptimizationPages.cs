@@ -85,4 +85,13 @@ public partial class MainWindow
             QueueGameFilterWorkspaceLayoutRefresh();
         }
     }
+
+    /// <summary>
+    /// The trainer ships inside the game companion component, so a missing trainer executable
+    /// offers that component's repair download.
+    /// </summary>
+    private async void AimTrainerPanel_ComponentMissingRequested(object? sender, EventArgs e)
+    {
+        await ShowComponentRepairOverlayAsync(gameComponentManager);
+    }
 }
