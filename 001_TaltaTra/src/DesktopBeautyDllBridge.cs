@@ -13,6 +13,7 @@ using System.Reflection;
 using System.Runtime.Loader;
 using System.Windows;
 using TaltaTra.Services;
+using TaltaTra.Services.ComponentDownloads;
 using Forms = System.Windows.Forms;
 using MediaPoint = System.Windows.Point;
 using Threading = System.Threading;

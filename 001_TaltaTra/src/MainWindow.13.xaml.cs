@@ -457,8 +457,8 @@ namespace TaltaTra
                 return;
             }
 
-            // Completed leaves the overlay open with a full bar and a redownload button.
-            if (result.Outcome == ComponentDownloadOutcome.Completed)
+            // Downloaded leaves the overlay open with a full bar and a redownload button.
+            if (result.Outcome == ComponentDownloadOutcome.Downloaded)
             {
                 componentUpdateInstallInProgress = false;
                 componentUpdateDisplayName = string.Empty;
@@ -467,7 +467,7 @@ namespace TaltaTra
             }
             else if (result.Outcome == ComponentDownloadOutcome.Cancelled)
             {
-                // Cancelled, Completed and Failed all end the update session, so a later install
+                // Cancelled, Downloaded and Failed all end the update session, so a later install
                 // is not treated as one started from the update prompt.
                 componentUpdateInstallInProgress = false;
                 componentUpdateDisplayName = string.Empty;

@@ -19,7 +19,7 @@ internal sealed class CoalescedBackgroundRead<T>
     /// </summary>
     private long revision;
 
-    public async Task<T?> ReadAsync(Func<T?> read, TimeSpan budget, bool allowCached = true)
+    public async Task<T?> ReadAsync(Func<T?> read, TimeSpan budget, bool allowStaleOnTimeout = true)
     {
         Task<T?> task;
         long startedRevision;
@@ -65,7 +65,7 @@ internal sealed class CoalescedBackgroundRead<T>
             // A timeout does not cancel the read; it keeps running and may still fill the cache
             // for later callers.
             var result = await task.WaitAsync(budget).ConfigureAwait(false);
-            if (result is not null || !allowCached)
+            if (result is not null || !allowStaleOnTimeout)
             {
                 return result;
             }
@@ -76,7 +76,7 @@ internal sealed class CoalescedBackgroundRead<T>
 
         lock (sync)
         {
-            return allowCached ? cached : null;
+            return allowStaleOnTimeout ? cached : null;
         }
     }
 
