@@ -553,8 +553,8 @@ public partial class MainWindow : WpfWindow
     }
 
     /// <summary>
-    /// Runs only while resumption is pending. Reauthentication or a definite Unauthenticated or
-    /// InvalidSession outcome drops the pending flag for good, since network recovery cannot fix
+    /// Runs only while resumption is pending. Reauthentication or a definite NoStoredSession or
+    /// CredentialsRejected outcome drops the pending flag for good, since network recovery cannot fix
     /// those. Otherwise the flag stays pending until startup has completed, nothing is already
     /// running and free access exists. The flag is cleared before the first await, so a concurrent
     /// caller cannot start a second resume. All errors are swallowed, so a failed resume is not
@@ -570,8 +570,8 @@ public partial class MainWindow : WpfWindow
 
         if (shellAccountSession.RequiresReauthentication
             || shellAccountSession.LastRestoreOutcome
-                is ShellAccountRestoreOutcome.Unauthenticated
-                or ShellAccountRestoreOutcome.InvalidSession)
+                is ShellAccountRestoreOutcome.NoStoredSession
+                or ShellAccountRestoreOutcome.CredentialsRejected)
         {
             startupAutomationPendingAfterNetworkRestore = false;
             return;
@@ -703,21 +703,21 @@ public partial class MainWindow : WpfWindow
     }
 
     /// <summary>
-    /// Only the shell session id and the integration id carry values; the other fields are empty
+    /// Only the shell session id and the component id carry values; the other fields are empty
     /// and the expiry is long.MaxValue. The operation runs directly with this context.
     /// </summary>
     private Task<T> RunWithGameDeviceLicenseEnvironmentAsync<T>(
         Func<DeviceLicenseSessionContext, Task<T>> operation)
     {
         var context = new DeviceLicenseSessionContext(
-            validationUrl: string.Empty,
-            licenseId: string.Empty,
-            shellSessionToken: string.Empty,
-            shellSessionId: shellAccountSession.ShellSessionId,
-            integrationId: "zenberex.game-companion",
-            deviceFingerprint: string.Empty,
-            launchAuthorizationId: string.Empty,
-            expiresAtUnixSeconds: long.MaxValue);
+            PipeName: string.Empty,
+            RawLicenseJson: string.Empty,
+            LicenseDigest: string.Empty,
+            ShellSessionId: shellAccountSession.ShellSessionId,
+            ComponentId: "zenberex.game-companion",
+            ComponentBuildId: string.Empty,
+            ComponentManifestSha256: string.Empty,
+            ExpiresAtUnixMilliseconds: long.MaxValue);
         return operation(context);
     }
 

@@ -212,7 +212,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The account counts as rejected when reauthentication is required or the last restore ended
-    /// Rejected or IncompleteCredentials. If the access state then asks for cleanup, cleanup starts
+    /// CredentialsRejected or NoStoredSession. If the access state then asks for cleanup, cleanup starts
     /// without being awaited.
     /// </summary>
     private void ObserveDesktopBeautyStartupAccount()
@@ -220,8 +220,8 @@ public partial class MainWindow : Window
         desktopBeautyStartupAccess.ObserveAccount(
             shellAccountSession.Current.IsAuthenticated,
             shellAccountSession.RequiresReauthentication||
-            shellAccountSession.LastRestoreOutcome is ShellAccountRestoreOutcome.Rejected
-                or ShellAccountRestoreOutcome.IncompleteCredentials);
+            shellAccountSession.LastRestoreOutcome is ShellAccountRestoreOutcome.CredentialsRejected
+                or ShellAccountRestoreOutcome.NoStoredSession);
         if(desktopBeautyStartupAccess.CleanupRequired)
             _=CleanupRejectedLocalDesktopStartupAsync();
     }

@@ -15,7 +15,7 @@ internal sealed record ShellAccountSnapshot(
     DateTimeOffset? MembershipExpiresAt,
     bool MembershipPermanent,
     bool MembershipActive,
-    bool IsCurrentDeviceAuthorized)
+    bool HasAuthoritativeIdentity)
 {
     /// <summary>
     /// All flags are false and optional values null, so a missing account never shows as authorized
@@ -30,7 +30,7 @@ internal sealed record ShellAccountSnapshot(
         MembershipExpiresAt: null,
         MembershipPermanent: false,
         MembershipActive: false,
-        IsCurrentDeviceAuthorized: false);
+        HasAuthoritativeIdentity: false);
 }
 
 /// <summary>账号邀请信息的只读摘要，用于在 Player 状态栏显示邀请码和邀请进度。</summary>

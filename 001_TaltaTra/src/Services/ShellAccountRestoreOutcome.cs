@@ -8,7 +8,7 @@ namespace TaltaTra.Services;
 internal enum ShellAccountRestoreOutcome
 {
     NotAttempted,
-    Restored,
+    Authenticated,
     NoStoredSession,
     CredentialsRejected,
     TemporarilyUnavailable

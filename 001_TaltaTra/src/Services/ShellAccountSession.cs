@@ -1345,12 +1345,13 @@ internal sealed partial class ShellAccountSession : IDisposable
 
             var stored = await deviceLicenseStore.LoadAsync(cancellationToken).ConfigureAwait(false);
             var cached = TryValidateStoredLicense(stored, accountId, deviceBindingHash, runtime, components, now);
-            // The cached license is used without the network while now is before RenewAfter and
-            // within the rollback tolerance. For example, issued 10:00 and renewing after 16:00:
+            // The cached license is used without the network while now is before its renewal
+            // point (ExpiresAt less the renewal window) and within the rollback tolerance. For
+            // example, issued 10:00 and renewing after 16:00:
             // at 15:59 the cache serves, at 16:01 it goes online, and at 09:54 it also goes
             // online.
             if (cached is not null &&
-                now < cached.RenewAfter.ToUniversalTime() &&
+                now < cached.ExpiresAt.ToUniversalTime() - DeviceLicenseRenewalWindow &&
                 now > cached.IssuedAt.ToUniversalTime() - DeviceClockRollbackTolerance)
             {
                 return Activate(cached, runtime, installedComponents, requested);
@@ -1372,8 +1373,8 @@ internal sealed partial class ShellAccountSession : IDisposable
             catch (DeviceLicenseException exception)
             {
                 currentRuntime = productionCapabilityRuntime.Value.IdentityEquals(runtime);
-                // If issuing fails, a cached license still serves until ExpiresAt, which can lie
-                // beyond RenewAfter. A fresh clock reading is used because the network call took
+                // If issuing fails, a cached license still serves until ExpiresAt, which lies
+                // beyond its renewal point. A fresh clock reading is used because the network call took
                 // time.
                 if (currentRuntime &&
                     cached is not null &&
@@ -1388,7 +1389,7 @@ internal sealed partial class ShellAccountSession : IDisposable
                 // original kind and the inner exception.
                 if (!currentRuntime ||
                     exception.FailureKind is DeviceLicenseFailureKind.DeviceBindingRejected ||
-                    exception.FailureKind is DeviceLicenseFailureKind.InvalidLicense)
+                    exception.FailureKind is DeviceLicenseFailureKind.InvalidResponse)
                 {
                     throw;
                 }
@@ -1405,8 +1406,8 @@ internal sealed partial class ShellAccountSession : IDisposable
     }
 
     /// <summary>
-    /// Obtains the shell version credential first and requests the license with its access token,
-    /// not the account's. Unauthorized maps to AccessTokenExpired. Forbidden with HTTP 409 maps to
+    /// Obtains the shell version credential first and requests the license with the account's
+    /// access token, carrying the credential in the request. Unauthorized maps to AccessTokenExpired. Forbidden with HTTP 409 maps to
     /// DeviceBindingRejected, and any other Forbidden maps to NoVipMembership.
     /// </summary>
     private async Task<DeviceLicenseV1> IssueOnlineDeviceLicenseAsync(
@@ -1418,8 +1419,8 @@ internal sealed partial class ShellAccountSession : IDisposable
         ShellVersionCredentialV1 localCredential;
         try
         {
-            localCredential = await authenticationClient.GetShellVersionCredentialAsync(cancellationToken)
-                .ConfigureAwait(false);
+            localCredential = await authenticationClient.GetShellVersionCredentialAsync(
+                deviceBindingHash, runtime, cancellationToken).ConfigureAwait(false);
         }
         catch (AuthenticationException exception) when (exception.Kind == AuthenticationFailureKind.Unauthorized)
         {
@@ -1430,8 +1431,10 @@ internal sealed partial class ShellAccountSession : IDisposable
         }
         try
         {
+            var tokens = await tokenStore.LoadAsync(cancellationToken).ConfigureAwait(false);
             return await authenticationClient.GetDeviceLicenseAsync(
-                localCredential.AccessToken,
+                tokens?.AccessToken ?? string.Empty,
+                localCredential,
                 deviceBindingHash,
                 runtime,
                 components,

@@ -15,6 +15,9 @@ internal enum AuthenticationFailureKind
     InvalidInviteCode,
     SelfInvitationForbidden,
     InvitationAlreadyRedeemed,
-    InvalidResponse,
-    Temporary
+    MalformedResponse,
+    Temporary,
+    Forbidden,
+    ServerRejected,
+    RetryableLocalCredentialFailure
 }

@@ -17,13 +17,19 @@ internal sealed class DeviceLicenseException : Exception
         string? componentId = null)
         : base(message)
     {
-        Kind = kind;
+        FailureKind = kind;
         ErrorCode = errorCode;
         RetryAfter = retryAfter;
         ComponentId = componentId;
     }
 
-    public DeviceLicenseFailureKind Kind { get; }
+    public DeviceLicenseException(DeviceLicenseFailureKind kind, string message, Exception innerException)
+        : base(message, innerException)
+    {
+        FailureKind = kind;
+    }
+
+    public DeviceLicenseFailureKind FailureKind { get; }
 
     public string? ErrorCode { get; }
 

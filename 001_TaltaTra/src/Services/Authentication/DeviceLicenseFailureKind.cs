@@ -11,8 +11,8 @@ namespace TaltaTra.Services.Authentication;
 internal enum DeviceLicenseFailureKind
 {
     Unauthorized,
-    MembershipRequired,
-    DeviceMismatch,
+    NoVipMembership,
+    DeviceBindingRejected,
     UpgradeRequired,
     ShellIntegrity,
     ComponentIncompatible,
@@ -22,5 +22,9 @@ internal enum DeviceLicenseFailureKind
     RateLimited,
     Unavailable,
     InvalidRequest,
-    InvalidResponse
+    InvalidResponse,
+    ServiceRejected,
+    AccessTokenExpired,
+    ShellIdentityMismatch,
+    UnknownComponent
 }

@@ -32,7 +32,7 @@ internal sealed record ZenberexPaymentOrder(
 /// Tokens and user are nullable, so a result may hold only a state and retry delay.
 /// </summary>
 internal sealed record WechatPollResult(
-    WechatPollState State,
+    WechatLoginState State,
     TimeSpan RetryAfter,
     ZenberexAuthTokens? Tokens,
     ZenberexAuthenticatedUser? User);
@@ -53,6 +53,11 @@ internal sealed class AuthenticationException : Exception
     }
 
     public AuthenticationFailureKind Kind { get; }
+
+    /// <summary>
+    /// The HTTP status of the reply that failed, or 0 when no reply was read.
+    /// </summary>
+    public int StatusCode { get; init; }
 
     public TimeSpan? RetryAfter { get; }
 

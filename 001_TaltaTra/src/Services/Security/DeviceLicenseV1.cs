@@ -76,6 +76,10 @@ internal sealed record DeviceLicenseV1(
     /// </summary>
     public string LicenseDigest => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(RawJson)));
 
+    public DateTimeOffset IssuedAt => DateTimeOffset.FromUnixTimeMilliseconds(IssuedAtUnixMilliseconds);
+
+    public DateTimeOffset ExpiresAt => DateTimeOffset.FromUnixTimeMilliseconds(ExpiresAtUnixMilliseconds);
+
     /// <summary>
     /// A component matches only when its id, build id and manifest hash are all equal. The hash is
     /// compared through FixedEquals, so it must match exactly, uppercase included.
