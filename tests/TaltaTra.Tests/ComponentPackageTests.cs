@@ -3,8 +3,10 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
+using TaltaTra.Services.Authentication;
 using TaltaTra.Services.ComponentDownloads;
 using TaltaTra.Services.ComponentDownloads.ResolverUpdates;
+using TaltaTra.Services.Security;
 using TaltaTra.Services.ShellUpdates;
 using Xunit;
 
@@ -156,6 +158,29 @@ public sealed class ComponentPackageTests : IDisposable
         Assert.Equal(required, check.IsRequired);
         Assert.Equal(required, check.Manifest is not null);
         Assert.Single(requests);
+    }
+
+    [Theory]
+    [InlineData("allow", false, false)]
+    [InlineData("recommend_update", false, false)]
+    [InlineData("force_update", false, true)]
+    [InlineData("allow", true, true)]
+    public async Task ShellPolicy_AnswersWhetherAnUpdateIsRequired(string decision, bool updateFlowOnly, bool required)
+    {
+        var body = JsonSerializer.Serialize(new { decision, updateFlowOnly, versionCredential = (object?)null });
+        var client = new HttpClient(new Handler(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body) }, requests));
+        var runtime = new ProductionCapabilityRuntimeContext(1, 2, 3, "build", "AA", "BB", "session");
+
+        var call = ShellVersionPolicyClient.GetCredentialAsync(client, "DEVICE", runtime, "nonce", CancellationToken.None);
+
+        if (required)
+        {
+            Assert.Equal(DeviceLicenseFailureKind.UpgradeRequired, (await Assert.ThrowsAsync<DeviceLicenseException>(() => call)).FailureKind);
+        }
+        else
+        {
+            Assert.Null(await call);
+        }
     }
 
     [Theory]
