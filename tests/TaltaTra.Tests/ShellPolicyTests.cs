@@ -25,6 +25,22 @@ public sealed class ShellPolicyTests
     }
 
     [Theory]
+    [InlineData(false, true, false, 1, false, false)]
+    [InlineData(true, false, false, 1, true, false)]
+    [InlineData(true, true, true, -1, true, true)]
+    [InlineData(true, true, false, 1, true, true)]
+    [InlineData(true, true, false, -1, true, false)]
+    public void FeatureAccess_FreeNeedsSignInAndPaidNeedsAnUnexpiredMembership(
+        bool signedIn, bool active, bool permanent, int expiresInDays, bool free, bool paid)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var account = new ShellAccountSnapshot(signedIn, "n", "id", 0, "VIP", now.AddDays(expiresInDays), permanent, active, true);
+
+        Assert.Equal(free, ShellFeatureAccessPolicy.IsFreeAllowed(account));
+        Assert.Equal(paid, ShellFeatureAccessPolicy.IsAllowed(account, now));
+    }
+
+    [Theory]
     [InlineData(new[] { "status" }, false)]
     [InlineData(new[] { "restore-default", "-Key", "x" }, false)]
     [InlineData(new[] { "set-toggle", "-Key", "windowsGameMode", "-Enabled", "false" }, false)]
