@@ -1014,27 +1014,47 @@ public partial class MainWindow
     /// </summary>
     private async Task RefreshHomeStatusAsync()
     {
-        bool automaticCleanupEnabled = false;
-        try
+        // A refresh asked for while one runs is folded into one more pass after it.
+        if (homeStatusRefreshRunning)
         {
-            automaticCleanupEnabled = systemComponentManager.ComponentFilesExist
-                && await GetSystemAutomaticCleanupEnabledAsync();
-        }
-        catch (Exception)
-        {
-            // An unreadable companion state shows the row as not enabled; the row's own action
-            // reports the real failure when it is clicked.
+            homeStatusRefreshPending = true;
+            return;
         }
 
-        SetHomeFeatureStatus(HomeAutoGameModeEnableButton, HomeAutoGameModeStatusText, AutoGameModeCheckBox.IsChecked == true);
-        SetHomeFeatureStatus(HomeAutoBeautyEnableButton, HomeAutoBeautyStatusText, AutoBeautyCheckBox.IsChecked == true);
-        SetHomeFeatureStatus(HomeAutomaticCleanupEnableButton, HomeAutomaticCleanupStatusText, automaticCleanupEnabled);
-        SetHomeFeatureStatus(HomeAutoRecordEnableButton, HomeAutoRecordStatusText, RecordingAutoRecordToggle.IsChecked == true);
-        SetHomeFeatureStatus(HomeRecordingCleanupEnableButton, HomeRecordingCleanupStatusText, RecordingCleanupToggle.IsChecked == true);
-        SetHomeFeatureStatus(HomeAutoEqEnableButton, HomeAutoEqStatusText, AutoEqFootstepCheckBox.IsChecked == true);
-        SetHomeFeatureStatus(HomeAutoFilterEnableButton, HomeAutoFilterStatusText, gameFilterAutoStartEnabled);
-        SetHomeActionStatus(HomeGameOptimizationEnableButton, HomeGameOptimizationStatusText, gameComponentManager.ComponentFilesExist);
-        SetHomeActionStatus(HomeSystemLoadOptimizationEnableButton, HomeSystemLoadOptimizationStatusText, systemComponentManager.ComponentFilesExist);
+        homeStatusRefreshRunning = true;
+        try
+        {
+            do
+            {
+                homeStatusRefreshPending = false;
+                bool automaticCleanupEnabled = false;
+                try
+                {
+                    automaticCleanupEnabled = systemComponentManager.ComponentFilesExist
+                        && await GetSystemAutomaticCleanupEnabledAsync();
+                }
+                catch (Exception)
+                {
+                    // An unreadable companion state shows the row as not enabled; the row's own
+                    // action reports the real failure when it is clicked.
+                }
+
+                SetHomeFeatureStatus(HomeAutoGameModeEnableButton, HomeAutoGameModeStatusText, AutoGameModeCheckBox.IsChecked == true);
+                SetHomeFeatureStatus(HomeAutoBeautyEnableButton, HomeAutoBeautyStatusText, AutoBeautyCheckBox.IsChecked == true);
+                SetHomeFeatureStatus(HomeAutomaticCleanupEnableButton, HomeAutomaticCleanupStatusText, automaticCleanupEnabled);
+                SetHomeFeatureStatus(HomeAutoRecordEnableButton, HomeAutoRecordStatusText, RecordingAutoRecordToggle.IsChecked == true);
+                SetHomeFeatureStatus(HomeRecordingCleanupEnableButton, HomeRecordingCleanupStatusText, RecordingCleanupToggle.IsChecked == true);
+                SetHomeFeatureStatus(HomeAutoEqEnableButton, HomeAutoEqStatusText, AutoEqFootstepCheckBox.IsChecked == true);
+                SetHomeFeatureStatus(HomeAutoFilterEnableButton, HomeAutoFilterStatusText, gameFilterAutoStartEnabled);
+                SetHomeActionStatus(HomeGameOptimizationEnableButton, HomeGameOptimizationStatusText, gameComponentManager.ComponentFilesExist);
+                SetHomeActionStatus(HomeSystemLoadOptimizationEnableButton, HomeSystemLoadOptimizationStatusText, systemComponentManager.ComponentFilesExist);
+            }
+            while (homeStatusRefreshPending);
+        }
+        finally
+        {
+            homeStatusRefreshRunning = false;
+        }
     }
 
     private static void SetHomeFeatureStatus(Button button, TextBlock statusText, bool enabled)

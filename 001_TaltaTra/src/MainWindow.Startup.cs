@@ -220,6 +220,7 @@ public partial class MainWindow : Window
                 shellAccountSession.LastRestoreOutcome == ShellAccountRestoreOutcome.TemporarilyUnavailable;
             // Marks startup as finished; the daily promotion refuses to show until this is true.
             mainWindowStartupCompleted = true;
+            TryShowDailyDouyinRewardPromotion();
             // The resume task is discarded deliberately, so the load handler returns without
             // waiting for the network to come back.
             _ = ResumeStartupAutomationAfterNetworkRestoreAsync();
@@ -628,8 +629,17 @@ public partial class MainWindow : Window
                 ShowStartupStatus("startup-test", "没有已启用的自动功能，请先在首页开启后再测试。",
                     System.Windows.Forms.ToolTipIcon.Warning);
 
+            // The automations' results are summed into one closing notice, shown only when at
+            // least one of them succeeded.
             if (startupOperations.Count > 0)
-                await Task.WhenAll(startupOperations);
+            {
+                var summaries = await Task.WhenAll(startupOperations);
+                var summary = summaries.Aggregate(default(StartupNotificationSummary), (total, next) => total.Combine(next));
+                var message = summary.BuildMessage();
+                if (message is not null)
+                    ShowStartupStatus("startup-summary", message,
+                        summary.FailureCount > 0 ? System.Windows.Forms.ToolTipIcon.Warning : System.Windows.Forms.ToolTipIcon.Info);
+            }
         }
         finally
         {
