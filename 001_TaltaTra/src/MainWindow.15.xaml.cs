@@ -1276,13 +1276,7 @@ public partial class MainWindow : Window
                 }
             }
 
-            var command = string.Join("|",
-                "configure-auto-game-monitor",
-                enabled,
-                AutoPauseFullscreenCheckBox.IsChecked.GetValueOrDefault(),
-                AutoPauseHighMemoryCheckBox.IsChecked.GetValueOrDefault(),
-                NormalizeHighMemoryThreshold());
-            await desktopBeautyBridge.ExecuteAsync(command, true);
+            await desktopBeautyBridge.ExecuteAsync(BuildAutoGameMonitorCommand(enabled), true);
             return true;
         }
         catch (Exception exception)

@@ -300,16 +300,20 @@ public partial class MainWindow : Window
     private Task PauseDesktopGameMonitorForLocalStartupAsync(
         DesktopBeautyDllBridge bridge)
     {
+        return bridge.ExecuteAsync(BuildAutoGameMonitorCommand(false),true);
+    }
+
+    private string BuildAutoGameMonitorCommand(bool enabled)
+    {
         // string.Join renders the bools as "True" or "False". For example, fullscreen on and
         // memory off give "configure-auto-game-monitor|False|True|False|" followed by the
         // normalised threshold.
-        var command=string.Join("|",
+        return string.Join("|",
             "configure-auto-game-monitor",
-            false,
+            enabled,
             AutoPauseFullscreenCheckBox.IsChecked.GetValueOrDefault(),
             AutoPauseHighMemoryCheckBox.IsChecked.GetValueOrDefault(),
             NormalizeHighMemoryThreshold());
-        return bridge.ExecuteAsync(command,true);
     }
 
     /// <summary>
