@@ -12,7 +12,7 @@ namespace TaltaTra.Services.ComponentDownloads;
 
 internal sealed class ComponentManifestClient
 {
-    internal static readonly Uri DefaultCatalogUri = new("https://components.example/catalog.json");
+    internal static readonly Uri DefaultCatalogUri = new("https://updates.example/components.json");
 
     private readonly HttpClient? httpClient;
     private readonly Uri catalogUri;
