@@ -280,18 +280,8 @@ public partial class VipPurchaseWindow : Window
         }
     }
 
-    private static BitmapImage CreateQrImage(string content)
-    {
-        var png = PngByteQRCodeHelper.GetQRCode(content, QRCodeGenerator.ECCLevel.M, 8);
-        using var stream = new MemoryStream(png);
-        var image = new BitmapImage();
-        image.BeginInit();
-        image.CacheOption = BitmapCacheOption.OnLoad;
-        image.StreamSource = stream;
-        image.EndInit();
-        image.Freeze();
-        return image;
-    }
+    private static BitmapSource CreateQrImage(string content) =>
+        Services.Esports.PlayerEsportsPackage.DecodeImage(PngByteQRCodeHelper.GetQRCode(content, QRCodeGenerator.ECCLevel.M, 8));
 
     /// <summary>
     /// 499 CNY shows as ¥4.99; another currency keeps its code after the amount.

@@ -64,7 +64,7 @@ internal static class PlayerEsportsPackage
         return bytes is null ? null : DecodeImage(bytes);
     }
 
-    private static BitmapSource DecodeImage(byte[] bytes)
+    internal static BitmapSource DecodeImage(byte[] bytes)
     {
         using var stream = new MemoryStream(bytes, false);
         var image = new BitmapImage();
