@@ -167,6 +167,24 @@ public sealed class AccountTests : IDisposable
     }
 
     [Fact]
+    public async Task DeviceLicense_RefusedBindingAndOutageReachTheSessionAsItMapsThem()
+    {
+        Answer("/v1/device-licenses", HttpStatusCode.Conflict, "{}");
+        using var client = CreateClient();
+        using var offline = new ZenberexAuthenticationClient(new Offline(), new Uri("https://account.example/"), new LocalComponentRegistry(root));
+        var runtime = new ProductionCapabilityRuntimeContext(1, 1, 1, "build-1", new string('A', 64), new string('B', 64), "S");
+        var credential = new ShellVersionCredentialV1(1, "1.0.0", "build-1", "", "", 0, 0, "", "", "", "");
+
+        var refused = await Assert.ThrowsAsync<AuthenticationException>(() => client.GetDeviceLicenseAsync(
+            "access", credential, new string('C', 64), runtime, [Component], CancellationToken.None));
+        var unreachable = await Assert.ThrowsAsync<DeviceLicenseException>(() => offline.GetDeviceLicenseAsync(
+            "access", credential, new string('C', 64), runtime, [Component], CancellationToken.None));
+
+        Assert.Equal((AuthenticationFailureKind.Forbidden, 409), (refused.Kind, refused.StatusCode));
+        Assert.Equal(DeviceLicenseFailureKind.Unavailable, unreachable.FailureKind);
+    }
+
+    [Fact]
     public void CapabilityPermit_IsRedeemedOnceByTheExpectedProcess()
     {
         var authority = new ComponentCapabilityAuthority();
@@ -252,6 +270,12 @@ public sealed class AccountTests : IDisposable
     private sealed class SynchronousProgress<T>(Action<T> report) : IProgress<T>
     {
         public void Report(T value) => report(value);
+    }
+
+    private sealed class Offline : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            throw new HttpRequestException("offline");
     }
 
     private sealed class Handler(AccountTests test) : HttpMessageHandler

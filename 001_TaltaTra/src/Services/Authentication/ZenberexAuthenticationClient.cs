@@ -6,8 +6,8 @@
  * HTTP status, except on the payment calls, where everything but 401 becomes a PaymentException,
  * and on the device licence, where 401, 403 and 409 stay AuthenticationException and the rest
  * becomes DeviceLicenseException. Transport errors and timeouts propagate as HttpRequestException
- * and TaskCanceledException. A device licence is returned only after DeviceLicenseV1 has verified
- * it.
+ * and TaskCanceledException, except on the device licence, where they are DeviceLicenseException
+ * Unavailable. A device licence is returned only after DeviceLicenseV1 has verified it.
  */
 using System.Globalization;
 using System.Net;
@@ -191,11 +191,27 @@ internal sealed class ZenberexAuthenticationClient : IDisposable
             CreateNonce(),
             versionCredential);
         using var request = CreateRequest(HttpMethod.Post, "v1/device-licenses", accessToken, body);
-        using var response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is HttpRequestException ||
+                                          exception is TaskCanceledException && !cancellationToken.IsCancellationRequested)
+        {
+            // As in the shell version check, an unreachable service is Unavailable, so the session
+            // can still serve a cached licence.
+            throw new DeviceLicenseException(DeviceLicenseFailureKind.Unavailable, "设备授权服务暂时不可用。", exception);
+        }
+        using var response = sent;
         var status = (int)response.StatusCode;
         if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden or HttpStatusCode.Conflict)
         {
-            throw await CreateAuthenticationExceptionAsync(response, cancellationToken).ConfigureAwait(false);
+            // A refused device binding (409) is Forbidden too; the session tells it from 403 by StatusCode.
+            throw await CreateAuthenticationExceptionAsync(
+                response,
+                cancellationToken,
+                response.StatusCode == HttpStatusCode.Conflict ? AuthenticationFailureKind.Forbidden : null).ConfigureAwait(false);
         }
         if (!response.IsSuccessStatusCode)
         {
@@ -311,15 +327,17 @@ internal sealed class ZenberexAuthenticationClient : IDisposable
 
     /// <summary>
     /// 401 Unauthorized, 403 Forbidden, 410 Expired, 429 RateLimited and 5xx Unavailable; other
-    /// statuses take their kind from the invitation error codes, or else ServerRejected.
+    /// statuses take their kind from the invitation error codes, or else ServerRejected. A kind
+    /// the caller names replaces them all.
     /// </summary>
     private static async Task<AuthenticationException> CreateAuthenticationExceptionAsync(
         HttpResponseMessage response,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        AuthenticationFailureKind? kindOverride = null)
     {
         var error = await ReadErrorAsync(response, cancellationToken).ConfigureAwait(false);
         var status = (int)response.StatusCode;
-        var kind = status switch
+        var kind = kindOverride ?? status switch
         {
             401 => AuthenticationFailureKind.Unauthorized,
             403 => AuthenticationFailureKind.Forbidden,
