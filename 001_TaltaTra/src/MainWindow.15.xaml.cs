@@ -1299,11 +1299,12 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// An auto-pause change is saved and then handed to the monitor, which takes the pause
-    /// settings with every configuration.
+    /// settings with every configuration. The check boxes are wired when the layout is built, so
+    /// LoadFeatureSelection setting them before the window has loaded is not a change.
     /// </summary>
     private async void GameSettings_Changed(object sender, RoutedEventArgs e)
     {
-        if (resettingExpiredPaidSelections)
+        if (resettingExpiredPaidSelections || !IsLoaded)
         {
             return;
         }
