@@ -190,13 +190,14 @@ namespace TaltaTra
         }
 
         /// <summary>
-        /// The pending border and the host container overlap in the page cell; the unavailable
-        /// message and its download button sit inside the host container.
+        /// The host container sits inside the pending border, the system page that the page
+        /// handlers show and collapse; the unavailable message and its download button sit inside
+        /// the host container.
         /// </summary>
         private void BuildSystemCompanionContent(Panel pageHost)
         {
-            SystemCompanionPendingContent = AddTo(pageHost, new Border());
-            SystemCompanionHostContainer = AddTo(pageHost, new Grid());
+            SystemCompanionHostContainer = new Grid();
+            SystemCompanionPendingContent = AddTo(pageHost, new Border { Child = SystemCompanionHostContainer });
             SystemCompanionUnavailablePanel = AddStack(SystemCompanionHostContainer);
             SystemCompanionUnavailableTitleText = AddText(SystemCompanionUnavailablePanel);
             SystemCompanionUnavailableStatusText = AddText(SystemCompanionUnavailablePanel);
