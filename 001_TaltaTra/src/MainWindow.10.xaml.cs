@@ -978,14 +978,18 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// Opening home from the sidebar also redraws its status rows; the start-up landing leaves that
+    /// to the end of start-up.
+    /// </summary>
     private void HomeButton_Click(object sender, RoutedEventArgs e)
     {
         ShowClassicHomeContent();
+        _ = RefreshHomeStatusAsync();
     }
 
     /// <summary>
-    /// Shows the home page the same way the other page handlers show theirs, then redraws its
-    /// status rows without waiting for them.
+    /// Shows the home page the same way the other page handlers show theirs.
     /// </summary>
     private void ShowClassicHomeContent()
     {
@@ -1003,7 +1007,6 @@ public partial class MainWindow
         PageTitleText.Text = "首页";
         PageSubtitleText.Text = string.Empty;
         SetActiveNav(HomeNavButton);
-        _ = RefreshHomeStatusAsync();
     }
 
     /// <summary>

@@ -211,8 +211,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The window has no system frame, so a left press on any part that does not take the click
-    /// itself drags the window, except while the filter preview's comparison line is being dragged.
+    /// A left press on any part of the window that does not take the click itself drags the
+    /// window, except while the filter preview's comparison line is being dragged.
     /// </summary>
     private void Window_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
