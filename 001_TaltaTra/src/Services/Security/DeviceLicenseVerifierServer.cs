@@ -6,9 +6,7 @@
  * installed and covered by the licence, otherwise a refusal. Update replaces the licence served,
  * Clear withdraws it, Dispose stops the server.
  */
-using System.IO.Pipes;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using TaltaTra.Services.Authentication;
 
@@ -33,7 +31,7 @@ internal sealed class DeviceLicenseVerifierServer : IDisposable
     public DeviceLicenseVerifierServer()
     {
         PipeName = "TaltaTra.DeviceLicense." + Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-        _ = Task.Run(() => AcceptLoopAsync(shutdown.Token));
+        _ = Task.Run(() => LineRequestPipeServer.RunAsync(PipeName, (line, _) => AnswerLine(line), shutdown.Token));
     }
 
     public string PipeName { get; }
@@ -92,58 +90,19 @@ internal sealed class DeviceLicenseVerifierServer : IDisposable
         shutdown.Cancel();
     }
 
-    private async Task AcceptLoopAsync(CancellationToken cancellationToken)
+    private string AnswerLine(string? line)
     {
-        while (!cancellationToken.IsCancellationRequested)
+        DeviceLicensePipeRequest? request = null;
+        try
         {
-            var pipe = new NamedPipeServerStream(
-                PipeName,
-                PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte,
-                PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
-            try
-            {
-                await pipe.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
-            }
-            catch (Exception exception) when (exception is OperationCanceledException or IOException)
-            {
-                await pipe.DisposeAsync().ConfigureAwait(false);
-                continue;
-            }
-            _ = ServeAsync(pipe, cancellationToken);
+            request = line is null || line.Length > MaximumRequestCharacters
+                ? null
+                : JsonSerializer.Deserialize<DeviceLicensePipeRequest>(line, JsonOptions);
         }
-    }
-
-    private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken cancellationToken)
-    {
-        await using (pipe)
+        catch (JsonException)
         {
-            try
-            {
-                using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-                timeout.CancelAfter(TimeSpan.FromSeconds(5));
-                using var reader = new StreamReader(pipe, Encoding.UTF8, false, 1024, leaveOpen: true);
-                var line = await reader.ReadLineAsync(timeout.Token).ConfigureAwait(false);
-                DeviceLicensePipeRequest? request = null;
-                try
-                {
-                    request = line is null || line.Length > MaximumRequestCharacters
-                        ? null
-                        : JsonSerializer.Deserialize<DeviceLicensePipeRequest>(line, JsonOptions);
-                }
-                catch (JsonException)
-                {
-                }
-                var reply = JsonSerializer.Serialize(Answer(request, DateTimeOffset.UtcNow), JsonOptions) + "\n";
-                await pipe.WriteAsync(Encoding.UTF8.GetBytes(reply), timeout.Token).ConfigureAwait(false);
-                await pipe.FlushAsync(timeout.Token).ConfigureAwait(false);
-            }
-            catch (Exception exception) when (exception is IOException or OperationCanceledException or ObjectDisposedException)
-            {
-                // A client that leaves early or stalls past the timeout gets nothing.
-            }
         }
+        return JsonSerializer.Serialize(Answer(request, DateTimeOffset.UtcNow), JsonOptions);
     }
 
     private sealed record ActiveLicense(
