@@ -404,13 +404,18 @@ namespace TaltaTra
             GameResolutionSummaryText = AddText(game);
 
             StackPanel pageTabs = AddStack(game, Orientation.Horizontal);
-            // All five tab buttons share ValorantCompanionPageButton_Click, so the sender is what
-            // identifies the tab.
+            // All five tab buttons share ValorantCompanionPageButton_Click, so the sender's Tag,
+            // the page key, is what identifies the tab.
             ValorantPageAButton = AddButton(pageTabs, ValorantCompanionPageButton_Click);
+            ValorantPageAButton.Tag = "A";
             ValorantPageBButton = AddButton(pageTabs, ValorantCompanionPageButton_Click);
+            ValorantPageBButton.Tag = "B";
             ValorantPageCButton = AddButton(pageTabs, ValorantCompanionPageButton_Click);
+            ValorantPageCButton.Tag = "C";
             ValorantPageDButton = AddButton(pageTabs, ValorantCompanionPageButton_Click);
+            ValorantPageDButton.Tag = "D";
             ValorantGame43Button = AddButton(pageTabs, ValorantCompanionPageButton_Click);
+            ValorantGame43Button.Tag = "game43";
 
             // Info bar with four read-out texts for resolution, refresh, scaling and GPU.
             Game43InfoBar = AddBorder(game, out StackPanel infoBar);
@@ -595,10 +600,12 @@ namespace TaltaTra
             // instead of GameCompanionAOptionToggle_Changed.
             GameCompanionACompatibilityExpander = AddOptionExpander(optimization, out GameCompanionACompatibilityArrowText, out GameCompanionACompatibilityStatusText, out GameCompanionACompatibilityToggle, GameStabilityMembershipSelection_Changed, out StackPanel compatibilityItems);
             // The eight compatibility and five low-latency sub-toggles are not kept in fields; all
-            // report to GameCompanionASubToggle_Changed, which receives them only as senders.
-            for (int i = 0; i < 8; i++)
+            // report to GameCompanionASubToggle_Changed, which receives them only as senders and
+            // reads the option key from Tag. The compatibility toggles carry the eight stability
+            // keys of GameOptimizationMembershipPolicy; the low-latency ones have no key in the code.
+            foreach (string key in new[] { "kernelIsolationOff", "clockTimezoneFix", "windowsGameMode", "gameSchedulingResponse", "xboxGameBarOff", "windowsBackgroundRecordingOff", "windowsGameCaptureOff", "windowsNotificationsOff" })
             {
-                AddToggle(compatibilityItems, GameCompanionASubToggle_Changed);
+                AddToggle(compatibilityItems, GameCompanionASubToggle_Changed).Tag = key;
             }
 
             GameCompanionALowLatencyExpander = AddOptionExpander(optimization, out GameCompanionALowLatencyArrowText, out GameCompanionALowLatencyStatusText, out GameCompanionALowLatencyToggle, GameCompanionAOptionToggle_Changed, out StackPanel lowLatencyItems);
