@@ -459,18 +459,26 @@ namespace TaltaTra
             // SelectionChanged.
             GameResolutionPresetComboBox.DropDownOpened += GameResolutionPresetComboBox_DropDownOpened;
             // GameResolutionQhdPresetItem is created here and kept in a field, so the list already
-            // holds this one entry before any other items are added.
-            GameResolutionQhdPresetItem = new ComboBoxItem();
+            // holds this one entry before any other items are added. Each item's Tag is the preset
+            // the settings store: the QHD preset, the 1280x882 default, or "custom".
+            GameResolutionQhdPresetItem = new ComboBoxItem { Tag = "2088x1440" };
             GameResolutionPresetComboBox.Items.Add(GameResolutionQhdPresetItem);
+            GameResolutionPresetComboBox.Items.Add(new ComboBoxItem { Tag = "1280x882" });
+            GameResolutionPresetComboBox.Items.Add(new ComboBoxItem { Tag = "custom" });
             // Width and height boxes share GameResolutionCustomResolution_LostFocus, so an edit is
             // handled when either box loses focus rather than on each keystroke.
             GameResolutionCustomPanel = AddTextBoxPair(resolution, out GameResolutionCustomWidthTextBox, out GameResolutionCustomHeightTextBox, GameResolutionCustomResolution_LostFocus);
             GameResolutionScaleModeComboBox = AddComboBox(resolution, GameResolutionSettings_SelectionChanged);
+            GameResolutionScaleModeComboBox.Items.Add(new ComboBoxItem { Tag = "stretch" });
+            GameResolutionScaleModeComboBox.Items.Add(new ComboBoxItem { Tag = "aspect" });
+            GameResolutionScaleModeComboBox.Items.Add(new ComboBoxItem { Tag = "center" });
             GameResolutionSupportText = AddText(resolution);
             GameResolutionApplyButton = AddButton(resolution, GameResolutionApplyButton_Click);
             GameResolutionRestoreButton = AddButton(resolution, GameResolutionRestoreButton_Click);
 
             SecondaryResolutionPresetComboBox = AddComboBox(resolution, SecondaryResolutionSettings_SelectionChanged);
+            SecondaryResolutionPresetComboBox.Items.Add(new ComboBoxItem { Tag = "1440x1080" });
+            SecondaryResolutionPresetComboBox.Items.Add(new ComboBoxItem { Tag = "custom" });
             SecondaryResolutionCustomPanel = AddTextBoxPair(resolution, out SecondaryResolutionCustomWidthTextBox, out SecondaryResolutionCustomHeightTextBox, SecondaryResolutionCustomResolution_LostFocus);
             SecondaryResolutionApplyButton = AddButton(resolution, SecondaryResolutionApplyButton_Click);
             SecondaryResolutionRestoreButton = AddButton(resolution, SecondaryResolutionRestoreButton_Click);
