@@ -238,31 +238,34 @@ namespace TaltaTra
             // Setting cards get both a preview and a normal press handler through
             // AddRecordingSettingCard; each toggle inside reports both Checked and Unchecked to
             // the shared RecordingDisplayToggle_Changed.
-            AddRecordingSettingCard(recording, out StackPanel autoRecordCard);
+            AddRecordingSettingCard(recording, out StackPanel autoRecordCard).Tag = "auto_record";
             RecordingAutoRecordToggle = AddToggle(autoRecordCard, RecordingDisplayToggle_Changed);
-            AddRecordingSettingCard(recording, out StackPanel cleanupCard);
+            AddRecordingSettingCard(recording, out StackPanel cleanupCard).Tag = "auto_cleanup";
             RecordingCleanupToggle = AddToggle(cleanupCard, RecordingDisplayToggle_Changed);
 
             // The three mode cards have no preview handler and share
             // RecordingMode_MouseLeftButtonDown; each holds one ellipse kept as its dot field.
             RetentionModeCard = AddCard(recording, null, RecordingMode_MouseLeftButtonDown, out StackPanel retentionMode);
+            RetentionModeCard.Tag = "retention";
             RetentionModeDot = AddTo(retentionMode, new Ellipse());
             EditModeCard = AddCard(recording, null, RecordingMode_MouseLeftButtonDown, out StackPanel editMode);
+            EditModeCard.Tag = "edit";
             EditModeDot = AddTo(editMode, new Ellipse());
             CustomModeCard = AddCard(recording, null, RecordingMode_MouseLeftButtonDown, out StackPanel customMode);
+            CustomModeCard.Tag = "custom";
             CustomModeDot = AddTo(customMode, new Ellipse());
 
-            AddRecordingSettingCard(recording, out _);
+            AddRecordingSettingCard(recording, out _).Tag = "audio_settings";
             // The library card passes the same handler for both the tunnelling and the bubbling
             // press, and its body is discarded.
             AddCard(recording, RecordingLibraryCard_MouseLeftButtonDown, RecordingLibraryCard_MouseLeftButtonDown, out _);
-            AddRecordingSettingCard(recording, out StackPanel processCard);
+            AddRecordingSettingCard(recording, out StackPanel processCard).Tag = "process_recording";
             RecordingProcessToggle = AddToggle(processCard, RecordingDisplayToggle_Changed);
-            AddRecordingSettingCard(recording, out StackPanel displayRecordingCard);
+            AddRecordingSettingCard(recording, out StackPanel displayRecordingCard).Tag = "display_recording";
             RecordingDisplayRecordingToggle = AddToggle(displayRecordingCard, RecordingDisplayToggle_Changed);
-            AddRecordingSaveModeCard(recording, out StackPanel ordinaryRecordingCard);
+            AddRecordingSaveModeCard(recording, out StackPanel ordinaryRecordingCard).Tag = "ordinary_recording";
             RecordingOrdinaryRecordingToggle = AddToggle(ordinaryRecordingCard, RecordingDisplayToggle_Changed);
-            AddRecordingSaveModeCard(recording, out StackPanel highlightRecordingCard);
+            AddRecordingSaveModeCard(recording, out StackPanel highlightRecordingCard).Tag = "highlight_recording";
             RecordingHighlightRecordingToggle = AddToggle(highlightRecordingCard, RecordingDisplayToggle_Changed);
             // These two toggles sit directly in the stack rather than inside a card.
             RecordingAntiStutterToggle = AddToggle(recording, RecordingDisplayToggle_Changed);
@@ -276,10 +279,13 @@ namespace TaltaTra
             // focus and key capture handlers with the highlight hotkey box in the switch settings
             // overlay.
             RecordingStartStopHotkeyQuickTextBox = AddRecordingHotkeyTextBox(recording);
+            RecordingStartStopHotkeyQuickTextBox.Tag = "start_stop";
             RecordingPauseResumeHotkeyQuickTextBox = AddRecordingHotkeyTextBox(recording);
+            RecordingPauseResumeHotkeyQuickTextBox.Tag = "pause_resume";
             RecordingHighlightHotkeyQuickTextBox = AddRecordingHotkeyTextBox(recording);
+            RecordingHighlightHotkeyQuickTextBox.Tag = "highlight";
 
-            AddRecordingSettingCard(recording, out StackPanel retentionCard);
+            AddRecordingSettingCard(recording, out StackPanel retentionCard).Tag = "retention_status";
             RecordingRetentionToggle = AddToggle(retentionCard, RecordingDisplayToggle_Changed);
             RecordingDurationStatusBadge = AddTo(recording, new Border());
 
