@@ -659,10 +659,11 @@ namespace TaltaTra
 
             EmbeddedTitleText = AddText(module);
             // Both unnamed buttons and GameModeButton share FeaturePreview_Click with the two
-            // entry option buttons further down.
-            AddButton(module, FeaturePreview_Click);
-            AddButton(module, FeaturePreview_Click);
+            // entry option buttons further down; each Tag is the feature name it sends.
+            AddButton(module, FeaturePreview_Click).Tag = "one-click-beauty";
+            AddButton(module, FeaturePreview_Click).Tag = "close-all-beauty";
             GameModeButton = AddButton(module, FeaturePreview_Click);
+            GameModeButton.Tag = "game-mode";
             // These two check boxes get no change handler here.
             AutoBeautyCheckBox = AddCheckBox(module);
             AutoGameModeCheckBox = AddCheckBox(module);
@@ -683,17 +684,22 @@ namespace TaltaTra
             // row empty.
             UniformGrid featureCards = AddTo(module, new UniformGrid());
             DockFeatureCard = AddCard(featureCards, null, FeatureCard_MouseLeftButtonDown, out StackPanel dockCard);
+            DockFeatureCard.Tag = "dock";
             DockFeatureToggle = AddToggle(dockCard);
             AudioFeatureCard = AddCard(featureCards, null, FeatureCard_MouseLeftButtonDown, out StackPanel audioCard);
+            AudioFeatureCard.Tag = "audio-visualizer";
             AudioFeatureToggle = AddToggle(audioCard);
             ClockFeatureCard = AddCard(featureCards, null, FeatureCard_MouseLeftButtonDown, out StackPanel clockCard);
+            ClockFeatureCard.Tag = "clock";
             ClockFeatureToggle = AddToggle(clockCard);
             PetFeatureCard = AddCard(featureCards, null, FeatureCard_MouseLeftButtonDown, out StackPanel petCard);
+            PetFeatureCard.Tag = "pet";
             PetFeatureToggle = AddToggle(petCard);
             // The wallpaper card differs from the others: it uses
             // WallpaperLibrary_MouseLeftButtonDown and holds no toggle.
             WallpaperFeatureCard = AddCard(featureCards, null, WallpaperLibrary_MouseLeftButtonDown, out _);
             WindowsUiFeatureCard = AddCard(featureCards, null, FeatureCard_MouseLeftButtonDown, out StackPanel windowsUiCard);
+            WindowsUiFeatureCard.Tag = "windows-ui";
             WindowsUiFeatureToggle = AddToggle(windowsUiCard);
 
             // The detail title is a pressable card wired to
