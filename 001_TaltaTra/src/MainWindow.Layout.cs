@@ -757,8 +757,13 @@ namespace TaltaTra
 
             RecordingComponentDownloadOverlay = AddOverlay(ShellRootGrid, out StackPanel componentDownload);
             RecordingComponentDownloadTitleText = AddText(componentDownload);
-            // The route combo box gets no selection handler here.
+            // The route combo box gets no selection handler here; each item's Tag names a
+            // ComponentDownloadRoute, with Automatic first for the overlay's SelectedIndex 0.
             RecordingComponentDownloadRouteComboBox = AddComboBox(componentDownload);
+            RecordingComponentDownloadRouteComboBox.Items.Add(new ComboBoxItem { Tag = "Automatic" });
+            RecordingComponentDownloadRouteComboBox.Items.Add(new ComboBoxItem { Tag = "Line1" });
+            RecordingComponentDownloadRouteComboBox.Items.Add(new ComboBoxItem { Tag = "Line2" });
+            RecordingComponentDownloadRouteComboBox.Items.Add(new ComboBoxItem { Tag = "Line3" });
             RecordingComponentDownloadStatusText = AddText(componentDownload);
             RecordingComponentDownloadSizeText = AddText(componentDownload);
             RecordingComponentDownloadSpeedText = AddText(componentDownload);
