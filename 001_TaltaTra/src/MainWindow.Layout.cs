@@ -64,26 +64,27 @@ namespace TaltaTra
 
             // A Hyperlink is an inline element, so it needs a TextBlock to host it before it can
             // be added to the sidebar stack.
-            Hyperlink officialWebsiteLink = new();
+            Hyperlink officialWebsiteLink = new(new Run("官网"));
             officialWebsiteLink.Click += OfficialWebsiteLink_Click;
             sidebar.Children.Add(new TextBlock(officialWebsiteLink));
 
             // The home button gets a TextBlock as content, kept in HomeNavLabel so its label can
-            // be changed later; the other navigation buttons start with no content.
+            // be changed later; the other page buttons carry the page titles their handlers write,
+            // and the version buttons get their text from the component update check.
             HomeNavLabel = new TextBlock();
             HomeNavButton = AddButton(sidebar, HomeButton_Click, HomeNavLabel);
-            SystemNavButton = AddButton(sidebar, SystemCompanionButton_Click);
+            SystemNavButton = AddButton(sidebar, SystemCompanionButton_Click, "系统伴侣");
             // The four version buttons all share ComponentUpdateNavButton_Click, so that handler
             // can tell them apart only through its sender argument.
             SystemNavVersionButton = AddButton(sidebar, ComponentUpdateNavButton_Click);
-            DesktopNavButton = AddButton(sidebar, DesktopCompanionButton_Click);
+            DesktopNavButton = AddButton(sidebar, DesktopCompanionButton_Click, "桌面伴侣");
             DesktopNavVersionButton = AddButton(sidebar, ComponentUpdateNavButton_Click);
-            RecordingNavButton = AddButton(sidebar, RecordingCompanionButton_Click);
+            RecordingNavButton = AddButton(sidebar, RecordingCompanionButton_Click, "录像伴侣");
             RecordingNavVersionButton = AddButton(sidebar, ComponentUpdateNavButton_Click);
-            GameNavButton = AddButton(sidebar, GameCompanionButton_Click);
+            GameNavButton = AddButton(sidebar, GameCompanionButton_Click, "游戏伴侣");
             GameNavVersionButton = AddButton(sidebar, ComponentUpdateNavButton_Click);
-            PlayerServiceNavButton = AddButton(sidebar, PlayerServiceButton_Click);
-            PlayerEsportsNavButton = AddButton(sidebar, PlayerEsportsButton_Click);
+            PlayerServiceNavButton = AddButton(sidebar, PlayerServiceButton_Click, "玩家服务");
+            PlayerEsportsNavButton = AddButton(sidebar, PlayerEsportsButton_Click, "玩家电竞");
 
             // The two icon viewboxes and the avatar text all sit in the single cell of avatarGrid,
             // so they overlap, with later children drawn above earlier ones.
@@ -110,8 +111,8 @@ namespace TaltaTra
             // it runs SidebarAccountEntryButton_Click.
             SidebarAccountEntryButton = AddButton(sidebar, SidebarAccountEntryButton_Click, accountContent);
 
-            CollapseSidebarAccountButton = AddButton(sidebar, CollapseSidebarAccountButton_Click);
-            ExpandSidebarAccountButton = AddButton(sidebar, ExpandSidebarAccountButton_Click);
+            CollapseSidebarAccountButton = AddButton(sidebar, CollapseSidebarAccountButton_Click, "收起");
+            ExpandSidebarAccountButton = AddButton(sidebar, ExpandSidebarAccountButton_Click, "展开");
         }
 
         /// <summary>
@@ -139,8 +140,8 @@ namespace TaltaTra
             StackPanel header = AddStack(ShellMainArea, Orientation.Horizontal);
             PageTitleText = AddText(header);
             PageSubtitleText = AddText(header);
-            AddButton(header, MinimizeButton_Click);
-            AddButton(header, CloseButton_Click);
+            AddButton(header, MinimizeButton_Click, "最小化");
+            AddButton(header, CloseButton_Click, "关闭");
 
             // Every page builder adds to this one grid without row or column settings, so all
             // pages share one cell and visibility decides which shows; builder order also sets
@@ -167,9 +168,9 @@ namespace TaltaTra
             StackPanel home = AddStack(HomeContent);
 
             HomeSecondaryContentFrame = AddBorder(home, out StackPanel secondary);
-            AddButton(secondary, HomeRedeemInvitationButton_Click);
-            AddButton(secondary, HomeAnnouncementDetailsButton_Click);
-            AddButton(secondary, HomeRechargeVipButton_Click);
+            AddButton(secondary, HomeRedeemInvitationButton_Click, "填写邀请码");
+            AddButton(secondary, HomeAnnouncementDetailsButton_Click, "抖音福利公告");
+            AddButton(secondary, HomeRechargeVipButton_Click, "开通 VIP");
 
             // Each call returns the row's button and hands back its status text through the out
             // argument, pairing the two fields of one feature.
@@ -183,10 +184,10 @@ namespace TaltaTra
             HomeGameOptimizationEnableButton = AddHomeFeature(home, out HomeGameOptimizationStatusText, HomeGameOptimizationEnableButton_Click);
             HomeSystemLoadOptimizationEnableButton = AddHomeFeature(home, out HomeSystemLoadOptimizationStatusText, HomeSystemLoadOptimizationEnableButton_Click);
 
-            AddButton(home, TraySettingsButton_Click);
+            AddButton(home, TraySettingsButton_Click, "托盘设置");
             // No change handler is passed, so no Checked or Unchecked handler is attached to this
             // toggle here.
-            HomeStatusNotificationToggle = AddToggle(home);
+            HomeStatusNotificationToggle = AddToggle(home, content: "状态通知");
         }
 
         /// <summary>
@@ -215,7 +216,7 @@ namespace TaltaTra
             PlayerServiceImage = AddTo(PlayerServiceContent, new Image());
             PlayerServiceUpdateStatusPanel = AddBorder(PlayerServiceContent, out StackPanel updateStatus);
             PlayerServiceStatusText = AddText(updateStatus);
-            PlayerServiceRetryButton = AddButton(updateStatus, PlayerServiceButton_Click);
+            PlayerServiceRetryButton = AddButton(updateStatus, PlayerServiceButton_Click, "重新检查");
         }
 
         /// <summary>
@@ -239,37 +240,38 @@ namespace TaltaTra
             // AddRecordingSettingCard; each toggle inside reports both Checked and Unchecked to
             // the shared RecordingDisplayToggle_Changed.
             AddRecordingSettingCard(recording, out StackPanel autoRecordCard).Tag = "auto_record";
-            RecordingAutoRecordToggle = AddToggle(autoRecordCard, RecordingDisplayToggle_Changed);
+            RecordingAutoRecordToggle = AddToggle(autoRecordCard, RecordingDisplayToggle_Changed, "自动开始录制");
             AddRecordingSettingCard(recording, out StackPanel cleanupCard).Tag = "auto_cleanup";
-            RecordingCleanupToggle = AddToggle(cleanupCard, RecordingDisplayToggle_Changed);
+            RecordingCleanupToggle = AddToggle(cleanupCard, RecordingDisplayToggle_Changed, "自动清理录像");
 
             // The three mode cards have no preview handler and share
-            // RecordingMode_MouseLeftButtonDown; each holds one ellipse kept as its dot field.
-            RetentionModeCard = AddCard(recording, null, RecordingMode_MouseLeftButtonDown, out StackPanel retentionMode);
+            // RecordingMode_MouseLeftButtonDown; each holds its label and one ellipse kept as its
+            // dot field.
+            RetentionModeCard = AddCard(recording, null, RecordingMode_MouseLeftButtonDown, out StackPanel retentionMode, "陪玩留存");
             RetentionModeCard.Tag = "retention";
             RetentionModeDot = AddTo(retentionMode, new Ellipse());
-            EditModeCard = AddCard(recording, null, RecordingMode_MouseLeftButtonDown, out StackPanel editMode);
+            EditModeCard = AddCard(recording, null, RecordingMode_MouseLeftButtonDown, out StackPanel editMode, "素材剪辑");
             EditModeCard.Tag = "edit";
             EditModeDot = AddTo(editMode, new Ellipse());
-            CustomModeCard = AddCard(recording, null, RecordingMode_MouseLeftButtonDown, out StackPanel customMode);
+            CustomModeCard = AddCard(recording, null, RecordingMode_MouseLeftButtonDown, out StackPanel customMode, "自定义");
             CustomModeCard.Tag = "custom";
             CustomModeDot = AddTo(customMode, new Ellipse());
 
-            AddRecordingSettingCard(recording, out _).Tag = "audio_settings";
+            AddRecordingSettingCard(recording, out _, "录像声音设置").Tag = "audio_settings";
             // The library card passes the same handler for both the tunnelling and the bubbling
             // press, and its body is discarded.
-            AddCard(recording, RecordingLibraryCard_MouseLeftButtonDown, RecordingLibraryCard_MouseLeftButtonDown, out _);
+            AddCard(recording, RecordingLibraryCard_MouseLeftButtonDown, RecordingLibraryCard_MouseLeftButtonDown, out _, "录像库");
             AddRecordingSettingCard(recording, out StackPanel processCard).Tag = "process_recording";
-            RecordingProcessToggle = AddToggle(processCard, RecordingDisplayToggle_Changed);
+            RecordingProcessToggle = AddToggle(processCard, RecordingDisplayToggle_Changed, "游戏进程录制");
             AddRecordingSettingCard(recording, out StackPanel displayRecordingCard).Tag = "display_recording";
-            RecordingDisplayRecordingToggle = AddToggle(displayRecordingCard, RecordingDisplayToggle_Changed);
+            RecordingDisplayRecordingToggle = AddToggle(displayRecordingCard, RecordingDisplayToggle_Changed, "显示器录制");
             AddRecordingSaveModeCard(recording, out StackPanel ordinaryRecordingCard).Tag = "ordinary_recording";
-            RecordingOrdinaryRecordingToggle = AddToggle(ordinaryRecordingCard, RecordingDisplayToggle_Changed);
+            RecordingOrdinaryRecordingToggle = AddToggle(ordinaryRecordingCard, RecordingDisplayToggle_Changed, "普通录像");
             AddRecordingSaveModeCard(recording, out StackPanel highlightRecordingCard).Tag = "highlight_recording";
-            RecordingHighlightRecordingToggle = AddToggle(highlightRecordingCard, RecordingDisplayToggle_Changed);
+            RecordingHighlightRecordingToggle = AddToggle(highlightRecordingCard, RecordingDisplayToggle_Changed, "高光录像");
             // These two toggles sit directly in the stack rather than inside a card.
-            RecordingAntiStutterToggle = AddToggle(recording, RecordingDisplayToggle_Changed);
-            RecordingAutoOptimalToggle = AddToggle(recording, RecordingDisplayToggle_Changed);
+            RecordingAntiStutterToggle = AddToggle(recording, RecordingDisplayToggle_Changed, "游戏防卡顿");
+            RecordingAutoOptimalToggle = AddToggle(recording, RecordingDisplayToggle_Changed, "匹配最优录");
 
             // The start button's label is a separate TextBlock kept in a field, so its text can be
             // changed without replacing the button's content.
@@ -286,7 +288,7 @@ namespace TaltaTra
             RecordingHighlightHotkeyQuickTextBox.Tag = "highlight";
 
             AddRecordingSettingCard(recording, out StackPanel retentionCard).Tag = "retention_status";
-            RecordingRetentionToggle = AddToggle(retentionCard, RecordingDisplayToggle_Changed);
+            RecordingRetentionToggle = AddToggle(retentionCard, RecordingDisplayToggle_Changed, "留存显示");
             RecordingDurationStatusBadge = AddTo(recording, new Border());
 
             // A second, compact card sequence: none of its elements is kept in a field, and it
@@ -328,13 +330,13 @@ namespace TaltaTra
         private void BuildCustomRecordingSettingsOverlay()
         {
             CustomRecordingSettingsOverlay = AddOverlay(RecordingCompanionContent, out StackPanel customSettings);
-            AddButton(customSettings, CustomRecordingSettingsClose_Click);
+            AddButton(customSettings, CustomRecordingSettingsClose_Click, "关闭");
             CustomResolutionComboBox = AddComboBox(customSettings, CustomRecordingSettings_SelectionChanged);
             CustomFpsComboBox = AddComboBox(customSettings, CustomRecordingSettings_SelectionChanged);
             CustomQualityComboBox = AddComboBox(customSettings, CustomRecordingSettings_SelectionChanged);
             CustomBitrateComboBox = AddComboBox(customSettings, CustomRecordingSettings_SelectionChanged);
             CustomRecordingSettingsDetailText = AddText(customSettings);
-            AddButton(customSettings, CustomRecordingSettingsApply_Click);
+            AddButton(customSettings, CustomRecordingSettingsApply_Click, "保存");
         }
 
         /// <summary>
@@ -348,7 +350,7 @@ namespace TaltaTra
             RecordingSwitchSettingsTitleText = AddText(switchSettings);
             // This header button and the footer button both run
             // RecordingSwitchSettingsClose_Click.
-            AddButton(switchSettings, RecordingSwitchSettingsClose_Click);
+            AddButton(switchSettings, RecordingSwitchSettingsClose_Click, "关闭");
 
             RecordingSwitchSettingsMainTogglePanel = AddBorder(switchSettings, out StackPanel mainToggle);
             RecordingSwitchSettingsStateText = AddText(mainToggle);
@@ -384,18 +386,18 @@ namespace TaltaTra
             // Each audio source gets an enable check box and a device combo box with no handlers
             // here, a volume slider and its value text; both sliders share
             // RecordingAudioVolumeSlider_ValueChanged, which can tell them apart only by sender.
-            RecordingSystemAudioCheckBox = AddCheckBox(RecordingAudioSettingsPanel);
+            RecordingSystemAudioCheckBox = AddCheckBox(RecordingAudioSettingsPanel, content: "系统声音");
             RecordingSystemAudioDeviceComboBox = AddComboBox(RecordingAudioSettingsPanel);
             RecordingSystemAudioVolumeSlider = AddSlider(RecordingAudioSettingsPanel, RecordingAudioVolumeSlider_ValueChanged);
             RecordingSystemAudioVolumeText = AddText(RecordingAudioSettingsPanel);
-            RecordingMicrophoneCheckBox = AddCheckBox(RecordingAudioSettingsPanel);
+            RecordingMicrophoneCheckBox = AddCheckBox(RecordingAudioSettingsPanel, content: "麦克风");
             RecordingMicrophoneDeviceComboBox = AddComboBox(RecordingAudioSettingsPanel);
             RecordingMicrophoneVolumeSlider = AddSlider(RecordingAudioSettingsPanel, RecordingAudioVolumeSlider_ValueChanged);
             RecordingMicrophoneVolumeText = AddText(RecordingAudioSettingsPanel);
 
             RecordingSwitchSettingsFooterPanel = AddBorder(switchSettings, out StackPanel footer);
             RecordingSwitchSettingsDetailText = AddText(footer);
-            AddButton(footer, RecordingSwitchSettingsClose_Click);
+            AddButton(footer, RecordingSwitchSettingsClose_Click, "关闭");
         }
 
         /// <summary>
@@ -412,15 +414,15 @@ namespace TaltaTra
             StackPanel pageTabs = AddStack(game, Orientation.Horizontal);
             // All five tab buttons share ValorantCompanionPageButton_Click, so the sender's Tag,
             // the page key, is what identifies the tab.
-            ValorantPageAButton = AddButton(pageTabs, ValorantCompanionPageButton_Click);
+            ValorantPageAButton = AddButton(pageTabs, ValorantCompanionPageButton_Click, "游戏优化");
             ValorantPageAButton.Tag = "A";
-            ValorantPageBButton = AddButton(pageTabs, ValorantCompanionPageButton_Click);
+            ValorantPageBButton = AddButton(pageTabs, ValorantCompanionPageButton_Click, "练枪练枪");
             ValorantPageBButton.Tag = "B";
-            ValorantPageCButton = AddButton(pageTabs, ValorantCompanionPageButton_Click);
+            ValorantPageCButton = AddButton(pageTabs, ValorantCompanionPageButton_Click, "游戏滤镜");
             ValorantPageCButton.Tag = "C";
-            ValorantPageDButton = AddButton(pageTabs, ValorantCompanionPageButton_Click);
+            ValorantPageDButton = AddButton(pageTabs, ValorantCompanionPageButton_Click, "EQ 脚步增强");
             ValorantPageDButton.Tag = "D";
-            ValorantGame43Button = AddButton(pageTabs, ValorantCompanionPageButton_Click);
+            ValorantGame43Button = AddButton(pageTabs, ValorantCompanionPageButton_Click, "4 比 3");
             ValorantGame43Button.Tag = "game43";
 
             // Info bar with four read-out texts for resolution, refresh, scaling and GPU.
@@ -448,7 +450,7 @@ namespace TaltaTra
             GameFilterUnavailablePanel = AddBorder(GameFilterPanel, out StackPanel filterUnavailable);
             GameFilterUnavailableTitleText = AddText(filterUnavailable);
             GameFilterUnavailableStatusText = AddText(filterUnavailable);
-            AddButton(filterUnavailable, GameFilterDownloadButton_Click);
+            AddButton(filterUnavailable, GameFilterDownloadButton_Click, "下载组件");
         }
 
         /// <summary>
@@ -467,27 +469,27 @@ namespace TaltaTra
             // GameResolutionQhdPresetItem is created here and kept in a field, so the list already
             // holds this one entry before any other items are added. Each item's Tag is the preset
             // the settings store: the QHD preset, the 1280x882 default, or "custom".
-            GameResolutionQhdPresetItem = new ComboBoxItem { Tag = "2088x1440" };
+            GameResolutionQhdPresetItem = new ComboBoxItem { Tag = "2088x1440", Content = "2088 x 1440" };
             GameResolutionPresetComboBox.Items.Add(GameResolutionQhdPresetItem);
-            GameResolutionPresetComboBox.Items.Add(new ComboBoxItem { Tag = "1280x882" });
-            GameResolutionPresetComboBox.Items.Add(new ComboBoxItem { Tag = "custom" });
+            GameResolutionPresetComboBox.Items.Add(new ComboBoxItem { Tag = "1280x882", Content = "1280 x 882" });
+            GameResolutionPresetComboBox.Items.Add(new ComboBoxItem { Tag = "custom", Content = "自定义" });
             // Width and height boxes share GameResolutionCustomResolution_LostFocus, so an edit is
             // handled when either box loses focus rather than on each keystroke.
             GameResolutionCustomPanel = AddTextBoxPair(resolution, out GameResolutionCustomWidthTextBox, out GameResolutionCustomHeightTextBox, GameResolutionCustomResolution_LostFocus);
             GameResolutionScaleModeComboBox = AddComboBox(resolution, GameResolutionSettings_SelectionChanged);
-            GameResolutionScaleModeComboBox.Items.Add(new ComboBoxItem { Tag = "stretch" });
-            GameResolutionScaleModeComboBox.Items.Add(new ComboBoxItem { Tag = "aspect" });
-            GameResolutionScaleModeComboBox.Items.Add(new ComboBoxItem { Tag = "center" });
+            GameResolutionScaleModeComboBox.Items.Add(new ComboBoxItem { Tag = "stretch", Content = "全屏缩放" });
+            GameResolutionScaleModeComboBox.Items.Add(new ComboBoxItem { Tag = "aspect", Content = "保持纵横比" });
+            GameResolutionScaleModeComboBox.Items.Add(new ComboBoxItem { Tag = "center", Content = "居中显示" });
             GameResolutionSupportText = AddText(resolution);
-            GameResolutionApplyButton = AddButton(resolution, GameResolutionApplyButton_Click);
-            GameResolutionRestoreButton = AddButton(resolution, GameResolutionRestoreButton_Click);
+            GameResolutionApplyButton = AddButton(resolution, GameResolutionApplyButton_Click, "一键启用");
+            GameResolutionRestoreButton = AddButton(resolution, GameResolutionRestoreButton_Click, "一键恢复");
 
             SecondaryResolutionPresetComboBox = AddComboBox(resolution, SecondaryResolutionSettings_SelectionChanged);
-            SecondaryResolutionPresetComboBox.Items.Add(new ComboBoxItem { Tag = "1440x1080" });
-            SecondaryResolutionPresetComboBox.Items.Add(new ComboBoxItem { Tag = "custom" });
+            SecondaryResolutionPresetComboBox.Items.Add(new ComboBoxItem { Tag = "1440x1080", Content = "1440 x 1080" });
+            SecondaryResolutionPresetComboBox.Items.Add(new ComboBoxItem { Tag = "custom", Content = "自定义" });
             SecondaryResolutionCustomPanel = AddTextBoxPair(resolution, out SecondaryResolutionCustomWidthTextBox, out SecondaryResolutionCustomHeightTextBox, SecondaryResolutionCustomResolution_LostFocus);
-            SecondaryResolutionApplyButton = AddButton(resolution, SecondaryResolutionApplyButton_Click);
-            SecondaryResolutionRestoreButton = AddButton(resolution, SecondaryResolutionRestoreButton_Click);
+            SecondaryResolutionApplyButton = AddButton(resolution, SecondaryResolutionApplyButton_Click, "切换到二次分辨率");
+            SecondaryResolutionRestoreButton = AddButton(resolution, SecondaryResolutionRestoreButton_Click, "恢复一次分辨率");
             // The secondary hotkey boxes listen on PreviewKeyDown, which tunnels to the handler
             // before the TextBox processes the key as text, so a handler can capture a key
             // combination and mark it handled.
@@ -505,7 +507,7 @@ namespace TaltaTra
         {
             EqFootstepPanel = AddBorder(game, out StackPanel eq);
 
-            AutoEqFootstepCheckBox = AddCheckBox(eq);
+            AutoEqFootstepCheckBox = AddCheckBox(eq, content: "自动 EQ 脚步增强");
             // These two are TextBlocks created by AddText, with no handlers wired in this builder.
             EqFootstepFavoriteButton = AddText(eq);
             EqFootstepPowerButton = AddText(eq);
@@ -583,8 +585,8 @@ namespace TaltaTra
             EqBand8Slider = AddEqBand(bands, out EqBand8Label, out EqBand8KnobArc, out EqBand8KnobDot);
             EqBand9Slider = AddEqBand(bands, out EqBand9Label, out EqBand9KnobArc, out EqBand9KnobDot);
 
-            EqFootstepEnableButton = AddButton(eq, EqFootstepEnableButton_Click);
-            EqFootstepRestoreButton = AddButton(eq, EqFootstepRestoreButton_Click);
+            EqFootstepEnableButton = AddButton(eq, EqFootstepEnableButton_Click, "启用 EQ 脚步增强");
+            EqFootstepRestoreButton = AddButton(eq, EqFootstepRestoreButton_Click, "关闭 EQ 脚步增强");
         }
 
         /// <summary>
@@ -596,8 +598,8 @@ namespace TaltaTra
         {
             ValorantPageAPanel = AddBorder(game, out StackPanel optimization);
 
-            GameCompanionAEnableAllButton = AddButton(optimization, GameCompanionAEnableAllButton_Click);
-            GameCompanionARestoreDefaultButton = AddButton(optimization, GameCompanionARestoreDefaultButton_Click);
+            GameCompanionAEnableAllButton = AddButton(optimization, GameCompanionAEnableAllButton_Click, "一键优化");
+            GameCompanionARestoreDefaultButton = AddButton(optimization, GameCompanionARestoreDefaultButton_Click, "恢复默认设置");
             GameCompanionAOperationProgressPanel = AddStack(optimization);
             GameCompanionAOperationProgressBar = AddTo(GameCompanionAOperationProgressPanel, new ProgressBar());
             GameCompanionAOperationProgressText = AddText(GameCompanionAOperationProgressPanel);
@@ -606,29 +608,33 @@ namespace TaltaTra
             // exclusive only within one option: the three power plan choices form one group, the
             // background service choices another, and so on.
             GameCompanionAPowerPlanExpander = AddOptionExpander(optimization, out GameCompanionAPowerPlanArrowText, out GameCompanionAPowerPlanStatusText, out GameCompanionAPowerPlanToggle, GameCompanionAOptionToggle_Changed, out StackPanel powerPlanChoices);
-            GameCompanionAPowerPlanSystemRadio = AddSubChoice(powerPlanChoices);
-            GameCompanionAPowerPlanIntelRadio = AddSubChoice(powerPlanChoices);
-            GameCompanionAPowerPlanAmdRadio = AddSubChoice(powerPlanChoices);
+            GameCompanionAPowerPlanToggle.Content = "电源计划";
+            GameCompanionAPowerPlanSystemRadio = AddSubChoice(powerPlanChoices, "系统高性能");
+            GameCompanionAPowerPlanIntelRadio = AddSubChoice(powerPlanChoices, "Intel 推荐");
+            GameCompanionAPowerPlanAmdRadio = AddSubChoice(powerPlanChoices, "AMD 推荐");
 
             // The compatibility toggle alone reports to GameStabilityMembershipSelection_Changed
             // instead of GameCompanionAOptionToggle_Changed.
             GameCompanionACompatibilityExpander = AddOptionExpander(optimization, out GameCompanionACompatibilityArrowText, out GameCompanionACompatibilityStatusText, out GameCompanionACompatibilityToggle, GameStabilityMembershipSelection_Changed, out StackPanel compatibilityItems);
+            GameCompanionACompatibilityToggle.Content = "兼容性";
             // The eight compatibility and five low-latency sub-toggles are not kept in fields; all
             // report to GameCompanionASubToggle_Changed, which receives them only as senders and
             // reads the option key from Tag. The compatibility toggles carry the eight stability
             // keys of GameOptimizationMembershipPolicy; the low-latency ones have no key in the code.
-            foreach (string key in new[] { "kernelIsolationOff", "clockTimezoneFix", "windowsGameMode", "gameSchedulingResponse", "xboxGameBarOff", "windowsBackgroundRecordingOff", "windowsGameCaptureOff", "windowsNotificationsOff" })
+            foreach ((string key, string label) in new[] { ("kernelIsolationOff", "关闭内核隔离"), ("clockTimezoneFix", "时钟时区修复"), ("windowsGameMode", "Windows 游戏模式"), ("gameSchedulingResponse", "游戏调度响应"), ("xboxGameBarOff", "关闭 Xbox Game Bar"), ("windowsBackgroundRecordingOff", "关闭 Windows 后台录制"), ("windowsGameCaptureOff", "关闭 Windows 游戏捕获"), ("windowsNotificationsOff", "关闭 Windows 通知") })
             {
-                AddToggle(compatibilityItems, GameCompanionASubToggle_Changed).Tag = key;
+                AddToggle(compatibilityItems, GameCompanionASubToggle_Changed, label).Tag = key;
             }
 
             GameCompanionALowLatencyExpander = AddOptionExpander(optimization, out GameCompanionALowLatencyArrowText, out GameCompanionALowLatencyStatusText, out GameCompanionALowLatencyToggle, GameCompanionAOptionToggle_Changed, out StackPanel lowLatencyItems);
+            GameCompanionALowLatencyToggle.Content = "低延迟";
             for (int i = 0; i < 5; i++)
             {
                 AddToggle(lowLatencyItems, GameCompanionASubToggle_Changed);
             }
 
             GameCompanionABackgroundServiceExpander = AddOptionExpander(optimization, out GameCompanionABackgroundServiceArrowText, out GameCompanionABackgroundServiceStatusText, out GameCompanionABackgroundServiceToggle, GameCompanionAOptionToggle_Changed, out StackPanel backgroundServiceChoices);
+            GameCompanionABackgroundServiceToggle.Content = "后台服务";
             // The three background service, three GPU and two process priority choices are created
             // without fields; AddSubChoice wires each to GameCompanionASubChoice_Checked.
             for (int i = 0; i < 3; i++)
@@ -637,12 +643,14 @@ namespace TaltaTra
             }
 
             GameCompanionAGpuPerformanceExpander = AddOptionExpander(optimization, out GameCompanionAGpuPerformanceArrowText, out GameCompanionAGpuPerformanceStatusText, out GameCompanionAGpuPerformanceToggle, GameCompanionAOptionToggle_Changed, out StackPanel gpuPerformanceChoices);
+            GameCompanionAGpuPerformanceToggle.Content = "GPU 性能";
             for (int i = 0; i < 3; i++)
             {
                 AddSubChoice(gpuPerformanceChoices);
             }
 
             GameCompanionAProcessPriorityExpander = AddOptionExpander(optimization, out GameCompanionAProcessPriorityArrowText, out GameCompanionAProcessPriorityStatusText, out GameCompanionAProcessPriorityToggle, GameCompanionAOptionToggle_Changed, out StackPanel processPriorityChoices);
+            GameCompanionAProcessPriorityToggle.Content = "进程优先级";
             for (int i = 0; i < 2; i++)
             {
                 AddSubChoice(processPriorityChoices);
@@ -660,22 +668,22 @@ namespace TaltaTra
             EmbeddedTitleText = AddText(module);
             // Both unnamed buttons and GameModeButton share FeaturePreview_Click with the two
             // entry option buttons further down; each Tag is the feature name it sends.
-            AddButton(module, FeaturePreview_Click).Tag = "one-click-beauty";
-            AddButton(module, FeaturePreview_Click).Tag = "close-all-beauty";
+            AddButton(module, FeaturePreview_Click, "启用美化桌面").Tag = "one-click-beauty";
+            AddButton(module, FeaturePreview_Click, "关闭美化桌面").Tag = "close-all-beauty";
             GameModeButton = AddButton(module, FeaturePreview_Click);
             GameModeButton.Tag = "game-mode";
             // These two check boxes get no change handler here.
-            AutoBeautyCheckBox = AddCheckBox(module);
-            AutoGameModeCheckBox = AddCheckBox(module);
-            AddButton(module, ToggleGameSettings_Click);
+            AutoBeautyCheckBox = AddCheckBox(module, content: "自动美化桌面");
+            AutoGameModeCheckBox = AddCheckBox(module, content: "自动游戏模式");
+            AddButton(module, ToggleGameSettings_Click, "游戏设置");
             ModuleStateText = AddText(module);
 
             // The two auto-pause check boxes report both Checked and Unchecked to
             // GameSettings_Changed; the memory threshold box is handled on LostFocus, so typing
             // alone does not run its handler.
             GameSettingsPanel = AddBorder(module, out StackPanel gameSettings);
-            AutoPauseFullscreenCheckBox = AddCheckBox(gameSettings, GameSettings_Changed);
-            AutoPauseHighMemoryCheckBox = AddCheckBox(gameSettings, GameSettings_Changed);
+            AutoPauseFullscreenCheckBox = AddCheckBox(gameSettings, GameSettings_Changed, "全屏时自动暂停");
+            AutoPauseHighMemoryCheckBox = AddCheckBox(gameSettings, GameSettings_Changed, "高内存时自动暂停");
             HighMemoryThresholdTextBox = AddTextBox(gameSettings);
             HighMemoryThresholdTextBox.LostFocus += HighMemoryThresholdTextBox_LostFocus;
 
@@ -685,22 +693,22 @@ namespace TaltaTra
             UniformGrid featureCards = AddTo(module, new UniformGrid());
             DockFeatureCard = AddCard(featureCards, null, FeatureCard_MouseLeftButtonDown, out StackPanel dockCard);
             DockFeatureCard.Tag = "dock";
-            DockFeatureToggle = AddToggle(dockCard);
+            DockFeatureToggle = AddToggle(dockCard, content: "Dock");
             AudioFeatureCard = AddCard(featureCards, null, FeatureCard_MouseLeftButtonDown, out StackPanel audioCard);
             AudioFeatureCard.Tag = "audio-visualizer";
-            AudioFeatureToggle = AddToggle(audioCard);
+            AudioFeatureToggle = AddToggle(audioCard, content: "声音律动");
             ClockFeatureCard = AddCard(featureCards, null, FeatureCard_MouseLeftButtonDown, out StackPanel clockCard);
             ClockFeatureCard.Tag = "clock";
-            ClockFeatureToggle = AddToggle(clockCard);
+            ClockFeatureToggle = AddToggle(clockCard, content: "时钟");
             PetFeatureCard = AddCard(featureCards, null, FeatureCard_MouseLeftButtonDown, out StackPanel petCard);
             PetFeatureCard.Tag = "pet";
-            PetFeatureToggle = AddToggle(petCard);
+            PetFeatureToggle = AddToggle(petCard, content: "小猫桌宠");
             // The wallpaper card differs from the others: it uses
             // WallpaperLibrary_MouseLeftButtonDown and holds no toggle.
-            WallpaperFeatureCard = AddCard(featureCards, null, WallpaperLibrary_MouseLeftButtonDown, out _);
+            WallpaperFeatureCard = AddCard(featureCards, null, WallpaperLibrary_MouseLeftButtonDown, out _, "壁纸库");
             WindowsUiFeatureCard = AddCard(featureCards, null, FeatureCard_MouseLeftButtonDown, out StackPanel windowsUiCard);
             WindowsUiFeatureCard.Tag = "windows-ui";
-            WindowsUiFeatureToggle = AddToggle(windowsUiCard);
+            WindowsUiFeatureToggle = AddToggle(windowsUiCard, content: "Windows UI");
 
             // The detail title is a pressable card wired to
             // WallpaperRuntimeToggle_MouseLeftButtonDown.
@@ -714,9 +722,9 @@ namespace TaltaTra
             FeatureEntryPrimaryButton = AddButton(FeatureEntryOptionsPanel, FeaturePreview_Click);
             FeatureEntrySecondaryButton = AddButton(FeatureEntryOptionsPanel, FeaturePreview_Click);
             WindowsUiOptionsPanel = AddTo(FeatureDetailContentGrid, new UniformGrid());
-            WindowsUiHideDesktopToggle = AddToggle(WindowsUiOptionsPanel);
-            WindowsUiTaskbarEffectToggle = AddToggle(WindowsUiOptionsPanel);
-            WindowsUiTaskbarAutoHideToggle = AddToggle(WindowsUiOptionsPanel);
+            WindowsUiHideDesktopToggle = AddToggle(WindowsUiOptionsPanel, content: "隐藏桌面图标");
+            WindowsUiTaskbarEffectToggle = AddToggle(WindowsUiOptionsPanel, content: "任务栏透明");
+            WindowsUiTaskbarAutoHideToggle = AddToggle(WindowsUiOptionsPanel, content: "任务栏自动隐藏");
             // The preview Image has its own field apart from the border field that wraps it, so
             // the picture and its frame can be reached separately.
             LastWallpaperPreviewImage = new Image();
@@ -742,28 +750,28 @@ namespace TaltaTra
             ComponentUpdatePromptTitleText = AddText(updatePrompt);
             ComponentUpdatePromptVersionText = AddText(updatePrompt);
             // The skip button is kept in a field; the update-now button is not.
-            ComponentUpdateSkipButton = AddButton(updatePrompt, ComponentUpdateSkipButton_Click);
-            AddButton(updatePrompt, ComponentUpdateNowButton_Click);
+            ComponentUpdateSkipButton = AddButton(updatePrompt, ComponentUpdateSkipButton_Click, "跳过此版本");
+            AddButton(updatePrompt, ComponentUpdateNowButton_Click, "立即更新");
 
             ComponentRestartPromptOverlay = AddOverlay(ShellRootGrid, out StackPanel restartPrompt);
             ComponentRestartPromptMessageText = AddText(restartPrompt);
-            AddButton(restartPrompt, ComponentRestartLaterButton_Click);
-            AddButton(restartPrompt, ComponentRestartNowButton_Click);
+            AddButton(restartPrompt, ComponentRestartLaterButton_Click, "稍后重启");
+            AddButton(restartPrompt, ComponentRestartNowButton_Click, "立即重启");
 
             ShutdownFailureOverlay = AddOverlay(ShellRootGrid, out StackPanel shutdownFailure);
             ShutdownFailureTitleText = AddText(shutdownFailure);
             ShutdownFailureMessageText = AddText(shutdownFailure);
-            AddButton(shutdownFailure, ShutdownFailureReturnButton_Click);
+            AddButton(shutdownFailure, ShutdownFailureReturnButton_Click, "返回");
 
             RecordingComponentDownloadOverlay = AddOverlay(ShellRootGrid, out StackPanel componentDownload);
             RecordingComponentDownloadTitleText = AddText(componentDownload);
             // The route combo box gets no selection handler here; each item's Tag names a
             // ComponentDownloadRoute, with Automatic first for the overlay's SelectedIndex 0.
             RecordingComponentDownloadRouteComboBox = AddComboBox(componentDownload);
-            RecordingComponentDownloadRouteComboBox.Items.Add(new ComboBoxItem { Tag = "Automatic" });
-            RecordingComponentDownloadRouteComboBox.Items.Add(new ComboBoxItem { Tag = "Line1" });
-            RecordingComponentDownloadRouteComboBox.Items.Add(new ComboBoxItem { Tag = "Line2" });
-            RecordingComponentDownloadRouteComboBox.Items.Add(new ComboBoxItem { Tag = "Line3" });
+            RecordingComponentDownloadRouteComboBox.Items.Add(new ComboBoxItem { Tag = "Automatic", Content = "自动" });
+            RecordingComponentDownloadRouteComboBox.Items.Add(new ComboBoxItem { Tag = "Line1", Content = "线路 1" });
+            RecordingComponentDownloadRouteComboBox.Items.Add(new ComboBoxItem { Tag = "Line2", Content = "线路 2" });
+            RecordingComponentDownloadRouteComboBox.Items.Add(new ComboBoxItem { Tag = "Line3", Content = "线路 3" });
             RecordingComponentDownloadStatusText = AddText(componentDownload);
             RecordingComponentDownloadSizeText = AddText(componentDownload);
             RecordingComponentDownloadSpeedText = AddText(componentDownload);
@@ -774,23 +782,23 @@ namespace TaltaTra
             EqFootstepPresetSaveOverlay = AddOverlay(ShellRootGrid, out StackPanel presetSave);
             // The two cancel buttons of the preset save dialog share
             // EqFootstepPresetSaveCancel_Click.
-            AddButton(presetSave, EqFootstepPresetSaveCancel_Click);
+            AddButton(presetSave, EqFootstepPresetSaveCancel_Click, "取消");
             EqFootstepPresetNameTextBox = AddTextBox(presetSave);
             EqFootstepPresetNameErrorText = AddText(presetSave);
-            AddButton(presetSave, EqFootstepPresetSaveCancel_Click);
-            AddButton(presetSave, EqFootstepPresetSaveConfirm_Click);
+            AddButton(presetSave, EqFootstepPresetSaveCancel_Click, "取消");
+            AddButton(presetSave, EqFootstepPresetSaveConfirm_Click, "保存");
 
             DispatchFailurePopup = AddOverlay(ShellRootGrid, out StackPanel dispatchFailure);
             DispatchFailureTitleText = AddText(dispatchFailure);
             DispatchFailureMessageText = AddText(dispatchFailure);
-            AddButton(dispatchFailure, DispatchFailureCloseButton_Click);
+            AddButton(dispatchFailure, DispatchFailureCloseButton_Click, "关闭");
 
             GameResolutionFailureOverlay = AddOverlay(ShellRootGrid, out StackPanel resolutionFailureHost);
             // The failure card sits in its own border inside the overlay body, and its close and
             // cancel buttons share GameResolutionFailureClose_Click.
             GameResolutionFailureCard = AddBorder(resolutionFailureHost, out StackPanel resolutionFailure);
             GameResolutionFailureTitleText = AddText(resolutionFailure);
-            GameResolutionFailureCloseButton = AddButton(resolutionFailure, GameResolutionFailureClose_Click);
+            GameResolutionFailureCloseButton = AddButton(resolutionFailure, GameResolutionFailureClose_Click, "关闭");
             GameResolutionFailureMessageText = AddText(resolutionFailure);
             GameResolutionInitializationHintText = AddText(resolutionFailure);
             GameResolutionInitializationProgressBar = AddTo(resolutionFailure, new ProgressBar());
@@ -801,8 +809,8 @@ namespace TaltaTra
             // Message and countdown texts sit above a restore button and a keep button.
             GameResolutionConfirmMessageText = AddText(resolutionConfirm);
             GameResolutionConfirmCountdownText = AddText(resolutionConfirm);
-            AddButton(resolutionConfirm, GameResolutionConfirmRestore_Click);
-            AddButton(resolutionConfirm, GameResolutionConfirmKeep_Click);
+            AddButton(resolutionConfirm, GameResolutionConfirmRestore_Click, "恢复原始显示设置");
+            AddButton(resolutionConfirm, GameResolutionConfirmKeep_Click, "保留设置");
 
             GameOptimizationResultOverlay = AddOverlay(ShellRootGrid, out StackPanel optimizationResultHost);
             GameOptimizationResultCard = AddBorder(optimizationResultHost, out StackPanel optimizationResult);
@@ -810,7 +818,7 @@ namespace TaltaTra
             GameOptimizationResultTitleText = AddText(optimizationResult);
             GameOptimizationResultMessageText = AddText(optimizationResult);
             GameOptimizationRestartNoticeText = AddText(optimizationResult);
-            AddButton(optimizationResult, GameOptimizationResultClose_Click);
+            AddButton(optimizationResult, GameOptimizationResultClose_Click, "关闭");
         }
 
         /// <summary>
@@ -829,9 +837,9 @@ namespace TaltaTra
         /// ButtonBase, which marks the bubbling MouseLeftButtonDown handled, so only the preview
         /// handler sees presses that land on the toggle.
         /// </summary>
-        private Border AddRecordingSettingCard(Panel parent, out StackPanel body)
+        private Border AddRecordingSettingCard(Panel parent, out StackPanel body, string? content = null)
         {
-            return AddCard(parent, RecordingSettingCard_PreviewMouseLeftButtonDown, RecordingSettingCard_MouseLeftButtonDown, out body);
+            return AddCard(parent, RecordingSettingCard_PreviewMouseLeftButtonDown, RecordingSettingCard_MouseLeftButtonDown, out body, content);
         }
 
         /// <summary>
@@ -907,9 +915,9 @@ namespace TaltaTra
         /// Radio buttons with no GroupName are exclusive among the children of one parent, so each
         /// body passed in forms its own group.
         /// </summary>
-        private RadioButton AddSubChoice(Panel parent)
+        private RadioButton AddSubChoice(Panel parent, object? content = null)
         {
-            RadioButton choice = AddTo(parent, new RadioButton());
+            RadioButton choice = AddTo(parent, new RadioButton { Content = content });
             choice.Checked += GameCompanionASubChoice_Checked;
             return choice;
         }
@@ -956,11 +964,12 @@ namespace TaltaTra
 
         /// <summary>
         /// The same handler is attached to Checked and Unchecked, so it runs on every change in
-        /// either direction; with null, nothing is attached.
+        /// either direction; with null, nothing is attached. content, like AddButton's, defaults to
+        /// null.
         /// </summary>
-        private static ToggleButton AddToggle(Panel parent, RoutedEventHandler? changed = null)
+        private static ToggleButton AddToggle(Panel parent, RoutedEventHandler? changed = null, object? content = null)
         {
-            ToggleButton toggle = AddTo(parent, new ToggleButton());
+            ToggleButton toggle = AddTo(parent, new ToggleButton { Content = content });
             if (changed != null)
             {
                 toggle.Checked += changed;
@@ -970,11 +979,12 @@ namespace TaltaTra
         }
 
         /// <summary>
-        /// Same wiring as AddToggle: one optional handler for both Checked and Unchecked.
+        /// Same wiring as AddToggle: one optional handler for both Checked and Unchecked, and an
+        /// optional content.
         /// </summary>
-        private static CheckBox AddCheckBox(Panel parent, RoutedEventHandler? changed = null)
+        private static CheckBox AddCheckBox(Panel parent, RoutedEventHandler? changed = null, object? content = null)
         {
-            CheckBox checkBox = AddTo(parent, new CheckBox());
+            CheckBox checkBox = AddTo(parent, new CheckBox { Content = content });
             if (changed != null)
             {
                 checkBox.Checked += changed;
@@ -1040,11 +1050,15 @@ namespace TaltaTra
 
         /// <summary>
         /// Both press handlers are optional; passing null skips that subscription, as the mode
-        /// cards do for the preview route.
+        /// cards do for the preview route. A content label, when given, is the body's first text.
         /// </summary>
-        private static Border AddCard(Panel parent, MouseButtonEventHandler? previewMouseDown, MouseButtonEventHandler? mouseDown, out StackPanel body)
+        private static Border AddCard(Panel parent, MouseButtonEventHandler? previewMouseDown, MouseButtonEventHandler? mouseDown, out StackPanel body, string? content = null)
         {
             Border card = AddBorder(parent, out body);
+            if (content != null)
+            {
+                AddText(body).Text = content;
+            }
             if (previewMouseDown != null)
             {
                 card.PreviewMouseLeftButtonDown += previewMouseDown;
