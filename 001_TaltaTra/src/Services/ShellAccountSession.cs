@@ -1305,8 +1305,8 @@ internal sealed partial class ShellAccountSession : IDisposable
     /// <summary>
     /// Runs one call at a time. It confirms the runtime identity, reads the binding hash and finds
     /// the requested component among installed ones. It uses a cached license when it is fresh,
-    /// otherwise issues one online and saves it, and falls back to the cached license until its
-    /// hard expiry if issuing fails.
+    /// otherwise issues one online, checks its bindings as the cache path does and saves it, and
+    /// falls back to the cached license until its hard expiry if issuing fails.
     /// </summary>
     public async Task<DeviceLicenseSessionContext> EnsureDeviceLicenseForComponentAsync(
         string componentId,
@@ -1364,8 +1364,10 @@ internal sealed partial class ShellAccountSession : IDisposable
                     runtime,
                     components,
                     cancellationToken).ConfigureAwait(false);
-                // Only the raw JSON is stored. It is parsed and verified again on every later
-                // load.
+                // A licence for another account, device, build or component set is refused before
+                // it is saved. Only the raw JSON is stored. It is parsed and verified again on every
+                // later load.
+                issued.ValidateBindings(accountId, deviceBindingHash, runtime, components);
                 await deviceLicenseStore.SaveAsync(new StoredDeviceLicense(issued.RawJson), cancellationToken)
                     .ConfigureAwait(false);
                 return Activate(issued, runtime, installedComponents, requested);

@@ -7,7 +7,8 @@
  * and on the device licence, where 401, 403 and 409 stay AuthenticationException and the rest
  * becomes DeviceLicenseException. Transport errors and timeouts propagate as HttpRequestException
  * and TaskCanceledException, except on the device licence, where they are DeviceLicenseException
- * Unavailable. A device licence is returned only after DeviceLicenseV1 has verified it.
+ * Unavailable. A device licence is returned only after DeviceLicenseV1 has verified it and its
+ * nonce is the one sent.
  */
 using System.Globalization;
 using System.Net;
@@ -170,7 +171,8 @@ internal sealed class ZenberexAuthenticationClient : IDisposable
 
     /// <summary>
     /// The reply body is the licence itself. It is parsed and verified against the production key
-    /// before it is returned, so a licence signed by any other key throws InvalidResponse.
+    /// before it is returned, so a licence signed by any other key, or one whose nonce isn't the one
+    /// this request sent, throws InvalidResponse.
     /// </summary>
     public async Task<DeviceLicenseV1> GetDeviceLicenseAsync(
         string accessToken,
@@ -180,6 +182,7 @@ internal sealed class ZenberexAuthenticationClient : IDisposable
         IReadOnlyList<DeviceLicenseComponentV1> components,
         CancellationToken cancellationToken)
     {
+        var nonce = CreateNonce();
         var body = new DeviceLicenseIssueRequestV1(
             1,
             deviceBindingHash,
@@ -188,7 +191,7 @@ internal sealed class ZenberexAuthenticationClient : IDisposable
             runtime.ShellExeSha256,
             runtime.ShellMainDllSha256,
             components,
-            CreateNonce(),
+            nonce,
             versionCredential);
         using var request = CreateRequest(HttpMethod.Post, "v1/device-licenses", accessToken, body);
         HttpResponseMessage sent;
@@ -228,7 +231,9 @@ internal sealed class ZenberexAuthenticationClient : IDisposable
                 GetRetryAfter(response));
         }
         var rawJson = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
-        return DeviceLicenseV1.ParseAndVerify(rawJson, DateTimeOffset.UtcNow);
+        var license = DeviceLicenseV1.ParseAndVerify(rawJson, DateTimeOffset.UtcNow);
+        return string.Equals(license.Nonce, nonce, StringComparison.Ordinal) ? license : throw new DeviceLicenseException(
+            DeviceLicenseFailureKind.InvalidResponse, "服务器返回的设备授权无效。", "invalid_license_response");
     }
 
     public void Dispose()
