@@ -1409,7 +1409,8 @@ internal sealed partial class ShellAccountSession : IDisposable
 
     /// <summary>
     /// Obtains the shell version credential first and requests the license with the account's
-    /// access token, carrying the credential in the request. Unauthorized maps to AccessTokenExpired. Forbidden with HTTP 409 maps to
+    /// access token, refreshed first when 30 seconds or less remain as the payment helpers do,
+    /// carrying the credential in the request. Unauthorized maps to AccessTokenExpired. Forbidden with HTTP 409 maps to
     /// DeviceBindingRejected, and any other Forbidden maps to NoVipMembership.
     /// </summary>
     private async Task<DeviceLicenseV1> IssueOnlineDeviceLicenseAsync(
@@ -1434,6 +1435,10 @@ internal sealed partial class ShellAccountSession : IDisposable
         try
         {
             var tokens = await tokenStore.LoadAsync(cancellationToken).ConfigureAwait(false);
+            if (tokens is not null && tokens.AccessTokenExpiresAt <= DateTimeOffset.UtcNow.AddSeconds(30))
+            {
+                tokens = await RefreshAndPersistAsync(tokens.RefreshToken, cancellationToken).ConfigureAwait(false);
+            }
             return await authenticationClient.GetDeviceLicenseAsync(
                 tokens?.AccessToken ?? string.Empty,
                 localCredential,
