@@ -220,14 +220,16 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Checks the three packages in a fixed order and skips any without a staged update; one
-    /// package's failure is logged and the rest still run.
+    /// Checks the four packages in a fixed order and skips any without a staged update; one
+    /// package's failure is logged and the rest still run. The System package is staged because its
+    /// folder is in use while the app runs; this runs before App loads anything from that folder.
     /// </summary>
     private static void ApplyPendingComponentUpdatesBeforeUiStartup()
     {
         foreach (var definition in new[]
         {
             ComponentPackageDefinition.Recording,
+            ComponentPackageDefinition.System,
             ComponentPackageDefinition.Desktop,
             ComponentPackageDefinition.Game
         })
