@@ -143,6 +143,28 @@ public sealed class ComponentPackageTests : IDisposable
         Assert.Null(await manager.ApplyPendingUpdateIfPresentAsync(CancellationToken.None));
     }
 
+    [Fact]
+    public async Task DirectInstall_DropsTheStagedUpdateSoTheStartInstallsNothingOlder()
+    {
+        InstallLegacy("1.0.0");
+        Serve("1.2.0");
+        var package = Path.Combine(root, "staged.zip");
+        File.WriteAllBytes(package, zip);
+        PendingComponentUpdateStore.Stage(AppRoot, "system-companion", package, catalog["系统伴侣"]);
+        Serve("1.3.0");
+        using var manager = CreateManager();
+
+        var installed = await manager.DownloadAndInstallIfAllowedAsync(
+            await manager.FetchManifestAsync(CancellationToken.None), ComponentDownloadRoute.Automatic, new Progress<ComponentDownloadProgress>(), CancellationToken.None);
+        var staged = await manager.ApplyPendingUpdateIfPresentAsync(CancellationToken.None);
+
+        // Sealing needs DPAPI (see AssertInstalledOrRolledBack): elsewhere the direct install fails
+        // and the stage it leaves is tried at start instead.
+        Assert.Equal(OperatingSystem.IsWindows() ? ComponentDownloadOutcome.Installed : ComponentDownloadOutcome.Failed, installed.Outcome);
+        Assert.Equal(OperatingSystem.IsWindows(), staged is null);
+        Assert.Equal(OperatingSystem.IsWindows() ? "1.3.0" : "1.0.0", manager.ReadLocalVersion());
+    }
+
     [Theory]
     [InlineData("999.0.0", true)]
     [InlineData("0.0.1", false)]

@@ -6,7 +6,8 @@
  * (mirrors, resume, SHA-256), extracts the zip beside the component folder, swaps it in and seals
  * it; a failure puts the previous folder and receipt back. When the installed folder is in use,
  * the checked package is staged with PendingComponentUpdateStore and App installs it with
- * ApplyPendingUpdateIfPresentAsync at the next start, before any component loads.
+ * ApplyPendingUpdateIfPresentAsync at the next start, before any component loads. A direct install
+ * that succeeds drops any staged package, so an older one is not installed over it.
  */
 using System.IO.Compression;
 using System.Net.Http;
@@ -228,6 +229,7 @@ internal class ComponentPackageManager : IDisposable
                 if (await InstallPackageAsync(packagePath, manifest, cancellationToken).ConfigureAwait(false))
                 {
                     DeleteDownload(packagePath);
+                    PendingComponentUpdateStore.Clear(baseDirectory, Definition.Slug);
                     return new ComponentDownloadResult(ComponentDownloadOutcome.Installed,
                         Definition.DisplayName + "安装完成。", download.SourceName);
                 }
