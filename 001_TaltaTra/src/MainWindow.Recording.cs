@@ -1,8 +1,9 @@
 /*
  * Recording page members the other recording partials call: a setting switched from the page,
- * its switch dialog or the home page, and the global recording hotkeys. A setting first goes to
- * the mode component when it needs to, then to the paired toggles, the settings file and the
- * bridge, and may start a scan. The hotkeys (Alt+K, Alt+J, Alt+S by default) are registered
+ * its switch dialog or the home page, and the global recording hotkeys. Auto-record or
+ * auto-cleanup turned on first passes the membership check. A setting first goes to the mode
+ * component when it needs to, then to the paired toggles, the settings file and the bridge, and
+ * may start a scan. The hotkeys (Alt+K, Alt+J, Alt+S by default) are registered
  * against this window's handle, one id per distinct key combination, and WM_HOTKEY on the window's
  * hook turns an id back into the recording actions stored for it. Hotkey text is written as
  * "Ctrl+Alt+Shift+Key" and parsed back into RegisterHotKey modifiers and a WPF key.
@@ -16,14 +17,20 @@ namespace TaltaTra;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Returns false, with the toggles unchanged, when the mode component refused the change or
-    /// could not be loaded. Otherwise the toggles take the new state, the page is read back,
-    /// saved and pushed to the bridge, and a change that affects game detection triggers a scan
-    /// while auto-record is on.
+    /// Returns false, with the toggles unchanged, when auto_record or auto_cleanup is turned on
+    /// without the membership the home rows check for them (turning either off stays free), or
+    /// when the mode component refused the change or could not be loaded. Otherwise the toggles
+    /// take the new state, the page is read back, saved and pushed to the bridge, and a change
+    /// that affects game detection triggers a scan while auto-record is on.
     /// </summary>
     private async Task<bool> SetRecordingSettingAsync(string settingId, bool desired, string source)
     {
         AppendRecordingDiagnostic($"SetRecordingSetting; id={settingId}; value={desired}; source={source}");
+        if (desired && settingId is "auto_record" or "auto_cleanup" && !await EnsureShellFeatureAccessAsync(showAccessWindow: true))
+        {
+            return false;
+        }
+
         // The component call compares the toggles' current state with the desired one, so it runs
         // before the toggles change.
         if (!await ApplyRecordingSettingComponentAsync(settingId, desired))
