@@ -2,8 +2,8 @@
  * Stands in for the maker's ZENBEREX.SystemCompanion.Runtime assembly, which can't be had (built into
  * the one stand-in assembly, like every file here). It is no system optimiser: the plugin starts and
  * hands out a session that keeps the settings it is asked to save (in memory, for the life of the
- * process), finds nothing to optimise or clean, cleans nothing and says so, and reads no system
- * status.
+ * process), fails its scans for things to optimise or clean as unavailable (NotSupportedException),
+ * cleans nothing and says so, and reads no system status.
  */
 using System;
 using System.Collections.Generic;
@@ -80,10 +80,10 @@ internal sealed class StandInHostSession : ISystemCompanionHostSessionV1
     }
 
     public Task<IReadOnlyList<BackgroundSetting>> ScanBackgroundAsync(CancellationToken cancellationToken) =>
-        Task.FromResult<IReadOnlyList<BackgroundSetting>>(Array.Empty<BackgroundSetting>());
+        Task.FromException<IReadOnlyList<BackgroundSetting>>(new NotSupportedException("系统伴侣扫描组件不可用，未扫描任何项目。"));
 
     public Task<IReadOnlyList<CacheCleanupItem>> ScanCacheCleanupAsync(CancellationToken cancellationToken) =>
-        Task.FromResult<IReadOnlyList<CacheCleanupItem>>(Array.Empty<CacheCleanupItem>());
+        Task.FromException<IReadOnlyList<CacheCleanupItem>>(new NotSupportedException("系统伴侣扫描组件不可用，未扫描任何项目。"));
 
     public Task ShutdownAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 
