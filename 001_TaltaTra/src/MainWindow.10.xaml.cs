@@ -585,12 +585,13 @@ public partial class MainWindow
         // When sourceName equals the system companion title, the system nav button is highlighted;
         // any other name highlights the desktop nav button.
         SetActiveNav(sourceName == "系统伴侣" ? SystemNavButton : DesktopNavButton);
-        // The module state text shows only whether the desktop bridge has been loaded in this
-        // session.
+        // The module state text shows whether the desktop bridge is loaded until the load queued
+        // below reports the component as loaded, missing or failed.
         ModuleStateText.Text = desktopBeautyBridge == null
             ? "组件未加载"
             : "组件已载入";
         PageSubtitleText.Text = string.Empty;
+        QueueDesktopBeautyPageRefresh();
     }
 
     private void GameCompanionButton_Click(object sender, RoutedEventArgs e)
