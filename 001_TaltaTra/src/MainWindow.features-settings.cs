@@ -24,8 +24,8 @@ public partial class MainWindow
 {
     /// <summary>
     /// Both Checked and Unchecked are subscribed, so a change in either direction is saved. The
-    /// master Windows UI toggle goes to the generic save handler here, and its sub-toggles go to
-    /// WindowsUiSubToggle_Changed.
+    /// master Windows UI toggle goes to WindowsUiTotalToggle_Changed, which sets its sub-toggles,
+    /// and its sub-toggles go to WindowsUiSubToggle_Changed.
     /// </summary>
     private void AttachFeatureSelectionHandlers()
     {
@@ -37,8 +37,8 @@ public partial class MainWindow
         ClockFeatureToggle.Unchecked += FeatureSelectionToggle_Changed;
         PetFeatureToggle.Checked += FeatureSelectionToggle_Changed;
         PetFeatureToggle.Unchecked += FeatureSelectionToggle_Changed;
-        WindowsUiFeatureToggle.Checked += FeatureSelectionToggle_Changed;
-        WindowsUiFeatureToggle.Unchecked += FeatureSelectionToggle_Changed;
+        WindowsUiFeatureToggle.Checked += WindowsUiTotalToggle_Changed;
+        WindowsUiFeatureToggle.Unchecked += WindowsUiTotalToggle_Changed;
         WindowsUiHideDesktopToggle.Checked += WindowsUiSubToggle_Changed;
         WindowsUiHideDesktopToggle.Unchecked += WindowsUiSubToggle_Changed;
         WindowsUiTaskbarEffectToggle.Checked += WindowsUiSubToggle_Changed;
