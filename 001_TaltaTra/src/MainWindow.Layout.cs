@@ -191,14 +191,15 @@ namespace TaltaTra
 
         /// <summary>
         /// The host container sits inside the pending border, the system page that the page
-        /// handlers show and collapse; the unavailable message and its download button sit inside
-        /// the host container.
+        /// handlers show and collapse; the unavailable message and its download button sit beside
+        /// the host container in one cell, so clearing the host leaves them in place.
         /// </summary>
         private void BuildSystemCompanionContent(Panel pageHost)
         {
-            SystemCompanionHostContainer = new Grid();
-            SystemCompanionPendingContent = AddTo(pageHost, new Border { Child = SystemCompanionHostContainer });
-            SystemCompanionUnavailablePanel = AddStack(SystemCompanionHostContainer);
+            Grid systemPage = new Grid();
+            SystemCompanionPendingContent = AddTo(pageHost, new Border { Child = systemPage });
+            SystemCompanionHostContainer = AddTo(systemPage, new Grid());
+            SystemCompanionUnavailablePanel = AddStack(systemPage);
             SystemCompanionUnavailableTitleText = AddText(SystemCompanionUnavailablePanel);
             SystemCompanionUnavailableStatusText = AddText(SystemCompanionUnavailablePanel);
             SystemCompanionUnavailableActionButton = AddButton(SystemCompanionUnavailablePanel, SystemCompanionDownloadButton_Click);
