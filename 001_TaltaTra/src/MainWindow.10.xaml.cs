@@ -981,12 +981,14 @@ public partial class MainWindow
 
     /// <summary>
     /// Opening home from the sidebar also redraws its status rows; the start-up landing leaves that
-    /// to the end of start-up.
+    /// to the end of start-up. It also offers the daily promotion, which start-up skips while
+    /// another page shows first.
     /// </summary>
     private void HomeButton_Click(object sender, RoutedEventArgs e)
     {
         ShowClassicHomeContent();
         _ = RefreshHomeStatusAsync();
+        TryShowDailyDouyinRewardPromotion();
     }
 
     /// <summary>
