@@ -769,6 +769,8 @@ namespace TaltaTra
         /// </summary>
         private async void RecordingSaveModeCard_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            // Marked handled before the await, so the bubbling press does not switch the mode back.
+            e.Handled = true;
             var toggle = recordingSettings.HighlightRecordingEnabled
                 ? RecordingOrdinaryRecordingToggle
                 : RecordingHighlightRecordingToggle;
@@ -787,8 +789,6 @@ namespace TaltaTra
                     ShowDispatchFailurePopup("设置无法保存", ex.Message);
                 }
             }
-
-            e.Handled = true;
         }
     }
 }
