@@ -53,10 +53,11 @@ public partial class MainWindow
             return;
         }
 
-        // The button stays disabled with the busy caption while action runs; this method never
-        // restores it.
+        // The button stays disabled with the busy caption while action runs, as home refreshes
+        // pass over a running row; the refresh at the end restores it.
         source.IsEnabled = false;
         source.Content = "启用中...";
+        homeActionsRunning.Add(source);
 
         try
         {
@@ -66,6 +67,7 @@ public partial class MainWindow
         {
             // Runs whether action finishes, returns early after a failed component check, or
             // throws, so home status is redrawn in every case.
+            homeActionsRunning.Remove(source);
             await RefreshHomeStatusAsync();
         }
     }
@@ -222,6 +224,7 @@ public partial class MainWindow
 
         source.IsEnabled = false;
         source.Content = "优化中...";
+        homeActionsRunning.Add(source);
 
         try
         {
@@ -232,6 +235,7 @@ public partial class MainWindow
         }
         finally
         {
+            homeActionsRunning.Remove(source);
             await RefreshHomeStatusAsync();
         }
     }
@@ -255,6 +259,7 @@ public partial class MainWindow
         Button button = (Button)sender;
         button.IsEnabled = false;
         button.Content = "优化中...";
+        homeActionsRunning.Add(button);
 
         try
         {
@@ -275,6 +280,7 @@ public partial class MainWindow
         }
         finally
         {
+            homeActionsRunning.Remove(button);
             await RefreshHomeStatusAsync();
         }
     }
@@ -1013,10 +1019,10 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Redraws the nine home rows. A switch row reads 已启用 with its button disabled once its
-    /// feature is on, and 未启用 with the button available otherwise; the two optimisation rows
-    /// are one-shot actions, available while their component is installed. The FREE and VIP gates
-    /// stay in the rows' click handlers.
+    /// Redraws the nine home rows, leaving a row whose action is running as its handler set it. A
+    /// switch row reads 已启用 with its button disabled once its feature is on, and 未启用 with the
+    /// button available otherwise; the two optimisation rows are one-shot actions, available while
+    /// their component is installed. The FREE and VIP gates stay in the rows' click handlers.
     /// </summary>
     private async Task RefreshHomeStatusAsync()
     {
@@ -1063,15 +1069,17 @@ public partial class MainWindow
         }
     }
 
-    private static void SetHomeFeatureStatus(Button button, TextBlock statusText, bool enabled)
+    private void SetHomeFeatureStatus(Button button, TextBlock statusText, bool enabled)
     {
+        if (homeActionsRunning.Contains(button)) return;
         statusText.Text = enabled ? "已启用" : "未启用";
         button.Content = enabled ? "已启用" : "一键启用";
         button.IsEnabled = !enabled;
     }
 
-    private static void SetHomeActionStatus(Button button, TextBlock statusText, bool installed)
+    private void SetHomeActionStatus(Button button, TextBlock statusText, bool installed)
     {
+        if (homeActionsRunning.Contains(button)) return;
         statusText.Text = installed ? "可一键优化" : "组件未安装";
         button.Content = "一键优化";
         button.IsEnabled = true;

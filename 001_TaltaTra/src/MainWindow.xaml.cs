@@ -258,6 +258,11 @@ public partial class MainWindow : WpfWindow
     private bool syncingGameCompanionAStatus;
     private bool homeStatusRefreshRunning;
     private bool homeStatusRefreshPending;
+    /// <summary>
+    /// Home row buttons whose action is running; home refreshes leave these rows as their handler
+    /// set them.
+    /// </summary>
+    private readonly HashSet<WpfButton> homeActionsRunning = new();
     private bool startupAutomationRunning;
     private Task<bool>? desktopBeautyStartupApplyTask;
     private bool desktopBeautyStartupStartedEarly;
