@@ -16,6 +16,7 @@ using System.Runtime.Loader;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;
+using TaltaTra.Services.ComponentDownloads;
 
 namespace TaltaTra;
 
@@ -60,7 +61,8 @@ internal static class GameFilterOptionalRuntime
     /// <summary>
     /// Creates the component's workspace element and its session and joins them through
     /// GameFilterOptionalModule, which attaches the session to the workspace. Every failure,
-    /// missing files included, comes back as false with a message for the unavailable panel.
+    /// missing files included, comes back as false with a message for the unavailable panel; a
+    /// damaged component's message leads with the incomplete-files text, so repair is offered.
     /// </summary>
     internal static bool TryCreateModule(string directory, out GameFilterOptionalModule module, out string error)
     {
@@ -74,26 +76,25 @@ internal static class GameFilterOptionalRuntime
 
         try
         {
-            module = CreateModule(directory);
+            module = CreateModule(
+                LoadComponentAssembly(directory, WorkspaceAssemblyName).GetType(WorkspaceTypeName, throwOnError: true)!,
+                LoadComponentAssembly(directory, SessionAssemblyName).GetType(SessionTypeName, throwOnError: true)!);
             return true;
         }
         catch (Exception exception)
         {
-            error = Unwrap(exception).Message;
+            error = (ComponentRepairFailureClassifier.IsRepairable(exception) ? "iCC滤镜组件文件不完整。" : string.Empty) + Unwrap(exception).Message;
             return false;
         }
     }
 
     /// <summary>
-    /// Kept apart from the file check, so WPF is loaded only once the component is there.
+    /// Kept apart from the file check and the assembly loads, so WPF is loaded only once the
+    /// component's assemblies have loaded.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static GameFilterOptionalModule CreateModule(string directory)
+    private static GameFilterOptionalModule CreateModule(Type workspaceType, Type sessionType)
     {
-        var workspaceType = LoadComponentAssembly(directory, WorkspaceAssemblyName)
-            .GetType(WorkspaceTypeName, throwOnError: true)!;
-        var sessionType = LoadComponentAssembly(directory, SessionAssemblyName)
-            .GetType(SessionTypeName, throwOnError: true)!;
         var workspace = Activator.CreateInstance(workspaceType) as FrameworkElement
             ?? throw new InvalidOperationException("iCC滤镜工作区类型无效。");
         var session = Activator.CreateInstance(sessionType)

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using TaltaTra.Services;
+using TaltaTra.Services.ComponentDownloads;
 using Xunit;
 
 namespace TaltaTra.Tests;
@@ -33,6 +34,17 @@ public sealed class GameCompanionTests : IDisposable
         Assert.Null(module);
         Assert.Equal("iCC滤镜组件文件不完整。", error);
         Assert.False(GameFilterOptionalRuntime.ComponentFilesExist);
+    }
+
+    [Fact]
+    public void GameFilterRuntime_WithABrokenAssembly_OffersRepair()
+    {
+        File.WriteAllText(Path.Combine(root, "ZENBEREX.Filter.Plugin.dll"), "garbage");
+        File.WriteAllText(Path.Combine(root, "ZENBEREX.Filter.Components.dll"), "garbage");
+
+        Assert.False(GameFilterOptionalRuntime.TryCreateModule(root, out var module, out var error));
+        Assert.Null(module);
+        Assert.True(ComponentRepairFailureClassifier.IsRepairable(error));
     }
 
     [Fact]
