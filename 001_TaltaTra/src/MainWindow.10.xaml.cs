@@ -53,10 +53,11 @@ public partial class MainWindow
             return;
         }
 
-        // The button stays disabled with the busy caption while action runs; this method never
-        // restores it.
+        // The button stays disabled with the busy caption while action runs, as home refreshes
+        // pass over a running row; the refresh at the end restores it.
         source.IsEnabled = false;
         source.Content = "启用中...";
+        homeActionsRunning.Add(source);
 
         try
         {
@@ -66,6 +67,7 @@ public partial class MainWindow
         {
             // Runs whether action finishes, returns early after a failed component check, or
             // throws, so home status is redrawn in every case.
+            homeActionsRunning.Remove(source);
             await RefreshHomeStatusAsync();
         }
     }
@@ -222,6 +224,7 @@ public partial class MainWindow
 
         source.IsEnabled = false;
         source.Content = "优化中...";
+        homeActionsRunning.Add(source);
 
         try
         {
@@ -232,6 +235,7 @@ public partial class MainWindow
         }
         finally
         {
+            homeActionsRunning.Remove(source);
             await RefreshHomeStatusAsync();
         }
     }
@@ -255,6 +259,7 @@ public partial class MainWindow
         Button button = (Button)sender;
         button.IsEnabled = false;
         button.Content = "优化中...";
+        homeActionsRunning.Add(button);
 
         try
         {
@@ -275,6 +280,7 @@ public partial class MainWindow
         }
         finally
         {
+            homeActionsRunning.Remove(button);
             await RefreshHomeStatusAsync();
         }
     }
@@ -585,12 +591,13 @@ public partial class MainWindow
         // When sourceName equals the system companion title, the system nav button is highlighted;
         // any other name highlights the desktop nav button.
         SetActiveNav(sourceName == "系统伴侣" ? SystemNavButton : DesktopNavButton);
-        // The module state text shows only whether the desktop bridge has been loaded in this
-        // session.
+        // The module state text shows whether the desktop bridge is loaded until the load queued
+        // below reports the component as loaded, missing or failed.
         ModuleStateText.Text = desktopBeautyBridge == null
             ? "组件未加载"
             : "组件已载入";
         PageSubtitleText.Text = string.Empty;
+        QueueDesktopBeautyPageRefresh();
     }
 
     private void GameCompanionButton_Click(object sender, RoutedEventArgs e)
@@ -980,12 +987,14 @@ public partial class MainWindow
 
     /// <summary>
     /// Opening home from the sidebar also redraws its status rows; the start-up landing leaves that
-    /// to the end of start-up.
+    /// to the end of start-up. It also offers the daily promotion, which start-up skips while
+    /// another page shows first.
     /// </summary>
     private void HomeButton_Click(object sender, RoutedEventArgs e)
     {
         ShowClassicHomeContent();
         _ = RefreshHomeStatusAsync();
+        TryShowDailyDouyinRewardPromotion();
     }
 
     /// <summary>
@@ -1010,10 +1019,10 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Redraws the nine home rows. A switch row reads 已启用 with its button disabled once its
-    /// feature is on, and 未启用 with the button available otherwise; the two optimisation rows
-    /// are one-shot actions, available while their component is installed. The FREE and VIP gates
-    /// stay in the rows' click handlers.
+    /// Redraws the nine home rows, leaving a row whose action is running as its handler set it. A
+    /// switch row reads 已启用 with its button disabled once its feature is on, and 未启用 with the
+    /// button available otherwise; the two optimisation rows are one-shot actions, available while
+    /// their component is installed. The FREE and VIP gates stay in the rows' click handlers.
     /// </summary>
     private async Task RefreshHomeStatusAsync()
     {
@@ -1060,15 +1069,17 @@ public partial class MainWindow
         }
     }
 
-    private static void SetHomeFeatureStatus(Button button, TextBlock statusText, bool enabled)
+    private void SetHomeFeatureStatus(Button button, TextBlock statusText, bool enabled)
     {
+        if (homeActionsRunning.Contains(button)) return;
         statusText.Text = enabled ? "已启用" : "未启用";
         button.Content = enabled ? "已启用" : "一键启用";
         button.IsEnabled = !enabled;
     }
 
-    private static void SetHomeActionStatus(Button button, TextBlock statusText, bool installed)
+    private void SetHomeActionStatus(Button button, TextBlock statusText, bool installed)
     {
+        if (homeActionsRunning.Contains(button)) return;
         statusText.Text = installed ? "可一键优化" : "组件未安装";
         button.Content = "一键优化";
         button.IsEnabled = true;
