@@ -428,7 +428,20 @@ public partial class MainWindow
         gameResolutionConfirmAccepted = true;
         gameResolutionConfirmTimer.Stop();
         GameResolutionConfirmOverlay.Visibility = Visibility.Collapsed;
-        var result = await RunDisplayHelperAsync("confirm-valorant-true-stretch");
+        DisplayHelperShellResult result;
+        try
+        {
+            result = await RunDisplayHelperAsync("confirm-valorant-true-stretch");
+        }
+        catch (Exception ex) when (showFailurePopup)
+        {
+            var errorMessage = $"保留真实拉伸设置异常：{ex.Message}";
+            GameResolutionSupportText.Text = errorMessage;
+            PageSubtitleText.Text = errorMessage;
+            ShowGameResolutionConfirm(errorMessage);
+            return false;
+        }
+
         UpdateGameDisplayInfoBar(result);
         // This call is not awaited, so its exceptions are not observed here and its result may
         // arrive after the status texts below are written.
