@@ -704,14 +704,21 @@ namespace TaltaTra
             RegisterRecordingHotkeys(true);
             RegisterSecondaryResolutionHotkey(false);
             RegisterSecondaryResolutionRestoreHotkey(false);
+            e.Handled = true;
             if (recordingBridge != null)
             {
-                recordingBridge.ApplySettings(recordingSettings);
-                await recordingBridge.ApplyHotkeySettingsAsync(recordingSettings);
+                try
+                {
+                    recordingBridge.ApplySettings(recordingSettings);
+                    await recordingBridge.ApplyHotkeySettingsAsync(recordingSettings);
+                }
+                catch (Exception ex)
+                {
+                    ShowDispatchFailurePopup("热键设置失败", ex.Message);
+                }
             }
             RefreshRecordingSwitchSettingsDialog();
             PageSubtitleText.Text = "快捷键已保存";
-            e.Handled = true;
         }
 
         private void SyncRecordingHotkeyTextBoxes()
