@@ -218,6 +218,7 @@ public partial class MainWindow
             // The dedicated lists are not filtered by kind, so every returned device is shown.
             PopulateRecordingAudioDeviceComboBox(RecordingSystemAudioDeviceComboBox, outputs, recordingSettings.SystemAudioDeviceId, recordingSettings.SystemAudioDeviceName, "默认输出设备");
             PopulateRecordingAudioDeviceComboBox(RecordingMicrophoneDeviceComboBox, inputs, recordingSettings.MicrophoneDeviceId, recordingSettings.MicrophoneDeviceName, "默认输入设备");
+            ((System.Windows.Controls.ComboBoxItem)RecordingMicrophoneDeviceComboBox.Items[0]).Tag = "default-input";
         }
         catch (MissingMethodException)
         {
