@@ -385,7 +385,7 @@ public partial class MainWindow : Window
                 AddSelected(batch, selectedFeatures, "taskbar-transparent");
                 AddSelected(batch, selectedFeatures, "taskbar-auto-hide");
                 // 窗口按钮取消派生出空批次，绝不能回退成整个 Windows-UI 总项。
-                return batch.Count > 0 ? [.. batch] : ["taskbar-transparent"];
+                return [.. batch];
             }
 
             if (normalized == "close-all-beauty")
