@@ -336,18 +336,30 @@ public partial class MainWindow : Window
         }
         EqFootstepEnableButton.IsEnabled = false;
         EqFootstepStatusText.Text = "正在启用 EQ 脚步增强...";
-        var applyResult = await ApplyEqFootstepWithDriverAsync();
-        ApplyEqFootstepStateToUi(applyResult);
-        EqFootstepStatusText.Text = BuildEqFootstepApplyMessage(applyResult);
-        PageSubtitleText.Text = EqFootstepStatusText.Text;
-        bool success = IsEqFootstepRunning(applyResult);
-        // The process timer follows whether the core is actually running after the apply, not just
-        // whether the call returned.
-        UpdateEqFootstepProcessTimer(success);
-        // The button is re-enabled from eqFootstepCoreEnabled as it stands once the apply result
-        // has been shown.
-        EqFootstepEnableButton.IsEnabled = !eqFootstepCoreEnabled;
-        return success;
+        try
+        {
+            var applyResult = await ApplyEqFootstepWithDriverAsync();
+            ApplyEqFootstepStateToUi(applyResult);
+            EqFootstepStatusText.Text = BuildEqFootstepApplyMessage(applyResult);
+            PageSubtitleText.Text = EqFootstepStatusText.Text;
+            bool success = IsEqFootstepRunning(applyResult);
+            // The process timer follows whether the core is actually running after the apply, not just
+            // whether the call returned.
+            UpdateEqFootstepProcessTimer(success);
+            return success;
+        }
+        catch (Exception ex)
+        {
+            EqFootstepStatusText.Text = "EQ 开启失败：" + ex.Message;
+            PageSubtitleText.Text = EqFootstepStatusText.Text;
+            return false;
+        }
+        finally
+        {
+            // The button is re-enabled from eqFootstepCoreEnabled as it stands once the apply has
+            // finished or failed.
+            EqFootstepEnableButton.IsEnabled = !eqFootstepCoreEnabled;
+        }
     }
 
     private async void EqFootstepRestoreButton_Click(object sender, RoutedEventArgs e)
