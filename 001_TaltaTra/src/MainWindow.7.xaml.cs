@@ -84,6 +84,8 @@ public partial class MainWindow
                 }
 
                 process.Start();
+                var stdoutTask = process.StandardOutput.ReadToEndAsync();
+                var stderrTask = process.StandardError.ReadToEndAsync();
                 // Math.Max gives the wait a floor of 1000 ms; a 300 ms timeout, for example, still
                 // waits 1000 ms before the process tree is killed.
                 if (!process.WaitForExit((int)Math.Max(1000, timeout.TotalMilliseconds)))
@@ -101,8 +103,8 @@ public partial class MainWindow
                     return new EqFootstepShellResult { Success = false, Ready = false, Error = "EQ_HELPER_TIMEOUT", Backend = "FxSoundCoreEmbedded" };
                 }
 
-                var stdout = process.StandardOutput.ReadToEnd();
-                var stderr = process.StandardError.ReadToEnd();
+                var stdout = stdoutTask.GetAwaiter().GetResult();
+                var stderr = stderrTask.GetAwaiter().GetResult();
                 var result = JsonSerializer.Deserialize<EqFootstepShellResult>(stdout, new JsonSerializerOptions
                 {
                     PropertyNameCaseInsensitive = true,
