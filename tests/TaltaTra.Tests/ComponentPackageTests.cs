@@ -43,6 +43,17 @@ public sealed class ComponentPackageTests : IDisposable
     }
 
     [Fact]
+    public async Task Check_ReadsAVersionFileWhoseProtocolIsNotANumber()
+    {
+        InstallLegacy("1.5.0");
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(ComponentFile)!, "version.json"), "{\"版本\":\"1.5.0\",\"protocol_min\":\"2\"}");
+        Serve("1.5.0");
+        using var manager = CreateManager();
+
+        Assert.True(manager.IsCurrent(await manager.FetchManifestAsync(CancellationToken.None)));
+    }
+
+    [Fact]
     public async Task DownloadAndInstall_ReplacesThePackageAndSealsIt()
     {
         InstallLegacy("1.0.0");

@@ -127,7 +127,8 @@ internal static class ComponentIdentityReader
         {
             // A fractional or out-of-range number such as 3.5 falls through to the next name, and
             // the result is 0 when no name matches.
-            if (root.TryGetProperty(name, out var value) && value.TryGetInt32(out var result))
+            if (root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number
+                && value.TryGetInt32(out var result))
                 return result;
         }
 
