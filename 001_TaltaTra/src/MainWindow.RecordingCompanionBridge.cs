@@ -1,5 +1,5 @@
 /*
- * The second half of RecordingCompanionBridge (MainWindow.20.xaml.cs): the component handle, the
+ * The second half of RecordingCompanionBridge (MainWindow.RecordingCompanionLoader.cs): the component handle, the
  * reflection helpers its late-bound calls go through, the assembly resolver for the component
  * folders, and Dispose. Arguments are matched to a component method by name and count, each
  * argument converted to the parameter's type; a method that cannot take them is "missing", so the
