@@ -29,8 +29,6 @@ using System.Windows.Media;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using System.Net.Http;
-using draw = System.Drawing;
-using code = System.CodeDom;
 using Microsoft.Win32;
 using TaltaTra.Services;
 using TaltaTra.Services.ComponentDownloads;
