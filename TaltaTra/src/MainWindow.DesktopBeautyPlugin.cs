@@ -17,7 +17,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using WpfMessageBox = System.Windows.MessageBox;
 using WinFormsApplication = System.Windows.Forms.Application;
-using WinFormsOpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Threading.Channels;
