@@ -93,9 +93,9 @@ public partial class MainWindow : WpfWindow
     private readonly ShellUiSettings shellUiSettings = ShellUiSettingsStore.Load();
     private readonly SemaphoreSlim eqFootstepOperationGate = new(1, 1);
     /// <summary>
-    /// Holds the latest output id, band count and balance per key, using ordinal key comparison.
+    /// Holds the latest command, band index and value per key, using ordinal key comparison.
     /// </summary>
-    private readonly Dictionary<string, (string OutputId, int Bands, double Balance)> eqFootstepPendingControlUpdates = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (string Command, int Index, double Value)> eqFootstepPendingControlUpdates = new(StringComparer.Ordinal);
     /// <summary>
     /// Starts true, so control events raised while the window is still initialising are suppressed.
     /// </summary>

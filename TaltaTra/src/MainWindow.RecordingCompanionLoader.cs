@@ -201,7 +201,7 @@ namespace TaltaTra
                 // recording and game-recognition folders are only registered with the resolver,
                 // never loaded as entry components here.
                 var root = Path.Combine(appBaseDirectory, "玩家伴侣录制伴侣组件");
-                var withoutComponentRoot = Path.Combine(root, "核心录像", "ggon录制伴侣核心组件");
+                var recordingCoreRoot = Path.Combine(root, "核心录像", "ggon录制伴侣核心组件");
                 var otherComponentRoot = Path.Combine(root, "其他组件");
                 var modeRoot = Path.Combine(otherComponentRoot, "ggon录制模式核心组件");
                 var recognitionRoot = Path.Combine(otherComponentRoot, "ggon游戏识别核心组件");
@@ -216,7 +216,7 @@ namespace TaltaTra
                 RegisterResolver(new[]
                 {
                     root,
-                    withoutComponentRoot,
+                    recordingCoreRoot,
                     modeRoot,
                     recognitionRoot,
                     libraryRoot

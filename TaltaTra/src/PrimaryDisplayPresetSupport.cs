@@ -24,16 +24,16 @@ internal static class PrimaryDisplayPresetSupport
             return false;
         }
 
-        var widest = (Width: 0, Height: 0);
+        var largestMode = (Width: 0, Height: 0);
         var mode = new DisplayNative.DevMode { dmSize = (short)Marshal.SizeOf<DisplayNative.DevMode>() };
         for (var index = 0; DisplayNative.EnumDisplaySettings(primary.DeviceName, index, ref mode); index++)
         {
-            if ((long)mode.dmPelsWidth * mode.dmPelsHeight > (long)widest.Width * widest.Height)
+            if ((long)mode.dmPelsWidth * mode.dmPelsHeight > (long)largestMode.Width * largestMode.Height)
             {
-                widest = (mode.dmPelsWidth, mode.dmPelsHeight);
+                largestMode = (mode.dmPelsWidth, mode.dmPelsHeight);
             }
         }
 
-        return widest == (QhdWidth, QhdHeight);
+        return largestMode == (QhdWidth, QhdHeight);
     }
 }
