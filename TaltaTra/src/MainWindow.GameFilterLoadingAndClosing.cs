@@ -146,9 +146,9 @@ public partial class MainWindow : Window
                 {
                     gameFilterModule?.Dispose();
                 }
-                catch (Exception ex3)
+                catch (Exception disposeException)
                 {
-                    AppendGameFilterDiagnostic("Failed module cleanup: " + ex3);
+                    AppendGameFilterDiagnostic("Failed module cleanup: " + disposeException);
                 }
 
                 gameFilterModule = null;
@@ -249,12 +249,12 @@ public partial class MainWindow : Window
         }
 
         // Both companion steps always run, even when the first fails. When both fail, the message
-        // names the desktop companion, because !flag is tested first.
-        bool result = await RunShellShutdownStepAsync("system-companion", () => (systemCompanionRuntime != null) ? systemCompanionRuntime.ShutdownAsync() : Task.CompletedTask);
-        bool flag = await RunShellShutdownStepAsync("desktop-companion", () => (desktopBeautyBridge != null) ? desktopBeautyBridge.ShutdownAsync() : Task.CompletedTask);
-        if (!result || !flag)
+        // names the desktop companion, because its result is tested first.
+        bool systemCompanionReleased = await RunShellShutdownStepAsync("system-companion", StopSystemCompanionRuntimeAsync);
+        bool desktopCompanionReleased = await RunShellShutdownStepAsync("desktop-companion", StopDesktopBeautyRuntimeAsync);
+        if (!systemCompanionReleased || !desktopCompanionReleased)
         {
-            string component = (!flag) ? "桌面伴侣" : "系统伴侣";
+            string component = (!desktopCompanionReleased) ? "桌面伴侣" : "系统伴侣";
             string title = component + "释放未完成";
             string message = component + "仍有任务未完成，ZENBEREX 已停止退出。请稍后重试。";
             CancelExitForShutdownFailure(title, message);
