@@ -37,7 +37,7 @@ internal static class SystemHomeOptimizationPolicy
     }
 
     internal static string ResultMessage(
-        bool enabled,
+        bool edgeStartupBoostOptimized,
         bool batchSucceeded,
         string status)
     {
@@ -56,9 +56,9 @@ internal static class SystemHomeOptimizationPolicy
             return "优化完成。";
         }
 
-        // Reached only when the batch failed; enabled picks partial-success wording over retry
-        // wording.
-        return enabled
+        // Reached only when the batch failed; an optimized Edge startup boost picks
+        // partial-success wording over retry wording.
+        return edgeStartupBoostOptimized
             ? "Edge 启动增强已优化，其他项目未全部完成。请到系统伴侣查看。"
             : "优化未完成，请到系统伴侣查看未完成项后重试。";
     }

@@ -260,8 +260,8 @@ public partial class MainWindow : Window
                 // Uses the same overload preference as the runtime-state lookup: a single
                 // non-string parameter comes first.
                 var method = plugin.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public)
-                    .Where(method => string.Equals(method.Name, "GetLastWallpaperPreview", StringComparison.Ordinal))
-                    .OrderByDescending(method => method.GetParameters().Length == 1 && method.GetParameters()[0].ParameterType != typeof(string))
+                    .Where(candidate => string.Equals(candidate.Name, "GetLastWallpaperPreview", StringComparison.Ordinal))
+                    .OrderByDescending(candidate => candidate.GetParameters().Length == 1 && candidate.GetParameters()[0].ParameterType != typeof(string))
                     .FirstOrDefault();
                 if (method is null)
                 {

@@ -882,14 +882,14 @@ public partial class MainWindow : Window
 
         try
         {
-            // The saved path becomes the current preset: the list is rebuilt, the saved preset is
+            // The saved name becomes the current preset: the list is rebuilt, the saved preset is
             // selected, previewed, marked clean and stored. An exception shows its message,
             // returns false and keeps the dirty state.
-            string savedPath = SaveCurrentEqFootstepPreset(raw);
+            string savedPresetName = SaveCurrentEqFootstepPreset(raw);
             PopulateEqFootstepPresetComboBox();
-            SelectEqFootstepPreset(savedPath);
+            SelectEqFootstepPreset(savedPresetName);
             ApplySelectedEqFootstepPresetPreviewToUi();
-            SetEqFootstepPresetClean(savedPath);
+            SetEqFootstepPresetClean(savedPresetName);
             SaveEqFootstepLastParametersNow();
             EqFootstepStatusText.Text = "预设已保存";
             return true;

@@ -275,20 +275,20 @@ internal sealed class SystemCompanionOptionalRuntime
         // fails normally when none of them has the file.
         AssemblyLoadContext.Default.Resolving += static (_, name) =>
         {
-            var assemblyPath = name.Name + ".dll";
-            var candidate = Path.Combine(ComponentDirectory, "runtimes", "win", "lib", "net8.0", assemblyPath);
+            var assemblyFileName = name.Name + ".dll";
+            var candidate = Path.Combine(ComponentDirectory, "runtimes", "win", "lib", "net8.0", assemblyFileName);
             if (File.Exists(candidate))
             {
                 return AssemblyLoadContext.Default.LoadFromAssemblyPath(candidate);
             }
 
-            candidate = Path.Combine(ComponentDirectory, assemblyPath);
+            candidate = Path.Combine(ComponentDirectory, assemblyFileName);
             if (File.Exists(candidate))
             {
                 return AssemblyLoadContext.Default.LoadFromAssemblyPath(candidate);
             }
 
-            candidate = Path.Combine(AppContext.BaseDirectory, assemblyPath);
+            candidate = Path.Combine(AppContext.BaseDirectory, assemblyFileName);
             return File.Exists(candidate) ? AssemblyLoadContext.Default.LoadFromAssemblyPath(candidate) : null;
         };
         // Set while `LoadLock` is held by the caller, so the handler is attached once for the life
