@@ -829,10 +829,7 @@ namespace TaltaTra
                 // Checks whether the helper executable exists under the component root. If it does
                 // not, asks EnsureComponentAvailableForActionAsync to provide the component, and
                 // stops if that fails.
-                bool componentUnavailable = !File.Exists(Path.Combine(
-                    gameComponentManager.ComponentRoot,
-                    "游戏伴侣4比3",
-                    "DisplayHelper.exe"));
+                bool componentUnavailable = !File.Exists(DisplayHelperPath);
                 if (componentUnavailable)
                 {
                     componentUnavailable = !await EnsureComponentAvailableForActionAsync(

@@ -177,7 +177,7 @@ public partial class MainWindow
 
         // When the helper executable is missing, the component manager is asked to provide it;
         // that call may await for a long time, and a false result aborts the apply.
-        if (!File.Exists(Path.Combine(gameComponentManager.ComponentRoot, "游戏伴侣4比3", "DisplayHelper.exe")))
+        if (!File.Exists(DisplayHelperPath))
         {
             if (!await EnsureComponentAvailableForActionAsync(gameComponentManager))
             {
@@ -407,7 +407,7 @@ public partial class MainWindow
     /// </summary>
     private async void GameResolutionConfirmKeep_Click(object sender, RoutedEventArgs e)
     {
-        if (!File.Exists(Path.Combine(gameComponentManager.ComponentRoot, "游戏伴侣4比3", "DisplayHelper.exe")))
+        if (!File.Exists(DisplayHelperPath))
         {
             if (!await EnsureComponentAvailableForActionAsync(gameComponentManager))
             {
@@ -463,7 +463,7 @@ public partial class MainWindow
     /// </summary>
     private async void GameResolutionConfirmRestore_Click(object sender, RoutedEventArgs e)
     {
-        if (!File.Exists(Path.Combine(gameComponentManager.ComponentRoot, "游戏伴侣4比3", "DisplayHelper.exe")))
+        if (!File.Exists(DisplayHelperPath))
         {
             if (!await EnsureComponentAvailableForActionAsync(gameComponentManager))
             {

@@ -908,10 +908,7 @@ public partial class MainWindow
             }
             // The helper exe under the component root is checked first; the component flow runs
             // only when it is missing.
-            if (!File.Exists(Path.Combine(
-                gameComponentManager.ComponentRoot,
-                "游戏伴侣4比3",
-                "DisplayHelper.exe")) &&
+            if (!File.Exists(DisplayHelperPath) &&
                 !await EnsureComponentAvailableForActionAsync(gameComponentManager))
             {
                 return false;

@@ -494,8 +494,7 @@ public partial class MainWindow
                 ? trayQuickActionRuntimeState.EqEnhancementStatus
                 : ToTrayQuickActionStatus(eqFootstepCoreEnabled)
             : TrayQuickActionRuntimeStatus.Unavailable;
-        var gameFourByThreeState = File.Exists(Path.Combine(
-            gameComponentManager.ComponentRoot, "游戏伴侣4比3", "DisplayHelper.exe"))
+        var gameFourByThreeState = File.Exists(DisplayHelperPath)
             ? trayQuickActionRuntimeState.GameFourByThreeStatus
             : TrayQuickActionRuntimeStatus.Unavailable;
         trayQuickActionRuntimeState = new TrayQuickActionRuntimeState(
@@ -588,8 +587,7 @@ public partial class MainWindow
     /// </summary>
     private async System.Threading.Tasks.Task<TrayQuickActionRuntimeStatus> ReadGameFourByThreeRuntimeStatusAsync()
     {
-        if (!File.Exists(Path.Combine(
-            gameComponentManager.ComponentRoot, "游戏伴侣4比3", "DisplayHelper.exe")))
+        if (!File.Exists(DisplayHelperPath))
         {
             return TrayQuickActionRuntimeStatus.Unavailable;
         }
@@ -665,8 +663,7 @@ public partial class MainWindow
     /// </summary>
     private async System.Threading.Tasks.Task<bool> ReadGameFourByThreeRuntimeStateAsync()
     {
-        if (!File.Exists(Path.Combine(
-            gameComponentManager.ComponentRoot, "游戏伴侣4比3", "DisplayHelper.exe")))
+        if (!File.Exists(DisplayHelperPath))
         {
             return false;
         }
@@ -993,8 +990,7 @@ public partial class MainWindow
     /// </summary>
     private async System.Threading.Tasks.Task<bool> SetGameFourByThreeFromTrayAsync(bool enabled)
     {
-        if (!File.Exists(Path.Combine(
-            gameComponentManager.ComponentRoot, "游戏伴侣4比3", "DisplayHelper.exe")))
+        if (!File.Exists(DisplayHelperPath))
         {
             RestoreFromTray();
             var installed = await EnsureComponentAvailableForActionAsync(gameComponentManager);

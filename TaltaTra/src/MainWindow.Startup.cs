@@ -515,10 +515,7 @@ public partial class MainWindow : Window
         startupAccessFallbackRestoreAttempted = true;
         // The helper script must already exist under the component root; when it is absent the
         // reset is skipped silently.
-        var gameOptimizationHelper = Path.Combine(
-            gameComponentManager.ComponentRoot,
-            "游戏伴侣游戏优化",
-            "GameOptimizationHelper.ps1");
+        var gameOptimizationHelper = GameOptimizationHelperPath;
 
         if (!File.Exists(gameOptimizationHelper))
             return;
