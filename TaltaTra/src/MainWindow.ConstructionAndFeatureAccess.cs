@@ -101,7 +101,7 @@ public partial class MainWindow : WpfWindow
     /// </summary>
     private bool suppressEqFootstepUiEvents = true;
     private int eqFootstepLastDeviceChangeCount = -1;
-    private string eqFootstepCurrentPreset = "1";
+    private string eqFootstepCurrentPreset = DefaultEqFootstepPreset;
     /// <summary>
     /// These five arrays each hold one value per band, ten bands in all.
     /// </summary>

@@ -687,7 +687,7 @@ public partial class MainWindow : Window
     /// </summary>
     private sealed class EqFootstepLastParameters
     {
-        public string Preset { get; set; } = "1";
+        public string Preset { get; set; } = DefaultEqFootstepPreset;
         public double[] Effects { get; set; } = [];
         public double[] BandBoosts { get; set; } = [];
         public double[] BandFrequencies { get; set; } = [];

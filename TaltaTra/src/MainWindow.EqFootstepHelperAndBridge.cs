@@ -253,7 +253,7 @@ public partial class MainWindow
     private EqFootstepShellResult RunEqFootstepBridge(string[] args)
     {
         var command = args.Length == 0 ? "status" : args[0].ToLowerInvariant();
-        var preset = ResolveEqFootstepPresetArg(args) ?? "1";
+        var preset = ResolveEqFootstepPresetArg(args) ?? DefaultEqFootstepPreset;
         var componentDir = GetEqFootstepComponentDirectory();
         var bridgePath = Path.Combine(componentDir, "ZenberexEqCoreBridge.dll");
         if (!File.Exists(bridgePath))
@@ -1069,7 +1069,7 @@ public partial class MainWindow
         recordingHotkeySource = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
         recordingHotkeySource?.AddHook(RecordingHotkeyWndProc);
         recordingHotkeySource?.AddHook(GameDisplayWndProc);
-        RegisterHotKey(new WindowInteropHelper(this).Handle, GameFilterEmergencyHotkeyId, 0x4006u, VkF12);
+        RegisterHotKey(new WindowInteropHelper(this).Handle, GameFilterEmergencyHotkeyId, ModControl | ModShift | ModNoRepeat, VkF12);
         RegisterRecordingHotkeys(false);
         RegisterSecondaryResolutionHotkey(false);
         RegisterSecondaryResolutionRestoreHotkey(false);

@@ -316,7 +316,7 @@ namespace TaltaTra
             var componentDirectory = GetEqFootstepComponentDirectory();
             var currentPath = FindEqFootstepPreset(componentDirectory, ResolveEqFootstepPreset())
                 ?? FindEqFootstepPreset(componentDirectory, eqFootstepCurrentPreset)
-                ?? FindEqFootstepPreset(componentDirectory, "1");
+                ?? FindEqFootstepPreset(componentDirectory, DefaultEqFootstepPreset);
             if (currentPath == null)
             {
                 throw new InvalidOperationException("未找到预设模板");

@@ -865,7 +865,7 @@ public partial class MainWindow : Window
     {
         eqFootstepPresetDirty = false;
         // A blank preset name is stored as "1". The heart goes back to hollow.
-        eqFootstepCurrentPreset = string.IsNullOrWhiteSpace(preset) ? "1" : preset;
+        eqFootstepCurrentPreset = string.IsNullOrWhiteSpace(preset) ? DefaultEqFootstepPreset : preset;
         EqFootstepFavoriteButton.Text = "♡";
         EqFootstepFavoriteButton.ToolTip = "保存当前预设";
     }

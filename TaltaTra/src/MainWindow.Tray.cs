@@ -117,7 +117,7 @@ public partial class MainWindow
     private void ShowTrayStatus(
         string message,
         System.Windows.Forms.ToolTipIcon icon = System.Windows.Forms.ToolTipIcon.Info,
-        double displaySeconds = 2.5)
+        double displaySeconds = ResultStatusNotificationSeconds)
     {
         // Skipped when notifications are turned off, when the tray icon is gone after
         // DisposeTrayIcon, or when the message is blank.

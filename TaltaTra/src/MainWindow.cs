@@ -516,7 +516,7 @@ public partial class MainWindow : Window
         var eqSliders=GetEqBandSliders();
         return new EqFootstepLastParameters
         {
-            SchemaVersion=2,
+            SchemaVersion=CurrentEqFootstepLastStateSchemaVersion,
             Preset=ResolveEqFootstepPreset(),
             Effects=effectSliders.Select(slider=>Math.Round(
                 Math.Clamp(slider.Value,0,10))).ToArray(),
@@ -555,7 +555,7 @@ public partial class MainWindow : Window
     {
         // Accepts schema 1 or 2, a non-blank preset, 5 effects in 0–10, 10 boosts in -12 to 12 and
         // 10 frequencies in 20–20000 Hz. NaN and infinities fail the IsFinite checks.
-        return state is {SchemaVersion:>=1 and<=2}
+        return state is {SchemaVersion:>=1 and<=CurrentEqFootstepLastStateSchemaVersion}
             &&!string.IsNullOrWhiteSpace(state.Preset)
             &&state.Effects is {Length:5}
             &&state.Effects.All(value=>double.IsFinite(value)&&value is>=0 and<=10)
@@ -578,7 +578,7 @@ public partial class MainWindow : Window
         var effectsAreZero=state.Effects.All(value=>Math.Abs(value)<0.001);
         if(!effectsAreZero)
         {
-            state.SchemaVersion=2;
+            state.SchemaVersion=CurrentEqFootstepLastStateSchemaVersion;
             return true;
         }
 
@@ -618,7 +618,7 @@ public partial class MainWindow : Window
             if(migrated.Any(value=>value>.001))
                 state.Effects=migrated;
         }
-        state.SchemaVersion=2;
+        state.SchemaVersion=CurrentEqFootstepLastStateSchemaVersion;
         return true;
     }
 
@@ -628,7 +628,7 @@ public partial class MainWindow : Window
         var persisted=eqFootstepLastParameters?.Preset;
         if(!string.IsNullOrWhiteSpace(persisted))
             return persisted;
-        return ResolveEqFootstepPreset()??"1";
+        return ResolveEqFootstepPreset()??DefaultEqFootstepPreset;
     }
 
     private string ResolveEqFootstepPreset()
