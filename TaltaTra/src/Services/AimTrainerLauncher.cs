@@ -32,7 +32,7 @@ public sealed class AimTrainerLauncher : IAimTrainerLauncher
     private static DateTime lastLaunchUtc = DateTime.MinValue;
 
     public string ExecutablePath { get; set; } = Path.Combine(AppContext.BaseDirectory,
-        "玩家伴侣游戏伴侣组件", "游戏伴侣练枪练枪", "玩家伴侣练枪.exe");
+        "玩家伴侣游戏伴侣组件", "游戏伴侣练枪练枪", ExecutableFileName);
 
     public event EventHandler? GameExited;
     private const string ExecutableFileName = "玩家伴侣练枪.exe";

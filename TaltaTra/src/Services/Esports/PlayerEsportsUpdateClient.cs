@@ -281,14 +281,14 @@ internal sealed class PlayerEsportsUpdateClient : IPlayerEsportsUpdateClient
     {
         byte[] bytes;
         try { bytes = await ReadFileLimitedAsync(requiredPath, MaximumStateBytes, ct).ConfigureAwait(false); }
-        catch (FileNotFoundException) { return PlayerEsportsFormat.ParseVersion("26.10.25"); }
+        catch (FileNotFoundException) { return PlayerEsportsFormat.ParseVersion(PlayerEsportsDefaults.BuiltInVersion); }
         using var document = PlayerEsportsFormat.ParseJson(bytes);
         var state = JsonSerializer.Deserialize<RequiredVersionState>(document.RootElement, PlayerEsportsFormat.JsonOptions)
                     ?? throw new InvalidDataException("电竞最低版本记录为空。");
         if (state.SchemaVersion != 1)
             throw new InvalidDataException("电竞最低版本记录无效。");
         var stored = PlayerEsportsFormat.ParseVersion(state.KnownRequiredVersion);
-        var baseline = PlayerEsportsFormat.ParseVersion("26.10.25");
+        var baseline = PlayerEsportsFormat.ParseVersion(PlayerEsportsDefaults.BuiltInVersion);
         // A stored value below the baseline is raised to it. For example, a stored 26.1.0 yields
         // 26.10.25.
         return stored >= baseline ? stored : baseline;
@@ -310,7 +310,7 @@ internal sealed class PlayerEsportsUpdateClient : IPlayerEsportsUpdateClient
             // The file name must be exactly 101 characters: the lowercased hash, a dash, 32 hex
             // digits from the GUID in CommitPackageAsync, and ".zip". This implies a 64-character
             // hash, with positions 65 to 96 holding the GUID.
-            if (index.SchemaVersion != 1 || indexVersion < PlayerEsportsFormat.ParseVersion("26.10.25") ||
+            if (index.SchemaVersion != 1 || indexVersion < PlayerEsportsFormat.ParseVersion(PlayerEsportsDefaults.BuiltInVersion) ||
                 index.PackageFile == null || index.PackageFile.Length != 101 ||
                 !index.PackageFile.StartsWith(hash.ToLowerInvariant() + "-", StringComparison.Ordinal) ||
                 !index.PackageFile.EndsWith(".zip", StringComparison.Ordinal) ||
@@ -324,7 +324,7 @@ internal sealed class PlayerEsportsUpdateClient : IPlayerEsportsUpdateClient
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception exception) when (IsExpectedFailure(exception))
         {
-            Log("cache_rejected", "26.10.25", ErrorCategory(exception));
+            Log("cache_rejected", PlayerEsportsDefaults.BuiltInVersion, ErrorCategory(exception));
             return new CacheSnapshot(PlayerEsportsDefaults.Content, null);
         }
     }
@@ -418,7 +418,7 @@ internal sealed class PlayerEsportsUpdateClient : IPlayerEsportsUpdateClient
         try { if (File.Exists(path)) File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 
-    internal void LogState(string state, string? version = null) => Log(state, version ?? "26.10.25", "none");
+    internal void LogState(string state, string? version = null) => Log(state, version ?? PlayerEsportsDefaults.BuiltInVersion, "none");
 
     private void Log(string state, string version, string error)
     {
