@@ -128,11 +128,9 @@ public partial class MainWindow : Window
 
         var runtime = cachedWallpaperRuntimeState;
 
-        var isRunning = runtime.IsRunning;
-
         // When runtime control is unavailable, the wallpaper title is shown and the frame is put
         // in its inactive state without calling the component.
-        if (!IsWallpaperRuntimeControlAvailable(runtime, isRunning))
+        if (!IsWallpaperRuntimeControlAvailable(runtime, runtime.IsRunning))
 
         {
 

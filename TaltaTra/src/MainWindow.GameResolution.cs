@@ -93,8 +93,7 @@ public partial class MainWindow
             // first.
             if (CanContinueForTrueStretchApply(result))
             {
-                var continueText = FormatGameResolutionPreset(targetResolution);
-                GameResolutionSupportText.Text = $"目标自定义分辨率 {continueText} 将在点击后自动创建，然后执行真实拉伸。";
+                GameResolutionSupportText.Text = $"目标自定义分辨率 {FormatGameResolutionPreset(targetResolution)} 将在点击后自动创建，然后执行真实拉伸。";
                 PageSubtitleText.Text = GameResolutionSupportText.Text;
                 return;
             }

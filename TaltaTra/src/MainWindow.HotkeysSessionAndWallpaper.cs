@@ -139,7 +139,7 @@ public partial class MainWindow : Window
         if (IsSecondaryResolutionHotkeyInUse(hotkey, isRestore: false)
             || !TryParseRecordingHotkey(hotkey, out var modifiers, out var key))
         {
-            ((FrameworkElement)SecondaryResolutionHotkeyTextBox).ToolTip = "二次改分辨率热键与其他功能冲突或无效，请重新设置。";
+            SecondaryResolutionHotkeyTextBox.ToolTip = "二次改分辨率热键与其他功能冲突或无效，请重新设置。";
             if (showFailure)
             {
                 ShowDispatchFailurePopup("热键设置失败", "二次改分辨率热键与其他功能冲突或无效，请重新设置。");
@@ -158,7 +158,7 @@ public partial class MainWindow : Window
             SecondaryResolutionHotkeyId,
             modifiers | ModNoRepeat,
             (uint)KeyInterop.VirtualKeyFromKey(key));
-        ((FrameworkElement)SecondaryResolutionHotkeyTextBox).ToolTip = secondaryResolutionHotkeyRegistered ? "切换到二次分辨率。" : "二次改分辨率热键已被其他程序占用，未启用。请重新设置。";
+        SecondaryResolutionHotkeyTextBox.ToolTip = secondaryResolutionHotkeyRegistered ? "切换到二次分辨率。" : "二次改分辨率热键已被其他程序占用，未启用。请重新设置。";
         if (!secondaryResolutionHotkeyRegistered && showFailure)
         {
             ShowDispatchFailurePopup("热键设置失败", "二次改分辨率热键已被其他程序占用，请重新设置。");
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
         if (IsSecondaryResolutionHotkeyInUse(restoreHotkey, isRestore: true)
             || !TryParseRecordingHotkey(restoreHotkey, out var modifiers, out var key))
         {
-            ((FrameworkElement)SecondaryResolutionRestoreHotkeyTextBox).ToolTip = "恢复热键与其他功能冲突或无效，请重新设置。";
+            SecondaryResolutionRestoreHotkeyTextBox.ToolTip = "恢复热键与其他功能冲突或无效，请重新设置。";
             if (showFailure)
             {
                 ShowDispatchFailurePopup("热键设置失败", "恢复热键与其他功能冲突或无效，请重新设置。");
@@ -216,7 +216,7 @@ public partial class MainWindow : Window
             SecondaryResolutionRestoreHotkeyId,
             modifiers | ModNoRepeat,
             (uint)KeyInterop.VirtualKeyFromKey(key));
-        ((FrameworkElement)SecondaryResolutionRestoreHotkeyTextBox).ToolTip = secondaryResolutionRestoreHotkeyRegistered ? "仅回到一次启用的分辨率，不重设缩放或监视器状态。" : "恢复热键已被其他程序占用，未启用。请重新设置。";
+        SecondaryResolutionRestoreHotkeyTextBox.ToolTip = secondaryResolutionRestoreHotkeyRegistered ? "仅回到一次启用的分辨率，不重设缩放或监视器状态。" : "恢复热键已被其他程序占用，未启用。请重新设置。";
         if (!secondaryResolutionRestoreHotkeyRegistered && showFailure)
         {
             ShowDispatchFailurePopup("热键设置失败", "恢复热键已被其他程序占用，请重新设置。");

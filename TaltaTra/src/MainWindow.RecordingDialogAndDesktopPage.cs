@@ -24,8 +24,6 @@ public partial class MainWindow
     /// </summary>
     private async System.Threading.Tasks.Task<bool> ApplyRecordingSettingComponentAsync(string settingId, bool desired)
     {
-        var methodName = (string?)null;
-        var args = Array.Empty<object?>();
         // The screen toggle is the inverse of the process toggle, so its test is flipped. Example:
         // process checked and display_recording desired true gives true == true, so the call is
         // made. If the toggles already match the desired state, nothing is called. Ids without a
@@ -40,7 +38,7 @@ public partial class MainWindow
 
         // Both process and screen recording switch through the same toggle method, because turning
         // one on turns the other off.
-        methodName = settingId switch
+        string? methodName = settingId switch
         {
             "process_recording" when shouldInvoke => "ToggleProcessRecording",
             "display_recording" when shouldInvoke => "ToggleProcessRecording",
@@ -63,7 +61,7 @@ public partial class MainWindow
         // so the bridge acts on the values currently on screen.
         CaptureRecordingSettingsFromUi();
         recordingBridge.ApplySettings(recordingSettings);
-        var result = await recordingBridge.TryInvokeModeAsync(methodName, args);
+        var result = await recordingBridge.TryInvokeModeAsync(methodName, Array.Empty<object?>());
         return ApplyRecordingResultToUi(result);
     }
     /// <summary>

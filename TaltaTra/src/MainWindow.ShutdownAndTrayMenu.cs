@@ -522,8 +522,7 @@ public partial class MainWindow
                 desktopBeautyBridge ??= DesktopBeautyDllBridge.TryLoad(new WindowInteropHelper(this).Handle, shellAccountSession);
                 if (desktopBeautyBridge is not null)
                 {
-                    var desktopActiveTask = desktopBeautyBridge.IsDesktopBeautyActiveAsync();
-                    desktopState = ToTrayQuickActionStatus(await desktopActiveTask);
+                    desktopState = ToTrayQuickActionStatus(await desktopBeautyBridge.IsDesktopBeautyActiveAsync());
                     gameModeState = ToTrayQuickActionStatus(gameModeEnabled);
                 }
             }
@@ -593,9 +592,9 @@ public partial class MainWindow
         }
         try
         {
-            var diagnosticTask = RunDisplayHelperAsync(
-                new[] { "diagnose-display-mode", "--resolution", ResolveGameResolutionTarget() });
-            var result = await diagnosticTask.WaitAsync(TimeSpan.FromSeconds(3));
+            var result = await RunDisplayHelperAsync(
+                new[] { "diagnose-display-mode", "--resolution", ResolveGameResolutionTarget() })
+                .WaitAsync(TimeSpan.FromSeconds(3));
             return TryResolveGameFourByThreeMonitorState(result, out var monitorEnabled)
                 ? ToTrayQuickActionStatus(monitorEnabled)
                 : GetGameFourByThreeFallbackStatus();
@@ -969,8 +968,7 @@ public partial class MainWindow
         if (!gameComponentManager.ComponentFilesExist)
         {
             RestoreFromTray();
-            var installed = await EnsureComponentAvailableForActionAsync(gameComponentManager);
-            if (!installed)
+            if (!await EnsureComponentAvailableForActionAsync(gameComponentManager))
             {
                 return false;
             }
@@ -993,8 +991,7 @@ public partial class MainWindow
         if (!File.Exists(DisplayHelperPath))
         {
             RestoreFromTray();
-            var installed = await EnsureComponentAvailableForActionAsync(gameComponentManager);
-            if (!installed)
+            if (!await EnsureComponentAvailableForActionAsync(gameComponentManager))
             {
                 return false;
             }

@@ -754,7 +754,7 @@ public partial class MainWindow
             : message.EndsWith(Environment.NewLine, StringComparison.Ordinal)
                 ? message
                 : message + Environment.NewLine;
-        var fireAndForget = Task.Run(() =>
+        _ = Task.Run(() =>
         {
             lock (shellLogWriteLock)
             {

@@ -222,7 +222,7 @@ internal sealed class PlayerEsportsUpdateClient : IPlayerEsportsUpdateClient
                 return new FileStream(Path.Combine(cacheDirectory, "update.lock"), FileMode.OpenOrCreate,
                     FileAccess.ReadWrite, FileShare.None);
             }
-            catch (IOException ex) when ((uint)(ex.HResult & 0xffff) is 32 or 33)
+            catch (IOException ex) when ((ex.HResult & 0xffff) is 32 or 33)
             {
                 await Task.Delay(50, ct).ConfigureAwait(false);
             }
