@@ -1,5 +1,5 @@
 // 玩家伴侣已验证组件目录版本缓存。
-// 文件位置：src/TaltaTra.Client/Services/ComponentDownloads/ComponentCatalogVersionStore.cs
+// 文件位置：TaltaTra/src/Services/ComponentDownloads/ComponentCatalogVersionStore.cs
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;

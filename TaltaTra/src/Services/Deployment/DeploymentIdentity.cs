@@ -1,5 +1,5 @@
 // 正式部署身份读取与大小写无关比较工具。
-// 本文件位于 src/TaltaTra.Client/Services/Deployment/DeploymentIdentity.cs。
+// 本文件位于 TaltaTra/src/Services/Deployment/DeploymentIdentity.cs。
 using System.Globalization;
 using System.IO;
 using System.Security;

@@ -1,5 +1,5 @@
 // UI 主程序启动前的正式安装访问门。
-// 本文件位于 src/TaltaTra.Client/Services/Deployment/FormalInstallationGate.cs。
+// 本文件位于 TaltaTra/src/Services/Deployment/FormalInstallationGate.cs。
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
@@ -8,7 +8,7 @@ using System.ComponentModel;
 
 namespace TaltaTra.Services.Deployment;
 
-// UI-0001：强实体桌面安全门先于共享应用，此类不引用 WPF Application。
+// 强实体桌面安全门先于共享应用，此类不引用 WPF Application。
 internal static class FormalInstallationGate
 {
     /// <summary>
