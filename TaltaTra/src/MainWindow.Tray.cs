@@ -119,18 +119,18 @@ public partial class MainWindow
         System.Windows.Forms.ToolTipIcon icon = System.Windows.Forms.ToolTipIcon.Info,
         double displaySeconds = ResultStatusNotificationSeconds)
     {
+        if (!Dispatcher.CheckAccess())
+        {
+            _ = Dispatcher.BeginInvoke(new Action(() => ShowTrayStatus(message, icon, displaySeconds)));
+            return;
+        }
+
         // Skipped when notifications are turned off, when the tray icon is gone after
         // DisposeTrayIcon, or when the message is blank.
         if (!HomeStatusNotificationToggle.IsChecked.GetValueOrDefault() ||
             trayIcon is null ||
             string.IsNullOrWhiteSpace(message))
         {
-            return;
-        }
-
-        if (!Dispatcher.CheckAccess())
-        {
-            _ = Dispatcher.BeginInvoke(new Action(() => ShowTrayStatus(message, icon, displaySeconds)));
             return;
         }
 
