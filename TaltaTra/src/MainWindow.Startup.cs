@@ -252,7 +252,7 @@ public partial class MainWindow : Window
             if (IsShellStartupWorkStopped() || explicitExitRequested)
                 return;
 
-            Services.ShellUpdates.ShellUpdateCoordinator.LaunchInstaller(packagePath);
+            Services.ShellUpdates.ShellUpdateCoordinator.LaunchInstaller(packagePath, manifest.Sha256);
             // The flag is set before Shutdown so it is already true when shutdown handling runs.
             shellUpdateInstallerLaunched = true;
             WpfApplication.Current.Shutdown();

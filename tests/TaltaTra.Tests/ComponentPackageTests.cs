@@ -193,6 +193,16 @@ public sealed class ComponentPackageTests : IDisposable
         Assert.Single(requests);
     }
 
+    [Fact]
+    public void ShellInstaller_IsNotLaunchedWhenTheFileIsNotTheDownloadedOne()
+    {
+        var installer = Path.Combine(root, "setup.exe");
+        File.WriteAllText(installer, "replaced");
+
+        Assert.Throws<InvalidDataException>(() =>
+            ShellUpdateCoordinator.LaunchInstaller(installer, Convert.ToHexString(SHA256.HashData("downloaded"u8))));
+    }
+
     [Theory]
     [InlineData("allow", false, false)]
     [InlineData("recommend_update", false, false)]

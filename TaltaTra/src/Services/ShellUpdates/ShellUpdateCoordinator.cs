@@ -3,6 +3,7 @@ using TaltaTra.Services.ComponentDownloads.ResolverUpdates;
 using TaltaTra.Services.Security;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography;
 
 namespace TaltaTra.Services.ShellUpdates;
 
@@ -60,8 +61,16 @@ internal sealed class ShellUpdateCoordinator : IDisposable
         return finalPath;
     }
 
-    public static void LaunchInstaller(string installerPath)
+    public static void LaunchInstaller(string installerPath, string expectedSha256)
     {
+        // The installer stays open for reading only until it has started, so it can't be replaced
+        // between this hash check and the elevated launch.
+        using var installer = new FileStream(installerPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        if (!string.Equals(Convert.ToHexString(SHA256.HashData(installer)),
+                new string(expectedSha256.Where(Uri.IsHexDigit).ToArray()), StringComparison.OrdinalIgnoreCase))
+        {
+            throw new InvalidDataException("壳子更新安装包校验失败。");
+        }
         var root = Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar);
         var info = new ProcessStartInfo
         {
